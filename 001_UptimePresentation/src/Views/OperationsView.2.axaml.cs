@@ -1,0 +1,654 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Uptime.Core;
+using Uptime.Presentation.Controls;
+using Uptime.Presentation.Localization;
+using Uptime.Presentation.ViewModels;
+
+namespace Uptime.Presentation.Views;
+
+public partial class OperationsView : UserControl
+{
+    /// <summary>
+    /// ARGB 0x38000000 is black at alpha 0x38, that is 56/255 or about 22% opacity, so panels
+    /// darken whatever lies behind them.
+    /// </summary>
+    private static readonly IBrush PanelBackground = new ImmutableSolidColorBrush(0x38000000u);
+    private static readonly IBrush BadgeBackground = new ImmutableSolidColorBrush(0xFF1D222Au);
+    /// <summary>
+    /// Alpha 0x30 is 48/255, about 19% opacity, slightly lighter than the panel shade.
+    /// </summary>
+    private static readonly IBrush InputBackground = new ImmutableSolidColorBrush(0x30000000u);
+
+    /// <summary>
+    /// Builds the whole view in code. Row 0 scrolls and row 1 is a fixed 76-pixel footer, so the
+    /// apply bar stays visible however long the columns get.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        var root = new Grid { RowDefinitions = new RowDefinitions("*,76") };
+
+        var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Hidden };
+        Grid.SetRow(scroller, 0);
+        root.Children.Add(scroller);
+
+        var columns = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,*"),
+            ColumnSpacing = 72,
+            Margin = new Thickness(56, 32, 56, 24)
+        };
+        columns.Children.Add(BuildLeftColumn());
+        columns.Children.Add(BuildRightColumn());
+        scroller.Content = columns;
+
+        root.Children.Add(BuildFooter());
+        Content = root;
+    }
+
+    /// <summary>
+    /// Static because nothing here touches the instance. BuildRightColumn is not static because it
+    /// hooks instance click handlers.
+    /// </summary>
+    private static Control BuildLeftColumn()
+    {
+        var column = new StackPanel();
+        Grid.SetColumn(column, 0);
+
+        column.Children.Add(Keyed(UiStrings.SectionTitleClass(), UiStrings.ActionsHeaderKey()));
+        column.Children.Add(ActionCard(UiStrings.ActionOneTitleKey(), UiStrings.ActionOneDescriptionKey(), UiStrings.ActionOneButtonKey(), "ActionOneCommand"));
+        column.Children.Add(ActionCard(UiStrings.ActionTwoTitleKey(), UiStrings.ActionTwoDescriptionKey(), UiStrings.ActionTwoButtonKey(), "ActionTwoCommand"));
+        column.Children.Add(ActionCard(UiStrings.ActionThreeTitleKey(), UiStrings.ActionThreeDescriptionKey(), UiStrings.ActionThreeButtonKey(), "ActionThreeCommand"));
+
+        var presets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        // All three buttons share ApplyPresetCommand, and only the CommandParameter tells them
+        // apart. The same preset values also feed SetTimerCommand below.
+        presets.Children.Add(ParameterButton("ApplyPresetCommand", UiStrings.PresetShortValue(), UiStrings.PresetShortLabel()));
+        presets.Children.Add(ParameterButton("ApplyPresetCommand", UiStrings.PresetMediumValue(), UiStrings.PresetMediumLabel()));
+        presets.Children.Add(ParameterButton("ApplyPresetCommand", UiStrings.PresetLongValue(), UiStrings.PresetLongLabel()));
+        column.Children.Add(Card(Row(
+            new StackPanel
+            {
+                Children =
+                {
+                    Keyed(UiStrings.CardTitleClass(), UiStrings.PresetTitleKey()),
+                    Keyed(UiStrings.CardSubtitleClass(), UiStrings.PresetDescriptionKey())
+                }
+            },
+            presets)));
+
+        var ruler = new TimeRuler
+        {
+            Height = 64,
+            Margin = new Thickness(0, 16, 0, 0),
+            TotalTicks = 60,
+            MajorEvery = 15,
+            GoodTicks = 60
+        };
+        BindPath(ruler, TimeRuler.FilledTicksProperty, "FilledTicks");
+        BindPath(ruler, TimeRuler.LabelsProperty, "RulerLabels");
+        column.Children.Add(ruler);
+
+        var rulerSummary = Bound("RulerSummary");
+        rulerSummary.Classes.Add(UiStrings.MutedTextClass());
+        rulerSummary.FontSize = 13;
+        rulerSummary.VerticalAlignment = VerticalAlignment.Center;
+        var resetButton = KeyedButton(UiStrings.ResetButtonKey(), "ResetCommand");
+        // The reset button is shown only while CanReset is true, not merely disabled.
+        BindPath(resetButton, Visual.IsVisibleProperty, "CanReset");
+        var rulerFooter = Row(rulerSummary, resetButton);
+        rulerFooter.Margin = new Thickness(0, 6, 0, 0);
+        column.Children.Add(rulerFooter);
+
+        column.Children.Add(SectionTitle(UiStrings.SessionHeaderKey()));
+        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildSessionContent()));
+
+        column.Children.Add(SectionTitle(UiStrings.TimerHeaderKey()));
+        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildTimerContent()));
+
+        return column;
+    }
+
+    private static Control BuildSessionContent()
+    {
+        var content = new StackPanel { Spacing = 8 };
+
+        var sessionTitle = Bound("SessionTitle");
+        sessionTitle.FontSize = 14;
+        sessionTitle.FontWeight = FontWeight.SemiBold;
+        BindResource(sessionTitle, TextBlock.ForegroundProperty, UiStrings.PrimaryTextBrushKey());
+
+        var sessionDetail = Bound("SessionDetail");
+        sessionDetail.FontSize = 12;
+        BindResource(sessionDetail, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
+        sessionDetail.TextWrapping = TextWrapping.Wrap;
+
+        var remaining = Bound("RemainingText");
+        remaining.FontSize = 13;
+        remaining.FontWeight = FontWeight.SemiBold;
+        BindResource(remaining, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
+
+        var activeLabel = Muted(UiStrings.ActiveBadgeKey(), 11);
+        activeLabel.VerticalAlignment = VerticalAlignment.Center;
+
+        var badge = new Border
+        {
+            Background = BadgeBackground,
+            CornerRadius = new CornerRadius(6),
+            Padding = new Thickness(10, 4, 10, 4),
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 6,
+                Children = { remaining, activeLabel }
+            }
+        };
+        // The badge and the times grid both bind to IsSessionActive, so with no session only the
+        // title and detail remain.
+        BindPath(badge, Visual.IsVisibleProperty, "IsSessionActive");
+
+        content.Children.Add(Row(new StackPanel { Spacing = 2, Children = { sessionTitle, sessionDetail } }, badge));
+
+        var times = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,*"),
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        BindPath(times, Visual.IsVisibleProperty, "IsSessionActive");
+
+        var startedValue = Bound("StartedText");
+        startedValue.FontSize = 14;
+        startedValue.FontWeight = FontWeight.Medium;
+        times.Children.Add(new StackPanel
+        {
+            Spacing = 2,
+            Children = { Muted(UiStrings.StartedLabelKey(), 11), startedValue }
+        });
+
+        // This is a second TextBlock on the same RemainingText property as the badge. A control
+        // can have only one parent, so the text cannot be shared.
+        var remainingValue = Bound("RemainingText");
+        remainingValue.FontSize = 14;
+        remainingValue.FontWeight = FontWeight.Medium;
+        BindResource(remainingValue, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
+        var remainingColumn = new StackPanel
+        {
+            Spacing = 2,
+            Children = { Muted(UiStrings.RemainingLabelKey(), 11), remainingValue }
+        };
+        Grid.SetColumn(remainingColumn, 1);
+        times.Children.Add(remainingColumn);
+
+        content.Children.Add(times);
+        return content;
+    }
+
+    private static Control BuildTimerContent()
+    {
+        var content = new StackPanel { Spacing = 10 };
+
+        var timerSummary = Bound("TimerSummary");
+        timerSummary.Classes.Add(UiStrings.CardSubtitleClass());
+        var timerToggle = Toggle();
+        // IsChecked binds two-way by default, so this toggle writes IsTimerEnabled directly. The
+        // launch and second-option toggles do not.
+        BindPath(timerToggle, ToggleButton.IsCheckedProperty, "IsTimerEnabled");
+        content.Children.Add(Row(
+            new StackPanel { Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.TimerTitleKey()), timerSummary } },
+            timerToggle));
+
+        var timerPresets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        // No content is passed here, so ParameterButton leaves Content unset and the localized key
+        // on the next line supplies the label.
+        var timerOff = Compact(ParameterButton("SetTimerCommand", UiStrings.TimerOffValue()));
+        Localize.SetContentKey(timerOff, UiStrings.TimerOffButtonKey());
+        timerPresets.Children.Add(timerOff);
+        timerPresets.Children.Add(Compact(ParameterButton("SetTimerCommand", UiStrings.PresetShortValue(), UiStrings.PresetShortLabel())));
+        timerPresets.Children.Add(Compact(ParameterButton("SetTimerCommand", UiStrings.PresetMediumValue(), UiStrings.TimerMediumLabel())));
+        timerPresets.Children.Add(Compact(ParameterButton("SetTimerCommand", UiStrings.PresetLongValue(), UiStrings.TimerLongLabel())));
+        content.Children.Add(timerPresets);
+
+        var customDuration = new TextBox
+        {
+            FontSize = 12,
+            CornerRadius = new CornerRadius(6),
+            Background = InputBackground,
+            Watermark = UiStrings.CustomDurationWatermark()
+        };
+        // TextBox.Text binds two-way by default, so the typed text is written back to
+        // CustomDuration.
+        BindPath(customDuration, TextBox.TextProperty, "CustomDuration");
+        BindResource(customDuration, TemplatedControl.BorderBrushProperty, UiStrings.BorderBrushKey());
+        content.Children.Add(new StackPanel
+        {
+            Spacing = 4,
+            Children = { Muted(UiStrings.CustomDurationLabelKey(), 11), customDuration }
+        });
+
+        var optionLabel = Muted(UiStrings.TimerOptionKey(), 12);
+        optionLabel.VerticalAlignment = VerticalAlignment.Center;
+        var optionToggle = Toggle();
+        BindPath(optionToggle, ToggleButton.IsCheckedProperty, "IsTimerOptionEnabled");
+        var optionRow = Row(optionLabel, optionToggle);
+        // The whole option row, label and toggle together, disappears when no session is active.
+        BindPath(optionRow, Visual.IsVisibleProperty, "IsSessionActive");
+        content.Children.Add(optionRow);
+
+        return content;
+    }
+
+    private Control BuildRightColumn()
+    {
+        var column = new StackPanel();
+        Grid.SetColumn(column, 1);
+
+        column.Children.Add(Keyed(UiStrings.SectionTitleClass(), UiStrings.SystemHeaderKey()));
+
+        var launchSupported = Keyed(UiStrings.CardSubtitleClass(), UiStrings.LaunchSupportedKey());
+        BindPath(launchSupported, Visual.IsVisibleProperty, "IsLaunchSupported");
+        var launchUnsupported = Keyed(UiStrings.CardSubtitleClass(), UiStrings.LaunchUnsupportedKey());
+        // The leading "!" negates the bound value, so exactly one of the two subtitles shows for a
+        // given IsLaunchSupported.
+        BindPath(launchUnsupported, Visual.IsVisibleProperty, "!IsLaunchSupported");
+        var launchToggle = Toggle();
+        launchToggle.Click += OnEnabledToggleClicked;
+        // OneWay: the switch only mirrors IsLaunchEnabled and never writes it back. A click flips
+        // the visual state, and the view model's value is changed only through
+        // OnEnabledToggleClicked.
+        BindPath(launchToggle, ToggleButton.IsCheckedProperty, "IsLaunchEnabled", BindingMode.OneWay);
+        // The switch is enabled only while launch is supported and no launch change is in
+        // progress. BoolConverters.And needs both inputs to be true.
+        launchToggle.Bind(InputElement.IsEnabledProperty, new MultiBinding
+        {
+            Converter = BoolConverters.And,
+            Bindings = { new Binding("IsLaunchSupported"), new Binding("!IsLaunchBusy") }
+        });
+        column.Children.Add(Card(Row(
+            new StackPanel
+            {
+                Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.LaunchTitleKey()), launchSupported, launchUnsupported }
+            },
+            launchToggle)));
+
+        var secondToggle = Toggle();
+        secondToggle.Click += OnOptionToggleClicked;
+        // Same pattern as the launch switch: state flows one way from IsSecondOptionEnabled, and
+        // clicks go through OnOptionToggleClicked.
+        BindPath(secondToggle, ToggleButton.IsCheckedProperty, "IsSecondOptionEnabled", BindingMode.OneWay);
+        column.Children.Add(Card(Row(
+            new StackPanel
+            {
+                Children =
+                {
+                    Keyed(UiStrings.CardTitleClass(), UiStrings.SecondOptionTitleKey()),
+                    Keyed(UiStrings.CardSubtitleClass(), UiStrings.SecondOptionDescriptionKey())
+                }
+            },
+            secondToggle)));
+
+        var thirdDescription = Keyed(UiStrings.CardSubtitleClass(), UiStrings.ThirdOptionDescriptionKey());
+        thirdDescription.TextWrapping = TextWrapping.Wrap;
+        var thirdToggle = Toggle();
+        BindPath(thirdToggle, ToggleButton.IsCheckedProperty, "IsThirdOptionEnabled");
+        column.Children.Add(Card(Row(
+            new StackPanel { Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.ThirdOptionTitleKey()), thirdDescription } },
+            thirdToggle,
+            12)));
+
+        column.Children.Add(SectionTitle(UiStrings.ModeHeaderKey()));
+        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildModeContent()));
+
+        column.Children.Add(SectionTitle(UiStrings.SleepBlockersHeaderKey()));
+        column.Children.Add(OutlinedPanel(new Thickness(14, 10, 14, 10), BuildSleepBlockerContent()));
+
+        column.Children.Add(SectionTitle(UiStrings.StartupAppsHeaderKey()));
+        var noStartupApps = Muted(UiStrings.NoStartupAppsKey(), 13);
+        // Negating an integer count treats 0 as false, so this text shows only when StartupApps is
+        // empty.
+        BindPath(noStartupApps, Visual.IsVisibleProperty, "!StartupApps.Count");
+        var startupApps = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<StartupAppRow>((_, _) => BuildStartupAppRow())
+        };
+        BindPath(startupApps, ItemsControl.ItemsSourceProperty, "StartupApps");
+        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), new StackPanel
+        {
+            Spacing = 6,
+            Children = { noStartupApps, startupApps }
+        }));
+
+        column.Children.Add(SectionTitle(UiStrings.StartupScanHeaderKey()));
+        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildStartupScanContent()));
+
+        return column;
+    }
+
+    private static Control BuildModeContent()
+    {
+        var content = new StackPanel { Spacing = 10 };
+
+        var modes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        modes.Children.Add(ModeButton(UiStrings.ModeOneKey(), "IsModeOneSelected", UiStrings.ModeOneValue()));
+        modes.Children.Add(ModeButton(UiStrings.ModeTwoKey(), "IsModeTwoSelected", UiStrings.ModeTwoValue()));
+        modes.Children.Add(ModeButton(UiStrings.ModeThreeKey(), "IsModeThreeSelected", UiStrings.ModeThreeValue()));
+        content.Children.Add(modes);
+
+        var optionTitle = Keyed(UiStrings.CardTitleClass(), UiStrings.ModeOptionTitleKey());
+        optionTitle.FontSize = 13;
+        var optionDescription = Keyed(UiStrings.CardSubtitleClass(), UiStrings.ModeOptionDescriptionKey());
+        optionDescription.FontSize = 11;
+        optionDescription.TextWrapping = TextWrapping.Wrap;
+        var optionToggle = Toggle();
+        BindPath(optionToggle, ToggleButton.IsCheckedProperty, "IsModeOptionEnabled");
+        content.Children.Add(Row(new StackPanel { Children = { optionTitle, optionDescription } }, optionToggle, 12));
+
+        return content;
+    }
+
+    private Control BuildSleepBlockerContent()
+    {
+        var content = new StackPanel { Spacing = 6 };
+
+        var status = Bound("SleepBlockerStatus");
+        status.FontSize = 13;
+        BindResource(status, TextBlock.ForegroundProperty, UiStrings.PrimaryTextBrushKey());
+        // An int bound to a bool property converts 0 to false, so an empty status string hides the
+        // line instead of leaving a blank gap.
+        BindPath(status, Visual.IsVisibleProperty, "SleepBlockerStatus.Length");
+        status.TextWrapping = TextWrapping.Wrap;
+
+        var detail = Bound("SleepBlockerDetail");
+        detail.FontSize = 12;
+        BindResource(detail, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
+        BindPath(detail, Visual.IsVisibleProperty, "SleepBlockerDetail.Length");
+        detail.TextWrapping = TextWrapping.Wrap;
+
+        content.Children.Add(Row(
+            new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 2, Children = { status, detail } },
+            LargeButton(UiStrings.RefreshButtonKey(), "RefreshSleepBlockersCommand", "IsRefreshingSleepBlockers")));
+
+        var blockers = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<SleepBlockerItem>((_, _) => BuildSleepBlockerRow())
+        };
+        BindPath(blockers, ItemsControl.ItemsSourceProperty, "SleepBlockers");
+        // The list is hidden when it has 0 items. The empty message below is driven separately by
+        // HasNoSleepBlockers, so the two are not tied to each other.
+        BindPath(blockers, Visual.IsVisibleProperty, "SleepBlockers.Count");
+        content.Children.Add(blockers);
+
+        var noBlockers = new TextBlock { FontSize = 11 };
+        Localize.SetTextKey(noBlockers, UiStrings.NoSleepBlockersKey());
+        BindResource(noBlockers, TextBlock.ForegroundProperty, UiStrings.MutedTextBrushKey());
+        BindPath(noBlockers, Visual.IsVisibleProperty, "HasNoSleepBlockers");
+        noBlockers.TextWrapping = TextWrapping.Wrap;
+        content.Children.Add(noBlockers);
+
+        return content;
+    }
+
+    private static Control BuildStartupScanContent()
+    {
+        var content = new StackPanel { Spacing = 8 };
+
+        var badgeText = Bound("StartupScanBadge");
+        badgeText.FontSize = 11;
+        badgeText.FontWeight = FontWeight.SemiBold;
+        BindResource(badgeText, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
+        var badge = new Border
+        {
+            Background = BadgeBackground,
+            CornerRadius = new CornerRadius(4),
+            Padding = new Thickness(6, 2, 6, 2),
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = badgeText
+        };
+
+        var description = Keyed(UiStrings.CardSubtitleClass(), UiStrings.StartupScanDescriptionKey());
+        description.TextWrapping = TextWrapping.Wrap;
+
+        var summary = Bound("StartupScanSummary");
+        summary.FontSize = 12;
+        BindResource(summary, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
+
+        var details = new StackPanel
+        {
+            Spacing = 2,
+            Children =
+            {
+                new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 8,
+                    Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.StartupScanTitleKey()), badge }
+                },
+                description,
+                summary
+            }
+        };
+        // The button is disabled while IsScanningStartup is true, which prevents a second scan
+        // from starting while one is running.
+        content.Children.Add(Row(details, LargeButton(UiStrings.StartupScanButtonKey(), "ScanStartupCommand", "IsScanningStartup"), 12));
+
+        var message = Bound("StartupScanMessage");
+        message.FontSize = 12;
+        BindResource(message, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
+        // Hidden while the message is empty, so no blank line appears under the scan row.
+        BindPath(message, Visual.IsVisibleProperty, "StartupScanMessage.Length");
+        content.Children.Add(message);
+
+        return content;
+    }
+
+    private static Control BuildFooter()
+    {
+        var pending = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 16,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        BindPath(pending, Visual.IsVisibleProperty, "HasPendingChanges");
+        var pendingText = Bound("PendingChangesText");
+        pendingText.FontSize = 14;
+        pendingText.VerticalAlignment = VerticalAlignment.Center;
+        pending.Children.Add(pendingText);
+        pending.Children.Add(KeyedButton(UiStrings.ApplyButtonKey(), "ApplyCommand"));
+        pending.Children.Add(KeyedButton(UiStrings.ResetButtonKey(), "ResetChangesCommand"));
+
+        var status = new StackPanel
+        {
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        BindPath(status, Visual.IsVisibleProperty, "HasStatusMessage");
+        var statusMessage = new TextBlock { FontSize = 13 };
+        BindResource(statusMessage, TextBlock.ForegroundProperty, UiStrings.StatusTextBrushKey());
+        BindPath(statusMessage, TextBlock.TextProperty, "StatusMessage");
+        status.Children.Add(statusMessage);
+        var statusHint = new TextBlock { FontSize = 13 };
+        BindResource(statusHint, TextBlock.ForegroundProperty, UiStrings.MutedTextBrushKey());
+        Localize.SetTextKey(statusHint, UiStrings.StatusHintKey());
+        status.Children.Add(statusHint);
+
+        var footer = new Border
+        {
+            Padding = new Thickness(28, 0, 28, 0),
+            Child = new Grid { Children = { pending, status } }
+        };
+        Grid.SetRow(footer, 1);
+        return footer;
+    }
+
+    private static Border ActionCard(string titleKey, string descriptionKey, string buttonKey, string commandPath)
+        => Card(Row(
+            new StackPanel
+            {
+                Children =
+                {
+                    Keyed(UiStrings.CardTitleClass(), titleKey),
+                    Keyed(UiStrings.CardSubtitleClass(), descriptionKey)
+                }
+            },
+            KeyedButton(buttonKey, commandPath)));
+
+    private static Border Card(Control child)
+    {
+        var card = new Border { Child = child };
+        card.Classes.Add(UiStrings.CardClass());
+        return card;
+    }
+
+    private static Border OutlinedPanel(Thickness padding, Control child)
+    {
+        var panel = new Border
+        {
+            Background = PanelBackground,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = padding,
+            Child = child
+        };
+        BindResource(panel, Border.BorderBrushProperty, UiStrings.BorderBrushKey());
+        return panel;
+    }
+
+    private static Grid Row(Control content, Control trailing, double columnSpacing = 0)
+    {
+        var row = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            ColumnSpacing = columnSpacing
+        };
+        // The trailing control goes into column 1. Content stays in column 0 by default.
+        Grid.SetColumn(trailing, 1);
+        row.Children.Add(content);
+        row.Children.Add(trailing);
+        return row;
+    }
+
+    private static TextBlock SectionTitle(string key)
+    {
+        var title = Keyed(UiStrings.SectionTitleClass(), key);
+        title.Margin = new Thickness(0, 28, 0, 10);
+        return title;
+    }
+
+    private static TextBlock Keyed(string cssClass, string key)
+    {
+        var text = new TextBlock();
+        text.Classes.Add(cssClass);
+        Localize.SetTextKey(text, key);
+        return text;
+    }
+
+    private static TextBlock Muted(string key, double fontSize)
+    {
+        var text = Keyed(UiStrings.MutedTextClass(), key);
+        text.FontSize = fontSize;
+        return text;
+    }
+
+    private static TextBlock Bound(string path)
+    {
+        var text = new TextBlock();
+        BindPath(text, TextBlock.TextProperty, path);
+        return text;
+    }
+
+    private static Button KeyedButton(string key, string commandPath)
+    {
+        var button = new Button();
+        button.Classes.Add(UiStrings.ButtonClass());
+        Localize.SetContentKey(button, key);
+        BindPath(button, Button.CommandProperty, commandPath);
+        return button;
+    }
+
+    private static Button LargeButton(string key, string commandPath, string busyPath)
+    {
+        var button = KeyedButton(key, commandPath);
+        // MinHeight is set as well as Height because layout clamps Height up to MinHeight. A
+        // larger theme minimum would otherwise make the button taller than 32.
+        button.MinHeight = 32;
+        button.Height = 32;
+        button.Padding = new Thickness(14, 0, 14, 0);
+        button.FontSize = 12;
+        button.VerticalAlignment = VerticalAlignment.Center;
+        // The leading "!" disables the button while the busy flag is true. The Button also
+        // disables itself when the bound command's CanExecute returns false, so both conditions
+        // apply.
+        BindPath(button, InputElement.IsEnabledProperty, "!" + busyPath);
+        return button;
+    }
+
+    private static Button ParameterButton(string commandPath, object parameter, object? content = null)
+    {
+        // The parameter is set before Command is bound, so every CanExecute check already receives
+        // it.
+        var button = new Button { CommandParameter = parameter };
+        button.Classes.Add(UiStrings.ButtonClass());
+        // Content is left unset when null so that a localized content key can fill it instead.
+        if (content is not null) button.Content = content;
+        BindPath(button, Button.CommandProperty, commandPath);
+        return button;
+    }
+
+    private static Button Compact(Button button)
+    {
+        // Same MinHeight-with-Height pairing as LargeButton, here fixing the height at 28.
+        button.MinHeight = 28;
+        button.Height = 28;
+        button.Padding = new Thickness(10, 0, 10, 0);
+        button.FontSize = 12;
+        return button;
+    }
+
+    private static Button ModeButton(string key, string selectedPath, object parameter)
+    {
+        var button = new Button
+        {
+            Padding = new Thickness(10, 5, 10, 5),
+            FontSize = 12,
+            CommandParameter = parameter
+        };
+        button.Classes.Add(UiStrings.ChipClass());
+        // Adds the selected class while the bound Is…Selected property is true and removes it when
+        // false. All three buttons share SelectModeCommand and differ only by parameter.
+        button.BindClass(UiStrings.SelectedClass(), new Binding(selectedPath), null!);
+        Localize.SetContentKey(button, key);
+        BindPath(button, Button.CommandProperty, "SelectModeCommand");
+        return button;
+    }
+
+    private static ToggleSwitch Toggle()
+    {
+        var toggle = new ToggleSwitch();
+        Localize.SetOnKey(toggle, UiStrings.OnKey());
+        Localize.SetOffKey(toggle, UiStrings.OffKey());
+        return toggle;
+    }
+
+    /// <summary>
+    /// BindingMode.Default lets each property keep its own default mode, for example two-way for
+    /// IsChecked and Text and one-way for most others. Pass OneWay explicitly to stop write-back.
+    /// </summary>
+    private static void BindPath(AvaloniaObject target, AvaloniaProperty property, string path, BindingMode mode = BindingMode.Default)
+        => target.Bind(property, new Binding(path) { Mode = mode });
+
+    /// <summary>
+    /// A dynamic resource re-resolves when the resource dictionary changes, so brushes follow a
+    /// theme switch without rebuilding the view.
+    /// </summary>
+    private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string key)
+        => target.Bind(property, new DynamicResourceExtension(key));
+}

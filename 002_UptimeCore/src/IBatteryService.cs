@@ -1,0 +1,6 @@
+namespace Uptime.Core;
+
+public interface IBatteryService
+{
+    BatteryInfo GetBatteryStatus();
+}

@@ -1,0 +1,6 @@
+namespace Uptime.Core;
+
+public interface IEventLogService
+{
+    IReadOnlyList<LogEvent> ReadEvents(DateTime sinceLocal);
+}

@@ -1,0 +1,3 @@
+namespace Uptime.Core;
+
+public interface IIdleProvider { TimeSpan GetIdleTime(); }

@@ -1,0 +1,7 @@
+namespace Uptime.Core;
+
+public interface IMemoryService
+{
+    MemoryStatusInfo GetStatus();
+    MemoryTrimResult TrimBackgroundWorkingSets();
+}

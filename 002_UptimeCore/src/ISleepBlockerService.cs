@@ -1,0 +1,6 @@
+namespace Uptime.Core;
+
+public interface ISleepBlockerService
+{
+    Task<SleepCheckResult> CheckSleepBlockersAsync();
+}

@@ -1,0 +1,7 @@
+namespace Uptime.Core;
+
+public interface IStartupService
+{
+    bool IsEnabled { get; }
+    void SetEnabled(bool enabled);
+}

@@ -1,0 +1,3 @@
+namespace Uptime.Core;
+
+public interface IUptimeProvider { TimeSpan GetUptime(); }

@@ -1,0 +1,7 @@
+namespace Uptime.Core;
+
+public interface IWorkspaceRestoreService
+{
+    void SaveWorkspaceSnapshot();
+    void RestoreWorkspaceIfPending();
+}
