@@ -9,3 +9,12 @@ public sealed record AppCrashItem(
     string Kind,
     string ModuleName
 );
+
+/// <summary>
+/// The kinds of app termination that <see cref="AppCrashItem.Kind"/> holds.
+/// </summary>
+public static class AppCrashKind
+{
+    public const string Crash = "Crash";
+    public const string Hang = "Hang";
+}

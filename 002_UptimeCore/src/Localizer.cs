@@ -10,6 +10,17 @@ namespace Uptime.Core;
 /// </summary>
 public sealed class Localizer : INotifyPropertyChanged
 {
+    public const string IT = "it";
+    public const string EN = "en";
+    public const string RU = "ru";
+
+    // Page names the main window navigates by.
+    public const string Monitor = "Monitor";
+    public const string Stability = "Stability";
+    public const string Operations = "Operations";
+    public const string Wallpapers = "Wallpapers";
+    public const string Settings = "Settings";
+
     public static Localizer Instance { get; } = new Localizer();
 
     public event PropertyChangedEventHandler? PropertyChanged;

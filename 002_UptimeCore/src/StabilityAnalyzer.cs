@@ -77,14 +77,14 @@ public static class StabilityAnalyzer
         var unexpectedCount = sessions.Count(s => s.Outcome == SessionOutcome.Unexpected);
         var denominator = cleanCount + unexpectedCount;
         // Unknown and in-progress sessions are excluded, e.g. 7 clean and 3 unexpected give 70.0
-        // with Good confidence; with none the score is null.
+        // with Verified confidence; with none the score is null.
         double? score = denominator <= 0 ? null : (cleanCount * 100.0 / denominator);
 
         var confidence = denominator switch
         {
-            >= 10 => DataConfidence.Good,
-            >= 3 => DataConfidence.Limited,
-            _ => DataConfidence.NotEnough
+            >= 10 => DataConfidence.Verified,
+            >= 3 => DataConfidence.LimitedSample,
+            _ => DataConfidence.InsufficientData
         };
 
         var longest = sessions.Count == 0 ? TimeSpan.Zero : sessions.Max(s => s.DurationAt(now));
@@ -92,11 +92,11 @@ public static class StabilityAnalyzer
         return new StabilityReport(
             Sessions: sessions,
             Incidents: incidents,
-            CleanBoots: cleanCount,
-            UnexpectedBoots: unexpectedCount,
-            Score: score,
+            CleanCount: cleanCount,
+            UnexpectedCount: unexpectedCount,
+            ScorePercent: score,
             Confidence: confidence,
-            LongestUptime: longest);
+            Longest: longest);
     }
 
     private static List<Incident> BuildIncidents(List<LogEvent> signals)

@@ -39,7 +39,7 @@ public sealed class LocalWallpaperBridgeServer : IDisposable
         }
         catch (Exception ex)
         {
-            Core.DebugConfig.LogWarn("BRIDGE", "Start", ex);
+            Log.Write("BRIDGE", "Start", ex);
         }
     }
 
@@ -140,7 +140,7 @@ public sealed class LocalWallpaperBridgeServer : IDisposable
         }
         catch (Exception ex)
         {
-            Core.DebugConfig.LogWarn("BRIDGE", "Handle", ex);
+            Log.Write("BRIDGE", "Handle", ex);
             try { response.StatusCode = 500; response.Close(); } catch { }
         }
     }

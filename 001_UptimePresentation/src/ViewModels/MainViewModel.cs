@@ -108,8 +108,8 @@ public partial class MainViewModel : ObservableObject
                 HasBattery = battery?.HasBattery ?? false,
                 BatteryPercent = battery?.Percent ?? 0,
                 Charging = battery?.IsCharging ?? false,
-                SpotifyTitle = Spotify?.HasTrack ?? false ? Spotify.Title : Localizer.Instance.L("connectingEllipsis"),
-                SpotifyArtist = Spotify?.HasTrack ?? false ? Spotify.Artist : Localizer.Instance.L("connectingEllipsis"),
+                SpotifyTitle = Spotify?.HasTrack ?? false ? Spotify.Title : Localizer.Instance["connectingEllipsis"],
+                SpotifyArtist = Spotify?.HasTrack ?? false ? Spotify.Artist : Localizer.Instance["connectingEllipsis"],
                 SpotifyPlaying = Spotify?.IsPlaying ?? false,
                 UpdatedUtc = DateTime.UtcNow.ToString("O"),
             };
@@ -131,30 +131,30 @@ public partial class MainViewModel : ObservableObject
                 : tick.TotalHours >= 1 ? $"{tick.Hours}h {tick.Minutes:00}m {tick.Seconds:00}s" : $"{tick.Minutes}m {tick.Seconds:00}s";
             // Em and en dashes become plain hyphens, so the " - " separator in the Song line stays
             // unambiguous.
-            var music = (state.SpotifyTitle ?? Localizer.Instance.L("connectingEllipsis")).Replace("—", "-").Replace("–", "-");
-            var artist = (state.SpotifyArtist ?? Localizer.Instance.L("connectingEllipsis")).Replace("—", "-").Replace("–", "-");
+            var music = (state.SpotifyTitle ?? Localizer.Instance["connectingEllipsis"]).Replace("—", "-").Replace("–", "-");
+            var artist = (state.SpotifyArtist ?? Localizer.Instance["connectingEllipsis"]).Replace("—", "-").Replace("–", "-");
             // The Song line is "artist - title", or just the title when the artist is blank.
             var song = !string.IsNullOrWhiteSpace(music)
                 ? !string.IsNullOrWhiteSpace(artist) ? $"{artist} - {music}" : music
-                : Localizer.Instance.L("connectingEllipsis");
-            var active = Localizer.Instance.L("valueActive");
-            var inactive = Localizer.Instance.L("valueInactive");
-            var lines = new[] { Localizer.Instance.L("statusTitle"),
-                $"{Localizer.Instance.L("uptimeLabel")}: {uptimeText}",
+                : Localizer.Instance["connectingEllipsis"];
+            var active = Localizer.Instance["valueActive"];
+            var inactive = Localizer.Instance["valueInactive"];
+            var lines = new[] { Localizer.Instance["statusTitle"],
+                $"{Localizer.Instance["uptimeLabel"]}: {uptimeText}",
                 $"Uptime seconds: {state.UptimeSeconds}",
                 $"Idle seconds: {state.IdleSeconds}",
-                $"{Localizer.Instance.L("healthTitle")}: {state.Health}",
-                $"{Localizer.Instance.L("keepAwakeTitle")}: {(state.KeepAwake ? active : inactive)}",
-                Localizer.Instance.L("powerProfileLabel") + ": " + state.PowerPlan,
+                $"{Localizer.Instance["healthTitle"]}: {state.Health}",
+                $"{Localizer.Instance["keepAwakeTitle"]}: {(state.KeepAwake ? active : inactive)}",
+                Localizer.Instance["powerProfileLabel"] + ": " + state.PowerPlan,
                 $"Battery: {(state.HasBattery ? active : inactive)}",
                 $"Battery percent: {state.BatteryPercent}",
                 $"Charging: {(state.Charging ? active : inactive)}",
                 $"Title: {music}",
                 $"Artist: {artist}",
                 $"Song: {song}",
-                $"{Localizer.Instance.L("spotifySourceLabel")}: {(state.SpotifyPlaying ? active : inactive)}",
+                $"{Localizer.Instance["spotifySourceLabel"]}: {(state.SpotifyPlaying ? active : inactive)}",
                 $"Updated: {state.UpdatedUtc}",
-                Localizer.Instance.L("connectingEllipsis") };
+                Localizer.Instance["connectingEllipsis"] };
             var textPath = Path.Combine(directory, "widget-status.txt");
             var textTemp = textPath + ".tmp";
             // UTF-8 without a byte order mark, so the first line begins with the title text and no
@@ -213,7 +213,7 @@ public partial class MainViewModel : ObservableObject
     /// <summary>
     /// Starts as the placeholder text, so the first real title counts as a new song.
     /// </summary>
-    private string _lastTitle = Localizer.Instance.L("connectingEllipsis");
+    private string _lastTitle = Localizer.Instance["connectingEllipsis"];
 
     private void OnSpotifyPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {

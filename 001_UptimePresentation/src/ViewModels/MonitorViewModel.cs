@@ -194,14 +194,14 @@ namespace Uptime.Presentation.ViewModels
             StatusBrush = health switch
             {
                 HealthLevel.Good => _ok,
-                HealthLevel.Warning => _warn,
+                HealthLevel.Attention => _warn,
                 _ => _danger
             };
 
             AdviceText = health switch
             {
                 HealthLevel.Good => l[ou.qx.eE()],
-                HealthLevel.Warning => l.Format(ou.qx.ee(), Health.DaysUntilMaintenance(uptime)),
+                HealthLevel.Attention => l.Format(ou.qx.ee(), Health.DaysUntilMaintenance(uptime)),
                 _ => l[ou.qx.eF()]
             };
 

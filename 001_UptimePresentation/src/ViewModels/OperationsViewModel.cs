@@ -185,13 +185,13 @@ public partial class OperationsViewModel : ObservableObject
         _keepAwakeAndAutopilotTimer.Tick += OnKeepAwakeAutopilotTick;
 
         // Each refresh is isolated, so one failing service does not stop the others from loading.
-        try { RefreshState(); } catch (Exception ex) { Log.Warning(nameof(OperationsViewModel), "RefreshState failed", ex); }
+        try { RefreshState(); } catch (Exception ex) { Log.Write(nameof(OperationsViewModel), "RefreshState failed", ex); }
         UpdateTimerDisplay();
-        try { RefreshBattery(); } catch (Exception ex) { Log.Warning(nameof(OperationsViewModel), "RefreshBattery failed", ex); }
-        try { LoadStartupApps(); } catch (Exception ex) { Log.Warning(nameof(OperationsViewModel), "LoadStartupApps failed", ex); }
-        try { RefreshPowerPlan(); } catch (Exception ex) { Log.Warning(nameof(OperationsViewModel), "RefreshPowerPlan failed", ex); }
-        try { RefreshMemory(); } catch (Exception ex) { Log.Warning(nameof(OperationsViewModel), "RefreshMemory failed", ex); }
-        try { RefreshKeepAwake(); } catch (Exception ex) { Log.Warning(nameof(OperationsViewModel), "RefreshKeepAwake failed", ex); }
+        try { RefreshBattery(); } catch (Exception ex) { Log.Write(nameof(OperationsViewModel), "RefreshBattery failed", ex); }
+        try { LoadStartupApps(); } catch (Exception ex) { Log.Write(nameof(OperationsViewModel), "LoadStartupApps failed", ex); }
+        try { RefreshPowerPlan(); } catch (Exception ex) { Log.Write(nameof(OperationsViewModel), "RefreshPowerPlan failed", ex); }
+        try { RefreshMemory(); } catch (Exception ex) { Log.Write(nameof(OperationsViewModel), "RefreshMemory failed", ex); }
+        try { RefreshKeepAwake(); } catch (Exception ex) { Log.Write(nameof(OperationsViewModel), "RefreshKeepAwake failed", ex); }
 
         // Started after the initial refreshes. It then drives keep-awake, autopilot and memory
         // readings every 5 seconds.
@@ -338,7 +338,7 @@ public partial class OperationsViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException)
         {
-            Log.Warning(nameof(OperationsViewModel), "Power action failed", ex);
+            Log.Write(nameof(OperationsViewModel), "Power action failed", ex);
             StatusMessage = L["status.actionFailed"];
         }
     }
@@ -436,7 +436,7 @@ public partial class OperationsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            Log.Warning(nameof(OperationsViewModel), "CheckSleepBlockers failed", ex);
+            Log.Write(nameof(OperationsViewModel), "CheckSleepBlockers failed", ex);
             SleepStatusText = L["status.noSleepBlockers"];
         }
         finally
@@ -479,7 +479,7 @@ public partial class OperationsViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException || ex is InvalidOperationException || ex is SecurityException)
         {
-            Log.Warning(nameof(OperationsViewModel), "SetRunAtStartup failed", ex);
+            Log.Write(nameof(OperationsViewModel), "SetRunAtStartup failed", ex);
             StatusMessage = L["status.actionFailed"];
         }
         RunAtStartup = _startup.IsEnabled;
@@ -669,7 +669,7 @@ public partial class OperationsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            Log.Warning(nameof(OperationsViewModel), "TrimMemory failed", ex);
+            Log.Write(nameof(OperationsViewModel), "TrimMemory failed", ex);
             MemoryTrimResultText = string.Empty;
         }
         finally

@@ -28,8 +28,8 @@ public partial class SettingsViewModel : ObservableObject
 {
     private static readonly string SettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        AppName,
-        SettingsFileName);
+        UptimePaths.Folder,
+        UptimePaths.SettingsFile);
     [ObservableProperty] private bool _showSession = true;
     [ObservableProperty] private bool _showAdvice = true;
     [ObservableProperty] private bool _showSystem = true;
@@ -78,15 +78,15 @@ public partial class SettingsViewModel : ObservableObject
 
     public Localizer L => Localizer.Instance;
 
-    public bool IsItalian => L.Language == Languages.Italian;
-    public bool IsEnglish => L.Language == Languages.English;
-    public bool IsRussian => L.Language == Languages.Russian;
+    public bool IsItalian => L.Language == Localizer.IT;
+    public bool IsEnglish => L.Language == Localizer.EN;
+    public bool IsRussian => L.Language == Localizer.RU;
     /// <summary>
     /// Italian 0, English 100, Russian 200. Any other language falls back to 0.
     /// </summary>
     public double LanguageIndicatorOffset => IsEnglish ? 100d : IsRussian ? 200d : 0d;
-    public string LiveStateFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppName, LiveStateFileName);
-    public string LiveStateIniPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppName, RainmeterIniFileName);
+    public string LiveStateFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UptimePaths.Folder, UptimePaths.LiveStateFile);
+    public string LiveStateIniPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UptimePaths.Folder, UptimePaths.RainmeterIniFile);
     public bool HasCustomBackgroundImage => CustomBackgroundImage is not null;
     /// <summary>
     /// A pending upload, when present, is shown and published instead of the applied background.
@@ -124,7 +124,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            FileLogger.Exception(nameof(SettingsViewModel), "Failed to preview community wallpaper image.", exception);
+            Log.Write(nameof(SettingsViewModel), "Failed to preview community wallpaper image.", exception);
         }
     }
 
@@ -156,7 +156,7 @@ public partial class SettingsViewModel : ObservableObject
                 if (data is not null)
                 {
                     var restoredBackgroundPath = data.CustomBackgroundPath;
-                    var workDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppName);
+                    var workDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UptimePaths.Folder);
                     // If the saved path is empty or the file is gone, fall back to any
                     // custom-background.* left in the work folder. The first match from GetFiles
                     // is taken, and its order is not guaranteed.
@@ -183,7 +183,7 @@ public partial class SettingsViewModel : ObservableObject
                         }
                         catch (Exception exception)
                         {
-                            FileLogger.Exception(nameof(SettingsViewModel), "Failed to restore custom background preview.", exception);
+                            Log.Write(nameof(SettingsViewModel), "Failed to restore custom background preview.", exception);
                         }
                     }
 
@@ -256,7 +256,7 @@ public partial class SettingsViewModel : ObservableObject
     private void SetLanguage(string? lang)
     {
         // Languages outside these three are ignored.
-        if (lang is Languages.Italian or Languages.English or Languages.Russian)
+        if (lang is Localizer.IT or Localizer.EN or Localizer.RU)
             L.Language = lang;
     }
 
@@ -282,7 +282,7 @@ public partial class SettingsViewModel : ObservableObject
     {
         try
         {
-            var workDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppName);
+            var workDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UptimePaths.Folder);
             Directory.CreateDirectory(workDir);
             var ext = Path.GetExtension(sourcePath);
             if (string.IsNullOrWhiteSpace(ext))
@@ -307,7 +307,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            FileLogger.Exception(nameof(SettingsViewModel), "Failed to copy custom background image.", exception);
+            Log.Write(nameof(SettingsViewModel), "Failed to copy custom background image.", exception);
         }
     }
 
@@ -385,12 +385,12 @@ public partial class SettingsViewModel : ObservableObject
             }
             catch (Exception exception)
             {
-                FileLogger.Exception(nameof(SettingsViewModel), "Failed to execute exported Rainmeter skin.", exception);
+                Log.Write(nameof(SettingsViewModel), "Failed to execute exported Rainmeter skin.", exception);
             }
         }
         catch (Exception exception)
         {
-            FileLogger.Exception(nameof(SettingsViewModel), "Failed to create Rainmeter skin export.", exception);
+            Log.Write(nameof(SettingsViewModel), "Failed to create Rainmeter skin export.", exception);
             BridgeActionStatus = L[LangKeys.SkinCreationFailed];
         }
     }
@@ -416,7 +416,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            FileLogger.Exception(nameof(SettingsViewModel), "Failed to open community website.", exception);
+            Log.Write(nameof(SettingsViewModel), "Failed to open community website.", exception);
         }
     }
 
@@ -458,7 +458,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            FileLogger.Exception(nameof(SettingsViewModel), "Failed to refresh community wallpapers.", exception);
+            Log.Write(nameof(SettingsViewModel), "Failed to refresh community wallpapers.", exception);
             CommunityStatus = L.Format(LangKeys.CommunityFailedFormat, exception.Message);
         }
         finally
@@ -520,7 +520,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            FileLogger.Exception(nameof(SettingsViewModel), "Failed to publish community wallpaper.", exception);
+            Log.Write(nameof(SettingsViewModel), "Failed to publish community wallpaper.", exception);
             CommunityStatus = L.Format(LangKeys.CommunityFailedFormat, exception.Message);
         }
         finally
@@ -589,7 +589,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            FileLogger.Exception(nameof(SettingsViewModel), "Failed to submit bug report.", exception);
+            Log.Write(nameof(SettingsViewModel), "Failed to submit bug report.", exception);
             BugReportStatus = L.Format(LangKeys.BugReportFailed, exception.Message);
         }
         finally
@@ -617,7 +617,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            FileLogger.Exception(nameof(SettingsViewModel), "Failed to apply community wallpaper.", exception);
+            Log.Write(nameof(SettingsViewModel), "Failed to apply community wallpaper.", exception);
             CommunityStatus = L.Format(LangKeys.CommunityFailedFormat, exception.Message);
         }
         finally

@@ -208,7 +208,7 @@ public partial class StabilityViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            AppLog.Warn(L10n.ErrStability, L10n.ErrMsgLoadFailed, ex);
+            Log.Write(L10n.ErrStability, L10n.ErrMsgLoadFailed, ex);
             HasError = true;
         }
         finally
@@ -230,11 +230,11 @@ public partial class StabilityViewModel : ObservableObject
         ScoreText = r.ScorePercent is { } pct ? $"{Math.Round(pct):F2}%" : L10n.StUnknown;
         (ConfidenceText, ConfidenceBrush) = r.Confidence switch
         {
-            DataConfidence.Insufficient => (loc[L10n.StConfidenceInsufficient], GreenBrush),
-            DataConfidence.Fair         => (loc[L10n.StConfidenceFair], AlertBrush),
-            _                           => (loc[L10n.StConfidenceFull], NeutralBrush),
+            DataConfidence.InsufficientData => (loc[L10n.StConfidenceInsufficient], GreenBrush),
+            DataConfidence.LimitedSample    => (loc[L10n.StConfidenceFair], AlertBrush),
+            _                               => (loc[L10n.StConfidenceFull], NeutralBrush),
         };
-        // Only Clean and Unexpected sessions count here, so Unverified and ongoing ones are left
+        // Only Clean and Unexpected sessions count here, so Unknown and ongoing ones are left
         // out. With 18 clean and 2 unexpected, the format gets 18 and 20.
         var configuredCount = r.CleanCount + r.UnexpectedCount;
         SummaryText = configuredCount > 0
@@ -251,7 +251,7 @@ public partial class StabilityViewModel : ObservableObject
             {
                 SessionOutcome.Clean        => (loc[L10n.StOutcomeClean], GreenBrush),
                 SessionOutcome.Unexpected   => (loc[L10n.StOutcomeUnexpected], AlertBrush),
-                SessionOutcome.Unverified   => (loc[L10n.StOutcomeUnverified], GreenBrush),
+                SessionOutcome.Unknown      => (loc[L10n.StOutcomeUnverified], GreenBrush),
                 _                           => (loc[L10n.StOutcomeOngoing], NeutralBrush),
             };
             Sessions.Add(new SessionRow(
@@ -265,7 +265,7 @@ public partial class StabilityViewModel : ObservableObject
         // Only the five most recent incidents are listed.
         foreach (var i in r.Incidents.OrderByDescending(x => x.Time).Take(5))
         {
-            var severity = i.Confidence == IncidentConfidence.Confirmed ? loc[L10n.StSeverityConfirmed] : loc[L10n.StSeverityReconstructed];
+            var severity = i.Confidence == IncidentConfidence.High ? loc[L10n.StSeverityConfirmed] : loc[L10n.StSeverityReconstructed];
             var time = i.Time.ToString(L10n.StDatetimeFormat, culture);
             var events = string.Join(L10n.StEventIdJoin, i.EventIds);
             var description = loc.Format(L10n.StIncidentFormat, time, events, severity);
@@ -345,7 +345,7 @@ public partial class StabilityViewModel : ObservableObject
             {
                 SessionOutcome.Clean      => GreenBrush,
                 SessionOutcome.Unexpected => OrangeBrush,
-                SessionOutcome.Unverified => Brushes.White,
+                SessionOutcome.Unknown    => Brushes.White,
                 _                         => NeutralBrush,
             };
             // Offset and width are fractions of the 30-day window. A session starting 15 days

@@ -3,6 +3,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using System;
 using System.Threading.Tasks;
+using Uptime.Core;
 using Uptime.Presentation.ViewModels;
 
 namespace Uptime.Presentation.Views;
@@ -33,7 +34,7 @@ public partial class MonitorView : UserControl
         }
         catch (Exception ex)
         {
-            Services.LoggingService.Instance.LogError("MonitorView.OnCopyPrimaryClick", "Failed to copy primary timer text", ex);
+            Log.Write("MonitorView.OnCopyPrimaryClick", "Failed to copy primary timer text", ex);
         }
     }
 
@@ -48,7 +49,7 @@ public partial class MonitorView : UserControl
         }
         catch (Exception ex)
         {
-            Services.LoggingService.Instance.LogError("MonitorView.OnCopyAllTimersClick", "Failed to copy all timers text", ex);
+            Log.Write("MonitorView.OnCopyAllTimersClick", "Failed to copy all timers text", ex);
         }
     }
 
@@ -66,7 +67,7 @@ public partial class MonitorView : UserControl
         }
         catch (Exception ex)
         {
-            Services.LoggingService.Instance.LogError("MonitorView.CopyTextAsync", "Failed to set clipboard text", ex);
+            Log.Write("MonitorView.CopyTextAsync", "Failed to set clipboard text", ex);
         }
     }
 

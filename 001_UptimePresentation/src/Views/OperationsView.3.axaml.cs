@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Uptime.Core;
 using Uptime.Presentation.ViewModels;
 
 namespace Uptime.Presentation.Views;
@@ -29,7 +30,7 @@ public partial class OperationsView : UserControl
             }
             catch (System.Exception ex)
             {
-                AppLog.Error(LogText.OperationsCategory(), LogText.FastStartupToggleFailed(), ex);
+                Log.Write(nameof(OperationsView), "Fast startup toggle failed", ex);
             }
         }
     }

@@ -48,7 +48,7 @@ public partial class SettingsView : UserControl
         }
         catch (Exception ex)
         {
-            Log.E(nameof(SettingsView), nameof(CopyLiveStatePath_OnClick), ex);
+            Log.Write(nameof(SettingsView), nameof(CopyLiveStatePath_OnClick), ex);
         }
     }
 
@@ -90,9 +90,12 @@ public partial class SettingsView : UserControl
                 // then reports the failure.
                 try
                 {
-                    await LocalogDb.Get.CopyToAsync(stream);
+                    await using (var log = File.Open(Log.FilePath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        await log.CopyToAsync(stream);
+                    }
                     vm.DiagnosticsStatus = Localizer.Instance["settings.actions.diagnostics.success"];
-                    Log.E(nameof(SettingsView), nameof(SaveBackgroundDiagnostics_OnClick), null);
+                    Log.Write(nameof(SettingsView), nameof(SaveBackgroundDiagnostics_OnClick), null);
                 }
                 finally
                 {
@@ -105,7 +108,7 @@ public partial class SettingsView : UserControl
         }
         catch (Exception ex)
         {
-            Log.E(nameof(SettingsView), nameof(SaveBackgroundDiagnostics_OnClick), ex);
+            Log.Write(nameof(SettingsView), nameof(SaveBackgroundDiagnostics_OnClick), ex);
             vm.DiagnosticsStatus = Localizer.Instance["settings.actions.diagnostics.failed"];
         }
     }
@@ -161,7 +164,7 @@ public partial class SettingsView : UserControl
         }
         catch (Exception ex)
         {
-            Log.E(nameof(SettingsView), nameof(ImportBackground_OnClick), ex);
+            Log.Write(nameof(SettingsView), nameof(ImportBackground_OnClick), ex);
         }
     }
 }

@@ -56,7 +56,7 @@ public partial class StabilityView : UserControl
         }
         catch (Exception ex)
         {
-            global::Uptime.Infrastructure.Logging.UptimeLog.Error("StabilityView", "Save failed: " + extension, ex);
+            global::Uptime.Core.Log.Write("StabilityView", "Save failed: " + extension, ex);
         }
     }
 }

@@ -70,7 +70,7 @@ public partial class WallpapersView : UserControl
         }
         catch (Exception ex)
         {
-            Logger.Instance.RegisterException("WallpapersView.OnPickImageClick", "File picker failed.", ex);
+            Log.Write("WallpapersView.OnPickImageClick", "File picker failed.", ex);
         }
     }
 }
