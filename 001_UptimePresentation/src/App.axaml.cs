@@ -69,7 +69,7 @@ public class App : Application
             Log.Write("Crash", "DispatcherUIThreadUnhandled", e.Exception);
         };
 
-        using (var stream = AssetLoader.Open(new Uri("avares://Uptime.Presentation/Resources/Lang/Langs.axaml")))
+        using (var stream = AssetLoader.Open(new Uri("avares://Uptime.Presentation/Assets/tray-icon.png")))
         {
             // The stream is closed as soon as this constructor returns.
             _trayIcon = new NativeTrayIcon(stream, Localizer.Instance["TrayTooltip"]);

@@ -36,6 +36,11 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
 
     private async Task InitializeAsync()
     {
+        // Off Windows there are no transport controls, and touching WinRT there leaves a module
+        // whose finalizer fails and ends the process.
+        if (!OperatingSystem.IsWindows())
+            return;
+
         try
         {
             _manager = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();

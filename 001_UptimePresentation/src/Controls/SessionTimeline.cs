@@ -32,7 +32,7 @@ public sealed class SessionTimeline : Control
         1.0);
 
     private static readonly IBrush s_labelBrush = new SolidColorBrush(
-        Color.Parse(Uptime.Presentation.ViewModels.Theme.Dim),
+        Color.Parse(Uptime.Presentation.Services.ThemeManager.CurrentTheme.DimColor),
         1.0);
 
     private static readonly Typeface s_labelFont = new(

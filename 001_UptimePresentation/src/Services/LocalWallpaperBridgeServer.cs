@@ -116,10 +116,10 @@ public sealed class LocalWallpaperBridgeServer : IDisposable
                     ThemeTag:   payload.ThemeTag   ?? "uptime.desktop.wallpaper",
                     ImageUrl:   payload.ImageUrl,
                     Downloads:  payload.Downloads,
-                    PublishedAt: DateTimeOffset.UtcNow);
+                    CreatedAt:  DateTimeOffset.UtcNow);
 
                 var localPath = await _wallpaperService.DownloadWallpaperToTempAsync(
-                    item, forPreview: false, _cts.Token);
+                    item, countDownload: false, _cts.Token);
 
                 Dispatcher.UIThread.Post(() =>
                 {

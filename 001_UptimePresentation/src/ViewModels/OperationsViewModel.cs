@@ -286,7 +286,7 @@ public partial class OperationsViewModel : ObservableObject
                 // The snapshot is requested before the reboot call, and only when the setting is
                 // on.
                 if (RestoreWorkspaceOnReboot)
-                    _ = _workspaceRestore?.SaveWorkspaceSnapshot();
+                    _workspaceRestore?.SaveWorkspaceSnapshot();
                 _power.CleanReboot();
                 // Restart returns here, so it never reaches the switch below.
                 return;

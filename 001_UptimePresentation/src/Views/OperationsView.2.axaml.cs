@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -64,16 +65,16 @@ public partial class OperationsView : UserControl
         Grid.SetColumn(column, 0);
 
         column.Children.Add(Keyed(UiStrings.SectionTitleClass(), UiStrings.ActionsHeaderKey()));
-        column.Children.Add(ActionCard(UiStrings.ActionOneTitleKey(), UiStrings.ActionOneDescriptionKey(), UiStrings.ActionOneButtonKey(), "ActionOneCommand"));
-        column.Children.Add(ActionCard(UiStrings.ActionTwoTitleKey(), UiStrings.ActionTwoDescriptionKey(), UiStrings.ActionTwoButtonKey(), "ActionTwoCommand"));
-        column.Children.Add(ActionCard(UiStrings.ActionThreeTitleKey(), UiStrings.ActionThreeDescriptionKey(), UiStrings.ActionThreeButtonKey(), "ActionThreeCommand"));
+        column.Children.Add(ActionCard(UiStrings.ActionOneTitleKey(), UiStrings.ActionOneDescriptionKey(), UiStrings.ActionOneButtonKey(), "RequestRestartCommand"));
+        column.Children.Add(ActionCard(UiStrings.ActionTwoTitleKey(), UiStrings.ActionTwoDescriptionKey(), UiStrings.ActionTwoButtonKey(), "RequestShutdownCommand"));
+        column.Children.Add(ActionCard(UiStrings.ActionThreeTitleKey(), UiStrings.ActionThreeDescriptionKey(), UiStrings.ActionThreeButtonKey(), "RequestUefiCommand"));
 
         var presets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        // All three buttons share ApplyPresetCommand, and only the CommandParameter tells them
-        // apart. The same preset values also feed SetTimerCommand below.
-        presets.Children.Add(ParameterButton("ApplyPresetCommand", UiStrings.PresetShortValue(), UiStrings.PresetShortLabel()));
-        presets.Children.Add(ParameterButton("ApplyPresetCommand", UiStrings.PresetMediumValue(), UiStrings.PresetMediumLabel()));
-        presets.Children.Add(ParameterButton("ApplyPresetCommand", UiStrings.PresetLongValue(), UiStrings.PresetLongLabel()));
+        // All three buttons share StartTimerCommand, and only the CommandParameter tells them
+        // apart. The same preset values also feed StartKeepAwakeTimerCommand below.
+        presets.Children.Add(ParameterButton("StartTimerCommand", UiStrings.PresetShortValue(), UiStrings.PresetShortLabel()));
+        presets.Children.Add(ParameterButton("StartTimerCommand", UiStrings.PresetMediumValue(), UiStrings.PresetMediumLabel()));
+        presets.Children.Add(ParameterButton("StartTimerCommand", UiStrings.PresetLongValue(), UiStrings.PresetLongLabel()));
         column.Children.Add(Card(Row(
             new StackPanel
             {
@@ -93,17 +94,17 @@ public partial class OperationsView : UserControl
             MajorEvery = 15,
             GoodTicks = 60
         };
-        BindPath(ruler, TimeRuler.FilledTicksProperty, "FilledTicks");
-        BindPath(ruler, TimeRuler.LabelsProperty, "RulerLabels");
+        BindPath(ruler, TimeRuler.FilledTicksProperty, "TimerFilledTicks");
+        BindPath(ruler, TimeRuler.LabelsProperty, "TimerLabels");
         column.Children.Add(ruler);
 
-        var rulerSummary = Bound("RulerSummary");
+        var rulerSummary = Bound("TimerText");
         rulerSummary.Classes.Add(UiStrings.MutedTextClass());
         rulerSummary.FontSize = 13;
         rulerSummary.VerticalAlignment = VerticalAlignment.Center;
-        var resetButton = KeyedButton(UiStrings.ResetButtonKey(), "ResetCommand");
-        // The reset button is shown only while CanReset is true, not merely disabled.
-        BindPath(resetButton, Visual.IsVisibleProperty, "CanReset");
+        var resetButton = KeyedButton(UiStrings.ResetButtonKey(), "CancelTimerCommand");
+        // The reset button is shown only while TimerActive is true, not merely disabled.
+        BindPath(resetButton, Visual.IsVisibleProperty, "TimerActive");
         var rulerFooter = Row(rulerSummary, resetButton);
         rulerFooter.Margin = new Thickness(0, 6, 0, 0);
         column.Children.Add(rulerFooter);
@@ -121,20 +122,15 @@ public partial class OperationsView : UserControl
     {
         var content = new StackPanel { Spacing = 8 };
 
-        var sessionTitle = Bound("SessionTitle");
+        var sessionTitle = Bound("KeepAwakeStatusText");
         sessionTitle.FontSize = 14;
         sessionTitle.FontWeight = FontWeight.SemiBold;
         BindResource(sessionTitle, TextBlock.ForegroundProperty, UiStrings.PrimaryTextBrushKey());
 
-        var sessionDetail = Bound("SessionDetail");
+        var sessionDetail = Bound("KeepAwakeProcessName");
         sessionDetail.FontSize = 12;
         BindResource(sessionDetail, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
         sessionDetail.TextWrapping = TextWrapping.Wrap;
-
-        var remaining = Bound("RemainingText");
-        remaining.FontSize = 13;
-        remaining.FontWeight = FontWeight.SemiBold;
-        BindResource(remaining, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
 
         var activeLabel = Muted(UiStrings.ActiveBadgeKey(), 11);
         activeLabel.VerticalAlignment = VerticalAlignment.Center;
@@ -149,46 +145,14 @@ public partial class OperationsView : UserControl
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
-                Children = { remaining, activeLabel }
+                Children = { activeLabel }
             }
         };
-        // The badge and the times grid both bind to IsSessionActive, so with no session only the
-        // title and detail remain.
-        BindPath(badge, Visual.IsVisibleProperty, "IsSessionActive");
+        // With keep-awake off only the title and detail remain.
+        BindPath(badge, Visual.IsVisibleProperty, "IsKeepAwakeActuallyActive");
 
         content.Children.Add(Row(new StackPanel { Spacing = 2, Children = { sessionTitle, sessionDetail } }, badge));
 
-        var times = new Grid
-        {
-            ColumnDefinitions = new ColumnDefinitions("*,*"),
-            Margin = new Thickness(0, 4, 0, 0)
-        };
-        BindPath(times, Visual.IsVisibleProperty, "IsSessionActive");
-
-        var startedValue = Bound("StartedText");
-        startedValue.FontSize = 14;
-        startedValue.FontWeight = FontWeight.Medium;
-        times.Children.Add(new StackPanel
-        {
-            Spacing = 2,
-            Children = { Muted(UiStrings.StartedLabelKey(), 11), startedValue }
-        });
-
-        // This is a second TextBlock on the same RemainingText property as the badge. A control
-        // can have only one parent, so the text cannot be shared.
-        var remainingValue = Bound("RemainingText");
-        remainingValue.FontSize = 14;
-        remainingValue.FontWeight = FontWeight.Medium;
-        BindResource(remainingValue, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
-        var remainingColumn = new StackPanel
-        {
-            Spacing = 2,
-            Children = { Muted(UiStrings.RemainingLabelKey(), 11), remainingValue }
-        };
-        Grid.SetColumn(remainingColumn, 1);
-        times.Children.Add(remainingColumn);
-
-        content.Children.Add(times);
         return content;
     }
 
@@ -196,12 +160,12 @@ public partial class OperationsView : UserControl
     {
         var content = new StackPanel { Spacing = 10 };
 
-        var timerSummary = Bound("TimerSummary");
+        var timerSummary = Bound("KeepAwakeStatusText");
         timerSummary.Classes.Add(UiStrings.CardSubtitleClass());
         var timerToggle = Toggle();
-        // IsChecked binds two-way by default, so this toggle writes IsTimerEnabled directly. The
-        // launch and second-option toggles do not.
-        BindPath(timerToggle, ToggleButton.IsCheckedProperty, "IsTimerEnabled");
+        // IsChecked binds two-way by default, so this toggle writes IsKeepAwakeManual directly.
+        // The launch and second-option toggles do not.
+        BindPath(timerToggle, ToggleButton.IsCheckedProperty, "IsKeepAwakeManual");
         content.Children.Add(Row(
             new StackPanel { Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.TimerTitleKey()), timerSummary } },
             timerToggle));
@@ -209,12 +173,12 @@ public partial class OperationsView : UserControl
         var timerPresets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         // No content is passed here, so ParameterButton leaves Content unset and the localized key
         // on the next line supplies the label.
-        var timerOff = Compact(ParameterButton("SetTimerCommand", UiStrings.TimerOffValue()));
+        var timerOff = Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.TimerOffValue()));
         Localize.SetContentKey(timerOff, UiStrings.TimerOffButtonKey());
         timerPresets.Children.Add(timerOff);
-        timerPresets.Children.Add(Compact(ParameterButton("SetTimerCommand", UiStrings.PresetShortValue(), UiStrings.PresetShortLabel())));
-        timerPresets.Children.Add(Compact(ParameterButton("SetTimerCommand", UiStrings.PresetMediumValue(), UiStrings.TimerMediumLabel())));
-        timerPresets.Children.Add(Compact(ParameterButton("SetTimerCommand", UiStrings.PresetLongValue(), UiStrings.TimerLongLabel())));
+        timerPresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetShortValue(), UiStrings.PresetShortLabel())));
+        timerPresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetMediumValue(), UiStrings.TimerMediumLabel())));
+        timerPresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetLongValue(), UiStrings.TimerLongLabel())));
         content.Children.Add(timerPresets);
 
         var customDuration = new TextBox
@@ -225,8 +189,8 @@ public partial class OperationsView : UserControl
             Watermark = UiStrings.CustomDurationWatermark()
         };
         // TextBox.Text binds two-way by default, so the typed text is written back to
-        // CustomDuration.
-        BindPath(customDuration, TextBox.TextProperty, "CustomDuration");
+        // KeepAwakeProcessName.
+        BindPath(customDuration, TextBox.TextProperty, "KeepAwakeProcessName");
         BindResource(customDuration, TemplatedControl.BorderBrushProperty, UiStrings.BorderBrushKey());
         content.Children.Add(new StackPanel
         {
@@ -237,10 +201,10 @@ public partial class OperationsView : UserControl
         var optionLabel = Muted(UiStrings.TimerOptionKey(), 12);
         optionLabel.VerticalAlignment = VerticalAlignment.Center;
         var optionToggle = Toggle();
-        BindPath(optionToggle, ToggleButton.IsCheckedProperty, "IsTimerOptionEnabled");
+        BindPath(optionToggle, ToggleButton.IsCheckedProperty, "KeepAwakeBatteryGuard");
         var optionRow = Row(optionLabel, optionToggle);
-        // The whole option row, label and toggle together, disappears when no session is active.
-        BindPath(optionRow, Visual.IsVisibleProperty, "IsSessionActive");
+        // The whole option row, label and toggle together, disappears while keep-awake is off.
+        BindPath(optionRow, Visual.IsVisibleProperty, "IsKeepAwakeActuallyActive");
         content.Children.Add(optionRow);
 
         return content;
@@ -254,23 +218,23 @@ public partial class OperationsView : UserControl
         column.Children.Add(Keyed(UiStrings.SectionTitleClass(), UiStrings.SystemHeaderKey()));
 
         var launchSupported = Keyed(UiStrings.CardSubtitleClass(), UiStrings.LaunchSupportedKey());
-        BindPath(launchSupported, Visual.IsVisibleProperty, "IsLaunchSupported");
+        BindPath(launchSupported, Visual.IsVisibleProperty, "FastStartupAvailable");
         var launchUnsupported = Keyed(UiStrings.CardSubtitleClass(), UiStrings.LaunchUnsupportedKey());
         // The leading "!" negates the bound value, so exactly one of the two subtitles shows for a
-        // given IsLaunchSupported.
-        BindPath(launchUnsupported, Visual.IsVisibleProperty, "!IsLaunchSupported");
+        // given FastStartupAvailable.
+        BindPath(launchUnsupported, Visual.IsVisibleProperty, "!FastStartupAvailable");
         var launchToggle = Toggle();
-        launchToggle.Click += OnEnabledToggleClicked;
-        // OneWay: the switch only mirrors IsLaunchEnabled and never writes it back. A click flips
-        // the visual state, and the view model's value is changed only through
-        // OnEnabledToggleClicked.
-        BindPath(launchToggle, ToggleButton.IsCheckedProperty, "IsLaunchEnabled", BindingMode.OneWay);
-        // The switch is enabled only while launch is supported and no launch change is in
+        launchToggle.Click += OnFastStartupChanged;
+        // OneWay: the switch only mirrors FastStartupEnabled and never writes it back. A click
+        // flips the visual state, and the view model's value is changed only through
+        // OnFastStartupChanged.
+        BindPath(launchToggle, ToggleButton.IsCheckedProperty, "FastStartupEnabled", BindingMode.OneWay);
+        // The switch is enabled only while fast startup can be read and no change is in
         // progress. BoolConverters.And needs both inputs to be true.
         launchToggle.Bind(InputElement.IsEnabledProperty, new MultiBinding
         {
             Converter = BoolConverters.And,
-            Bindings = { new Binding("IsLaunchSupported"), new Binding("!IsLaunchBusy") }
+            Bindings = { new Binding("FastStartupAvailable"), new Binding("!IsBusy") }
         });
         column.Children.Add(Card(Row(
             new StackPanel
@@ -280,10 +244,10 @@ public partial class OperationsView : UserControl
             launchToggle)));
 
         var secondToggle = Toggle();
-        secondToggle.Click += OnOptionToggleClicked;
-        // Same pattern as the launch switch: state flows one way from IsSecondOptionEnabled, and
-        // clicks go through OnOptionToggleClicked.
-        BindPath(secondToggle, ToggleButton.IsCheckedProperty, "IsSecondOptionEnabled", BindingMode.OneWay);
+        secondToggle.Click += ToggleAutoStart_OnChanged;
+        // Same pattern as the launch switch: state flows one way from RunAtStartup, and clicks go
+        // through ToggleAutoStart_OnChanged.
+        BindPath(secondToggle, ToggleButton.IsCheckedProperty, "RunAtStartup", BindingMode.OneWay);
         column.Children.Add(Card(Row(
             new StackPanel
             {
@@ -298,11 +262,16 @@ public partial class OperationsView : UserControl
         var thirdDescription = Keyed(UiStrings.CardSubtitleClass(), UiStrings.ThirdOptionDescriptionKey());
         thirdDescription.TextWrapping = TextWrapping.Wrap;
         var thirdToggle = Toggle();
-        BindPath(thirdToggle, ToggleButton.IsCheckedProperty, "IsThirdOptionEnabled");
+        BindPath(thirdToggle, ToggleButton.IsCheckedProperty, "RestoreWorkspaceOnReboot");
         column.Children.Add(Card(Row(
             new StackPanel { Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.ThirdOptionTitleKey()), thirdDescription } },
             thirdToggle,
             12)));
+
+        // The battery row shows only on machines with a battery.
+        var battery = Card(TemplateFactory.BuildPrimaryActionRow());
+        BindPath(battery, Visual.IsVisibleProperty, "HasBattery");
+        column.Children.Add(battery);
 
         column.Children.Add(SectionTitle(UiStrings.ModeHeaderKey()));
         column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildModeContent()));
@@ -337,9 +306,9 @@ public partial class OperationsView : UserControl
         var content = new StackPanel { Spacing = 10 };
 
         var modes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        modes.Children.Add(ModeButton(UiStrings.ModeOneKey(), "IsModeOneSelected", UiStrings.ModeOneValue()));
-        modes.Children.Add(ModeButton(UiStrings.ModeTwoKey(), "IsModeTwoSelected", UiStrings.ModeTwoValue()));
-        modes.Children.Add(ModeButton(UiStrings.ModeThreeKey(), "IsModeThreeSelected", UiStrings.ModeThreeValue()));
+        modes.Children.Add(ModeButton(UiStrings.ModeOneKey(), "IsPowerPlanBalanced", UiStrings.ModeOneValue()));
+        modes.Children.Add(ModeButton(UiStrings.ModeTwoKey(), "IsPowerPlanHighPerf", UiStrings.ModeTwoValue()));
+        modes.Children.Add(ModeButton(UiStrings.ModeThreeKey(), "IsPowerPlanSaver", UiStrings.ModeThreeValue()));
         content.Children.Add(modes);
 
         var optionTitle = Keyed(UiStrings.CardTitleClass(), UiStrings.ModeOptionTitleKey());
@@ -348,7 +317,7 @@ public partial class OperationsView : UserControl
         optionDescription.FontSize = 11;
         optionDescription.TextWrapping = TextWrapping.Wrap;
         var optionToggle = Toggle();
-        BindPath(optionToggle, ToggleButton.IsCheckedProperty, "IsModeOptionEnabled");
+        BindPath(optionToggle, ToggleButton.IsCheckedProperty, "PowerPlanAutopilot");
         content.Children.Add(Row(new StackPanel { Children = { optionTitle, optionDescription } }, optionToggle, 12));
 
         return content;
@@ -358,38 +327,37 @@ public partial class OperationsView : UserControl
     {
         var content = new StackPanel { Spacing = 6 };
 
-        var status = Bound("SleepBlockerStatus");
+        var status = Bound("SleepStatusText");
         status.FontSize = 13;
         BindResource(status, TextBlock.ForegroundProperty, UiStrings.PrimaryTextBrushKey());
         // An int bound to a bool property converts 0 to false, so an empty status string hides the
         // line instead of leaving a blank gap.
-        BindPath(status, Visual.IsVisibleProperty, "SleepBlockerStatus.Length");
+        BindPath(status, Visual.IsVisibleProperty, "SleepStatusText.Length");
         status.TextWrapping = TextWrapping.Wrap;
 
-        var detail = Bound("SleepBlockerDetail");
+        var detail = Bound("FormattedLastWake");
         detail.FontSize = 12;
         BindResource(detail, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
-        BindPath(detail, Visual.IsVisibleProperty, "SleepBlockerDetail.Length");
+        BindPath(detail, Visual.IsVisibleProperty, "FormattedLastWake.Length");
         detail.TextWrapping = TextWrapping.Wrap;
 
         content.Children.Add(Row(
             new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 2, Children = { status, detail } },
-            LargeButton(UiStrings.RefreshButtonKey(), "RefreshSleepBlockersCommand", "IsRefreshingSleepBlockers")));
+            LargeButton(UiStrings.RefreshButtonKey(), "CheckSleepBlockersCommand", "IsSleepLoading")));
 
         var blockers = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<SleepBlockerItem>((_, _) => BuildSleepBlockerRow())
         };
         BindPath(blockers, ItemsControl.ItemsSourceProperty, "SleepBlockers");
-        // The list is hidden when it has 0 items. The empty message below is driven separately by
-        // HasNoSleepBlockers, so the two are not tied to each other.
+        // The list is hidden when it has 0 items; the empty message below shows exactly then.
         BindPath(blockers, Visual.IsVisibleProperty, "SleepBlockers.Count");
         content.Children.Add(blockers);
 
         var noBlockers = new TextBlock { FontSize = 11 };
         Localize.SetTextKey(noBlockers, UiStrings.NoSleepBlockersKey());
         BindResource(noBlockers, TextBlock.ForegroundProperty, UiStrings.MutedTextBrushKey());
-        BindPath(noBlockers, Visual.IsVisibleProperty, "HasNoSleepBlockers");
+        BindPath(noBlockers, Visual.IsVisibleProperty, "!SleepBlockers.Count");
         noBlockers.TextWrapping = TextWrapping.Wrap;
         content.Children.Add(noBlockers);
 
@@ -400,7 +368,7 @@ public partial class OperationsView : UserControl
     {
         var content = new StackPanel { Spacing = 8 };
 
-        var badgeText = Bound("StartupScanBadge");
+        var badgeText = Bound("MemoryPercentText");
         badgeText.FontSize = 11;
         badgeText.FontWeight = FontWeight.SemiBold;
         BindResource(badgeText, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
@@ -416,7 +384,7 @@ public partial class OperationsView : UserControl
         var description = Keyed(UiStrings.CardSubtitleClass(), UiStrings.StartupScanDescriptionKey());
         description.TextWrapping = TextWrapping.Wrap;
 
-        var summary = Bound("StartupScanSummary");
+        var summary = Bound("MemorySummaryText");
         summary.FontSize = 12;
         BindResource(summary, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
 
@@ -435,15 +403,15 @@ public partial class OperationsView : UserControl
                 summary
             }
         };
-        // The button is disabled while IsScanningStartup is true, which prevents a second scan
+        // The button is disabled while IsTrimmingMemory is true, which prevents a second trim
         // from starting while one is running.
-        content.Children.Add(Row(details, LargeButton(UiStrings.StartupScanButtonKey(), "ScanStartupCommand", "IsScanningStartup"), 12));
+        content.Children.Add(Row(details, LargeButton(UiStrings.StartupScanButtonKey(), "TrimMemoryCommand", "IsTrimmingMemory"), 12));
 
-        var message = Bound("StartupScanMessage");
+        var message = Bound("MemoryTrimResultText");
         message.FontSize = 12;
         BindResource(message, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
-        // Hidden while the message is empty, so no blank line appears under the scan row.
-        BindPath(message, Visual.IsVisibleProperty, "StartupScanMessage.Length");
+        // Hidden while the message is empty, so no blank line appears under the trim row.
+        BindPath(message, Visual.IsVisibleProperty, "MemoryTrimResultText.Length");
         content.Children.Add(message);
 
         return content;
@@ -457,20 +425,20 @@ public partial class OperationsView : UserControl
             Spacing = 16,
             VerticalAlignment = VerticalAlignment.Center
         };
-        BindPath(pending, Visual.IsVisibleProperty, "HasPendingChanges");
-        var pendingText = Bound("PendingChangesText");
+        BindPath(pending, Visual.IsVisibleProperty, "IsConfirming");
+        var pendingText = Bound("ConfirmText");
         pendingText.FontSize = 14;
         pendingText.VerticalAlignment = VerticalAlignment.Center;
         pending.Children.Add(pendingText);
-        pending.Children.Add(KeyedButton(UiStrings.ApplyButtonKey(), "ApplyCommand"));
-        pending.Children.Add(KeyedButton(UiStrings.ResetButtonKey(), "ResetChangesCommand"));
+        pending.Children.Add(KeyedButton(UiStrings.ApplyButtonKey(), "ConfirmPendingCommand"));
+        pending.Children.Add(KeyedButton(UiStrings.ResetButtonKey(), "CancelPendingCommand"));
 
         var status = new StackPanel
         {
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center
         };
-        BindPath(status, Visual.IsVisibleProperty, "HasStatusMessage");
+        BindPath(status, Visual.IsVisibleProperty, "StatusMessage.Length");
         var statusMessage = new TextBlock { FontSize = 13 };
         BindResource(statusMessage, TextBlock.ForegroundProperty, UiStrings.StatusTextBrushKey());
         BindPath(statusMessage, TextBlock.TextProperty, "StatusMessage");
@@ -487,6 +455,67 @@ public partial class OperationsView : UserControl
         };
         Grid.SetRow(footer, 1);
         return footer;
+    }
+
+    /// <summary>
+    /// One StartupAppRow: name and impact on the first line, the command and where it is
+    /// registered below.
+    /// </summary>
+    private static Control BuildStartupAppRow()
+    {
+        var name = Bound(nameof(StartupAppRow.Name));
+        name.FontSize = 13;
+        name.FontWeight = FontWeight.Medium;
+        name.TextTrimming = TextTrimming.CharacterEllipsis;
+        BindResource(name, TextBlock.ForegroundProperty, UiStrings.PrimaryTextBrushKey());
+
+        var impact = Bound(nameof(StartupAppRow.ImpactText));
+        impact.FontSize = 11;
+        impact.FontWeight = FontWeight.SemiBold;
+        BindPath(impact, TextBlock.ForegroundProperty, nameof(StartupAppRow.ImpactBrush));
+
+        var command = Bound(nameof(StartupAppRow.Command));
+        command.FontSize = 11;
+        command.TextTrimming = TextTrimming.CharacterEllipsis;
+        BindResource(command, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
+
+        var location = Bound(nameof(StartupAppRow.Location));
+        location.FontSize = 11;
+        BindResource(location, TextBlock.ForegroundProperty, UiStrings.MutedTextBrushKey());
+
+        return new StackPanel { Spacing = 1, Children = { Row(name, impact, 8), command, location } };
+    }
+
+    /// <summary>
+    /// One SleepBlockerItem: the request type as a badge beside the requester and its reason.
+    /// </summary>
+    private static Control BuildSleepBlockerRow()
+    {
+        var category = Bound(nameof(SleepBlockerItem.Category));
+        category.FontSize = 11;
+        category.FontWeight = FontWeight.SemiBold;
+        BindResource(category, TextBlock.ForegroundProperty, UiStrings.AccentTextBrushKey());
+
+        var name = Bound(nameof(SleepBlockerItem.Name));
+        name.FontSize = 13;
+        BindResource(name, TextBlock.ForegroundProperty, UiStrings.PrimaryTextBrushKey());
+
+        var detail = Bound(nameof(SleepBlockerItem.Detail));
+        detail.FontSize = 11;
+        detail.TextWrapping = TextWrapping.Wrap;
+        BindResource(detail, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
+
+        var badge = new Border
+        {
+            Background = BadgeBackground,
+            CornerRadius = new CornerRadius(4),
+            Padding = new Thickness(6, 2, 6, 2),
+            VerticalAlignment = VerticalAlignment.Top,
+            Child = category
+        };
+        var row = Row(badge, new StackPanel { Spacing = 1, Children = { name, detail } }, 10);
+        row.ColumnDefinitions = new ColumnDefinitions("Auto,*");
+        return row;
     }
 
     private static Border ActionCard(string titleKey, string descriptionKey, string buttonKey, string commandPath)
@@ -623,10 +652,10 @@ public partial class OperationsView : UserControl
         };
         button.Classes.Add(UiStrings.ChipClass());
         // Adds the selected class while the bound Is…Selected property is true and removes it when
-        // false. All three buttons share SelectModeCommand and differ only by parameter.
+        // false. All three buttons share SetPowerPlanCommand and differ only by parameter.
         button.BindClass(UiStrings.SelectedClass(), new Binding(selectedPath), null!);
         Localize.SetContentKey(button, key);
-        BindPath(button, Button.CommandProperty, "SelectModeCommand");
+        BindPath(button, Button.CommandProperty, "SetPowerPlanCommand");
         return button;
     }
 

@@ -37,57 +37,6 @@ public partial class OperationsView : UserControl
 
     private static class TemplateFactory
     {
-        public static Control BuildFastStartupBanner()
-        {
-            var badgeText = new TextBlock
-            {
-                FontSize = 11,
-                FontWeight = FontWeight.SemiBold
-            };
-            // Bindings with no source resolve against the DataContext the control inherits.
-            badgeText.Bind(TextBlock.TextProperty, new Binding(nameof(OperationsViewModel.StatusBadgeText)));
-            // Follows the resource lookup, so the brush changes whenever the resource it resolves
-            // to changes.
-            badgeText.Bind(TextBlock.ForegroundProperty, badgeText.GetResourceObservable("TextOnAccentBrush"));
-
-            var badge = new Border
-            {
-                Background = new ImmutableSolidColorBrush(0xFF252B35),
-                CornerRadius = new CornerRadius(4),
-                Padding = new Thickness(6, 2, 6, 2),
-                Margin = new Thickness(0, 0, 8, 0),
-                Child = badgeText
-            };
-
-            var description = new TextBlock
-            {
-                FontSize = 12,
-                Foreground = new ImmutableSolidColorBrush(0xFFD0D5DD),
-                VerticalAlignment = VerticalAlignment.Center,
-                TextTrimming = TextTrimming.CharacterEllipsis
-            };
-            description.Bind(TextBlock.TextProperty, new Binding(nameof(OperationsViewModel.FastStartupDescription)));
-            Grid.SetColumn(description, 1);
-
-            // Auto gives the badge its own width and the star column takes the rest, so a long
-            // description trims with an ellipsis instead of pushing the badge aside.
-            var grid = new Grid
-            {
-                ColumnDefinitions = new ColumnDefinitions("Auto,*")
-            };
-            grid.Children.Add(badge);
-            grid.Children.Add(description);
-
-            return new Border
-            {
-                Background = new ImmutableSolidColorBrush(0xFF1C2027),
-                CornerRadius = new CornerRadius(6),
-                Padding = new Thickness(10, 6, 10, 6),
-                Margin = new Thickness(0, 4, 0, 0),
-                Child = grid
-            };
-        }
-
         public static Control BuildPrimaryActionRow()
         {
             var title = new TextBlock
@@ -95,14 +44,14 @@ public partial class OperationsView : UserControl
                 FontSize = 13,
                 FontWeight = FontWeight.Medium
             };
-            title.Bind(TextBlock.TextProperty, new Binding(nameof(OperationsViewModel.PrimaryActionTitle)));
+            title.Bind(TextBlock.TextProperty, new Binding(nameof(OperationsViewModel.BatteryStatusText)));
             title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("TextPrimaryBrush"));
 
             var detail = new TextBlock
             {
                 FontSize = 11
             };
-            detail.Bind(TextBlock.TextProperty, new Binding(nameof(OperationsViewModel.PrimaryActionDescription)));
+            detail.Bind(TextBlock.TextProperty, new Binding(nameof(OperationsViewModel.BatteryDetailsText)));
             detail.Bind(TextBlock.ForegroundProperty, detail.GetResourceObservable("TextSecondaryBrush"));
 
             var texts = new StackPanel
@@ -117,10 +66,8 @@ public partial class OperationsView : UserControl
                 FontSize = 11,
                 FontWeight = FontWeight.SemiBold
             };
-            buttonText.Bind(TextBlock.TextProperty, new Binding(nameof(OperationsViewModel.PrimaryActionButtonText)));
-            // The button colour comes from the view model, not from a resource like the other
-            // texts.
-            buttonText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(OperationsViewModel.PrimaryActionButtonForeground)));
+            buttonText.Bind(TextBlock.TextProperty, new Binding(nameof(OperationsViewModel.BatteryHealthText)));
+            buttonText.Bind(TextBlock.ForegroundProperty, buttonText.GetResourceObservable("AccentBrush"));
 
             var button = new Border
             {

@@ -5,19 +5,24 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Uptime.Core.DTO.Settings;
-using Uptime.Core.Services;
-using Uptime.Infrastructure.BackgroundServices;
-using Uptime.Infrastructure.Extensions;
-using Uptime.Infrastructure.Infrastructure.Common;
-using Uptime.Infrastructure.Infrastructure.Data;
-using Uptime.Infrastructure.Infrastructure.MCP;
 using Uptime.Presentation.ViewModels;
 
 namespace Uptime.Presentation.Views;
 
 public partial class SettingsView : UserControl
 {
+    // The tile's style class, its binding paths into ThemeItemViewModel and its resource keys.
+    private const string ThemeTileClass = "theme-tile";
+    private const string SelectCommandPath = nameof(ThemeItemViewModel.SelectCommand);
+    private const string BackgroundPath = nameof(ThemeItemViewModel.BgBrush);
+    private const string SurfacePath = nameof(ThemeItemViewModel.SurfaceBrush);
+    private const string AccentPath = nameof(ThemeItemViewModel.AccentBrush);
+    private const string ForegroundPath = nameof(ThemeItemViewModel.TextBrush);
+    private const string IsSelectedPath = nameof(ThemeItemViewModel.IsSelected);
+    private const string TileBorderBrushKey = "ColorBorder";
+    private const string SelectedBorderBrushKey = "AccentBrush";
+    private const string CheckMarkText = "✓";
+
     /// <summary>
     /// No DataContext is set here, so every binding resolves against whatever item the tile
     /// inherits.

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using System;
@@ -12,11 +13,12 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
+        ThemesItems.ItemTemplate = new FuncDataTemplate<ThemeItemViewModel>((_, _) => BuildThemeTile());
     }
 
     private void OnPreviousCyclesClick(object? sender, RoutedEventArgs e)
     {
-        var scroller = this.FindControl<ScrollViewer>("CyclesScroller");
+        var scroller = this.FindControl<ScrollViewer>("ThemesScrollViewer");
         if (scroller != null)
         {
             // Steps one 240-pixel page left, clamped at 0 so the offset never goes negative; from
@@ -27,7 +29,7 @@ public partial class SettingsView : UserControl
 
     private void OnNextCyclesClick(object? sender, RoutedEventArgs e)
     {
-        var scroller = this.FindControl<ScrollViewer>("CyclesScroller");
+        var scroller = this.FindControl<ScrollViewer>("ThemesScrollViewer");
         if (scroller != null)
         {
             scroller.Offset = new Avalonia.Vector(scroller.Offset.X + 240, 0);
@@ -63,32 +65,6 @@ public partial class SettingsView : UserControl
         if (DataContext is SettingsViewModel vm)
         {
             vm.ClearCustomBackground();
-        }
-    }
-
-    private async void OnAddTagClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is SettingsViewModel vm)
-        {
-            await vm.AddTagAsync();
-        }
-    }
-
-    private async void OnGetInputClick(object? sender, RoutedEventArgs e)
-    {
-        var topLevel = TopLevel.GetTopLevel(this);
-        if (topLevel == null) return;
-
-        var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-            Title = "Seleccionar archivo JSON",
-            AllowMultiple = false,
-            FileTypeFilter = new[] { new FilePickerFileType("JSON") { Patterns = new[] { "*.json" } } }
-        });
-
-        if (files is { Count: > 0 } && DataContext is SettingsViewModel vm)
-        {
-            await vm.GetInputAsync();
         }
     }
 }

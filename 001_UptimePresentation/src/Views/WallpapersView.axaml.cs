@@ -8,7 +8,6 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Uptime.Core;
-using Uptime.Core.Services;
 using Uptime.Presentation.Localization;
 using Uptime.Presentation.ViewModels;
 
@@ -19,6 +18,22 @@ public partial class WallpapersView : UserControl
     public WallpapersView()
     {
         InitializeComponent();
+        RootScrollViewer.ScrollChanged += OnRootScrollChanged;
+    }
+
+    /// <summary>
+    /// Endless scroll: scrolling down to within one screen of the end appends the next batch of
+    /// cards.
+    /// </summary>
+    private void OnRootScrollChanged(object? sender, ScrollChangedEventArgs e)
+    {
+        var scroller = RootScrollViewer;
+        if (e.OffsetDelta.Y > 0
+            && DataContext is SettingsViewModel vm
+            && scroller.Offset.Y + 2 * scroller.Viewport.Height >= scroller.Extent.Height)
+        {
+            vm.AppendCommunityLoopBatch();
+        }
     }
 
     /// <summary>

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Uptime.Presentation.Views;
+
+public partial class SpotifyWidgetView : UserControl
+{
+    public SpotifyWidgetView()
+    {
+        InitializeComponent();
+    }
+}
