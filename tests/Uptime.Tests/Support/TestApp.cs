@@ -1,0 +1,42 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Logging;
+using Uptime.Presentation;
+
+[assembly: AvaloniaTestApplication(typeof(Uptime.Tests.Support.TestApp))]
+
+namespace Uptime.Tests.Support;
+
+/// <summary>
+/// The program's own App on the headless platform, with a log sink that keeps every binding
+/// warning or error so a test can fail on them.
+/// </summary>
+public static class TestApp
+{
+    public static List<string> BindingErrors { get; } = new();
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Logger.Sink = new BindingErrorSink();
+        return AppBuilder.Configure<Uptime.Presentation.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    private sealed class BindingErrorSink : ILogSink
+    {
+        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, Array.Empty<object?>());
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            if (IsEnabled(level, area))
+            {
+                lock (BindingErrors)
+                {
+                    BindingErrors.Add($"{source}: {messageTemplate} {string.Join(" | ", propertyValues)}");
+                }
+            }
+        }
+    }
+}
