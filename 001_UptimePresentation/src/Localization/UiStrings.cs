@@ -62,7 +62,7 @@ public static class UiStrings
 
     public static string SleepBlockersHeaderKey() => "operations.sleep.header";
     public static string RefreshButtonKey() => "operations.sleep.check";
-    public static string NoSleepBlockersKey() => "status.noSleepBlockers";
+    public static string NoSleepBlockersKey() => "operations.sleep.none";
     public static string StartupAppsHeaderKey() => "operations.startupApps.header";
     public static string NoStartupAppsKey() => "operations.startupApps.none";
     public static string StartupScanHeaderKey() => "operations.memory.header";

@@ -90,17 +90,18 @@ public class AppWindowsTests
         }
     }
 
-    /// <summary>Every text shown in a window, its controls' labels included.</summary>
-    internal static IEnumerable<string> Texts(Avalonia.Visual root) =>
+    /// <summary>Every text shown in a window: its title, texts, labels, watermarks and tooltips.</summary>
+    internal static IEnumerable<string> Texts(Window root) =>
         root.GetVisualDescendants()
             .Where(v => v.IsEffectivelyVisible)
-            .SelectMany(v => v switch
+            .SelectMany(v => new[]
             {
-                TextBlock t => new[] { t.Text },
-                ContentControl { Content: string c } => new[] { c },
-                TextBox b => new[] { b.Watermark as string },
-                _ => Array.Empty<string?>(),
+                (v as TextBlock)?.Text,
+                (v as ContentControl)?.Content as string,
+                (v as TextBox)?.Watermark,
+                v is Control c ? ToolTip.GetTip(c) as string : null,
             })
+            .Append(root.Title)
             .Where(t => !string.IsNullOrEmpty(t))
             .Select(t => t!);
 }

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Logging;
+using Avalonia.Media;
 using Uptime.Presentation;
 
 [assembly: AvaloniaTestApplication(typeof(Uptime.Tests.Support.TestApp))]
@@ -18,7 +19,14 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp()
     {
         Logger.Sink = new BindingErrorSink();
-        return AppBuilder.Configure<Uptime.Presentation.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // Skia draws as in the program, with the Inter font Program.BuildAvaloniaApp adds. The
+        // headless platform has no system fonts, so Inter stands in as the default family that
+        // a missing font falls back to.
+        return AppBuilder.Configure<Uptime.Presentation.App>()
+            .UseSkia()
+            .WithInterFont()
+            .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" })
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 
     private sealed class BindingErrorSink : ILogSink
