@@ -28,7 +28,7 @@ public class App : Application
         // exist when ThemeManager.ApplyTheme runs.
         AvaloniaXamlLoader.Load(this);
 
-        // Any failure here (missing folder, unreadable file, bad JSON, a ThemeName that is not a
+        // Any failure here (missing folder, unreadable file, bad JSON, a ThemeId that is not a
         // string) is swallowed, and the app starts with the theme declared in App.axaml.
         try
         {
@@ -38,7 +38,7 @@ public class App : Application
             {
                 var json = File.ReadAllText(settingsPath);
                 using var doc = JsonDocument.Parse(json);
-                if (doc.RootElement.TryGetProperty("ThemeName", out var themeProp))
+                if (doc.RootElement.TryGetProperty("ThemeId", out var themeProp))
                 {
                     var savedTheme = themeProp.GetString();
                     if (!string.IsNullOrWhiteSpace(savedTheme))

@@ -25,8 +25,8 @@ public sealed partial class CommunityWallpaperCard : ObservableObject
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WallpaperBed", "thumbnails");
 
     // Icon bitmaps shared across all cards, each decoded once on first use.
-    private static readonly Lazy<Bitmap?> RedditIconBitmap = new(() => LoadBundledIcon("avares://WallpaperBed/wpapp/CommunityWallpapers/Icons/reddit.png"));
-    private static readonly Lazy<Bitmap?> WindowsIconBitmap = new(() => LoadBundledIcon("avares://WallpaperBed/wpapp/CommunityWallpapers/Icons/windows.png"));
+    private static readonly Lazy<Bitmap?> RedditIconBitmap = new(() => LoadBundledIcon("avares://Uptime.Presentation/Assets/Icons/reddit.png"));
+    private static readonly Lazy<Bitmap?> WindowsIconBitmap = new(() => LoadBundledIcon("avares://Uptime.Presentation/Assets/Icons/windows.png"));
 
     private static Bitmap? LoadBundledIcon(string uriString)
     {

@@ -163,6 +163,14 @@ public partial class MainViewModel : ObservableObject
             // The text file is replaced the same way as the JSON file, through a temporary sibling
             // and an overwriting move.
             File.Move(textTemp, textPath, true);
+
+            // The Rainmeter skin reads one "Name=value" line per measure, in this order, each line
+            // ended by a line break.
+            var iniTemp = Settings.LiveStateIniPath + ".tmp";
+            File.WriteAllText(iniTemp,
+                $"Uptime={uptimeText}\nHealth={state.Health}\nPower={state.PowerPlan}\nBattery={state.BatteryPercent}\nSpotify={song}\n",
+                new System.Text.UTF8Encoding(false));
+            File.Move(iniTemp, Settings.LiveStateIniPath, true);
         }
         catch { }
     }

@@ -40,7 +40,7 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private string _keepAwakeProcessName = "";
     [ObservableProperty] private bool _keepAwakeBatteryGuard = true;
     [ObservableProperty] private string _selectedPreset = "full";
-    [ObservableProperty] private string _selectedThemeId = "aqua";
+    [ObservableProperty] private string _selectedThemeId = ThemeManager.DefaultThemeId;
     [ObservableProperty] private string _diagnosticsStatus = "";
     [ObservableProperty] private bool _widgetIncludeUptime = true;
     [ObservableProperty] private bool _widgetIncludeHealth = true;

@@ -201,7 +201,7 @@ public partial class SpotifyViewModel : ObservableObject, IDisposable
     private void OnLocalizerPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Refresh the "not playing" fallback when the language changes.
-        if (e.PropertyName == "Item")
+        if (e.PropertyName == "Item[]")
         {
             OnPropertyChanged(nameof(Title));
         }

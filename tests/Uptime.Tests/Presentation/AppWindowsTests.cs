@@ -64,7 +64,7 @@ public class AppWindowsTests
     [AvaloniaFact]
     public void The_mini_hud_the_stand_by_window_and_the_spotify_widget_bind_to_the_program_view_models()
     {
-        var harness = new AppHarness();
+        using var harness = new AppHarness();
         harness.Media.Publish(new MediaTrackInfo(true, "Song", "Band", "Album", true, "Spotify.exe", null, TimeSpan.FromSeconds(5), TimeSpan.FromMinutes(3)));
         var vm = harness.Build();
         TestApp.BindingErrors.Clear();

@@ -23,7 +23,7 @@ public class StringTableTests
     [InlineData(Localizer.RU)]
     public async Task Every_page_window_and_subsection_has_a_text_for_each_key(string language)
     {
-        var h = new AppHarness();
+        using var h = new AppHarness();
         h.EventLog.Events.AddRange([
             new LogEvent(Now.AddDays(-3), 12, "Microsoft-Windows-Kernel-General"),
             new LogEvent(Now.AddDays(-2), 41, "Microsoft-Windows-Kernel-Power", 0xD1),

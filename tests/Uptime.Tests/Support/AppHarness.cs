@@ -6,9 +6,12 @@ namespace Uptime.Tests.Support;
 
 /// <summary>
 /// Builds the program's MainViewModel as App does, over fakes, on a fresh app data folder.
+/// Disposing stops what would go on ticking into later tests.
 /// </summary>
-public sealed class AppHarness
+public sealed class AppHarness : IDisposable
 {
+    private MainViewModel? _vm;
+
     public FakeUptime Uptime { get; } = new();
     public FakeIdle Idle { get; } = new();
     public FakeEventLog EventLog { get; } = new();
@@ -28,11 +31,16 @@ public sealed class AppHarness
     public static string AppDataFolder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UptimePaths.Folder);
 
-    /// <summary>Forgets what earlier tests saved and goes back to the starting language.</summary>
+    /// <summary>
+    /// Forgets what earlier tests saved and left open, and goes back to the starting language.
+    /// </summary>
     public static void ResetAppData()
     {
-        if (Directory.Exists(AppDataFolder)) Directory.Delete(AppDataFolder, true);
+        foreach (var window in TestApp.OpenWindows.ToArray()) window.Close();
+        // The language goes back first: a language change makes settings save.
         Localizer.Instance.Language = Localizer.IT;
+        Dispatcher.UIThread.RunJobs();
+        if (Directory.Exists(AppDataFolder)) Directory.Delete(AppDataFolder, true);
     }
 
     public MainViewModel Build(ICommunityWallpaperService? wallpapers = null, bool keepAppData = false)
@@ -41,6 +49,40 @@ public sealed class AppHarness
         var vm = new MainViewModel(Uptime, Idle, EventLog, Power, Startup, Battery, SleepBlockers, StartupApps,
             Media, KeepAwake, PowerPlan, Workspace, AppCrashes, Memory, Watchdog, wallpapers);
         Dispatcher.UIThread.RunJobs();
-        return vm;
+        return _vm = vm;
     }
+
+    public void Dispose()
+    {
+        if (_vm is null) return;
+        _vm.Monitor.Dispose();
+        _vm.Settings.LiveStateBridge = false;
+        Idle.Idle = TimeSpan.Zero;
+    }
+
+    /// <summary>Runs the UI thread's work until the condition holds (timers included) or fails.</summary>
+    public static async Task Until(Func<bool> condition, int timeoutMs = 8000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "the condition did not hold in time");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>Lets the UI thread run (timers included) for a while.</summary>
+    public static async Task Run(int ms)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (DateTime.UtcNow < end)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
+    public static bool IsOpen<T>() where T : Avalonia.Controls.Window =>
+        TestApp.OpenWindows.OfType<T>().Any(w => w.IsVisible);
 }

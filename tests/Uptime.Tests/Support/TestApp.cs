@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Logging;
 using Avalonia.Media;
@@ -10,15 +11,20 @@ namespace Uptime.Tests.Support;
 
 /// <summary>
 /// The program's own App on the headless platform, with a log sink that keeps every binding
-/// warning or error so a test can fail on them.
+/// warning or error so a test can fail on them, and a list of the open windows.
 /// </summary>
 public static class TestApp
 {
     public static List<string> BindingErrors { get; } = new();
 
+    /// <summary>Every window opened and not yet closed.</summary>
+    public static List<Window> OpenWindows { get; } = new();
+
     public static AppBuilder BuildAvaloniaApp()
     {
         Logger.Sink = new BindingErrorSink();
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Add((Window)s!));
+        Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Remove((Window)s!));
         // Skia draws as in the program, with the Inter font Program.BuildAvaloniaApp adds. The
         // headless platform has no system fonts, so Inter stands in as the default family that
         // a missing font falls back to.
