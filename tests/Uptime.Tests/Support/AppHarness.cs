@@ -36,10 +36,14 @@ public sealed class AppHarness : IDisposable
     /// </summary>
     public static void ResetAppData()
     {
-        foreach (var window in TestApp.OpenWindows.ToArray()) window.Close();
-        // The language goes back first: a language change makes settings save.
+        // The language goes back first: a language change makes settings save and can reopen
+        // earlier tests' widgets.
         Localizer.Instance.Language = Localizer.IT;
+        // As at the program's start, when the Localizer gives the UI thread its culture.
+        System.Globalization.CultureInfo.CurrentCulture = Localizer.Instance.Culture;
+        System.Globalization.CultureInfo.CurrentUICulture = Localizer.Instance.Culture;
         Dispatcher.UIThread.RunJobs();
+        foreach (var window in TestApp.OpenWindows.ToArray()) window.Close();
         if (Directory.Exists(AppDataFolder)) Directory.Delete(AppDataFolder, true);
     }
 
@@ -83,6 +87,7 @@ public sealed class AppHarness : IDisposable
         }
     }
 
-    public static bool IsOpen<T>() where T : Avalonia.Controls.Window =>
-        TestApp.OpenWindows.OfType<T>().Any(w => w.IsVisible);
+    /// <summary>Whether a window of this kind is showing this view model.</summary>
+    public static bool IsOpen<T>(object? dataContext) where T : Avalonia.Controls.Window =>
+        TestApp.OpenWindows.OfType<T>().Any(w => w.IsVisible && ReferenceEquals(w.DataContext, dataContext));
 }

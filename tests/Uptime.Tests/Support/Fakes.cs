@@ -21,8 +21,13 @@ public sealed class FakeEventLog : IEventLogService, ISystemIncidentLogService
     public List<LogEvent> Events { get; } = new();
     public List<SystemEventLogItem> SystemEvents { get; } = new();
     public Exception? Failure { get; set; }
+    public int Reads { get; private set; }
 
-    public IReadOnlyList<LogEvent> ReadEvents(DateTime sinceLocal) => Failure is null ? Events : throw Failure;
+    public IReadOnlyList<LogEvent> ReadEvents(DateTime sinceLocal)
+    {
+        Reads++;
+        return Failure is null ? Events : throw Failure;
+    }
 
     public IReadOnlyList<SystemEventLogItem> ReadRecentCriticalAndErrorEvents(DateTime sinceLocal, int maxItems = 25) => SystemEvents;
 }

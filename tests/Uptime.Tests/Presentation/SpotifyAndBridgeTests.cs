@@ -1,0 +1,91 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Uptime.Core;
+using Uptime.Infrastructure;
+using Uptime.Presentation.Services;
+using Uptime.Tests.Support;
+
+namespace Uptime.Tests.Presentation;
+
+public class SpotifyTests
+{
+    private static readonly byte[] Png = Convert.FromBase64String(
+        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+
+    [AvaloniaFact]
+    public void A_track_from_the_media_service_fills_the_player()
+    {
+        using var h = new AppHarness();
+        var spotify = h.Build().Spotify!;
+        Assert.Equal((false, "Nessuna riproduzione"), (spotify.HasTrack, spotify.Title));
+
+        h.Media.Publish(new MediaTrackInfo(true, "Song", "Band", "Album", true, "Spotify.exe", Png,
+            TimeSpan.FromSeconds(75), TimeSpan.FromSeconds(3725), IsLooping: true));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal((true, "Song", "Band", "Album", true, true), (spotify.HasTrack, spotify.Title, spotify.Artist, spotify.Album, spotify.IsPlaying, spotify.IsLooping));
+        Assert.Equal(("1:15", "62:05", 75d, 3725d), (spotify.PositionText, spotify.DurationText, spotify.ProgressValue, spotify.ProgressMax));
+        Assert.NotNull(spotify.CoverImage);
+    }
+
+    [AvaloniaFact]
+    public async Task Each_control_calls_the_media_service()
+    {
+        using var h = new AppHarness();
+        h.Media.Publish(new MediaTrackInfo(true, "Song", "Band", "", false, "Spotify.exe", null, TimeSpan.FromSeconds(5), TimeSpan.FromMinutes(3)));
+        var spotify = h.Build().Spotify!;
+
+        await spotify.TogglePlayPauseCommand.ExecuteAsync(null);
+        await spotify.SkipNextCommand.ExecuteAsync(null);
+        await spotify.SkipPreviousCommand.ExecuteAsync(null);
+        await spotify.SeekBackward10Command.ExecuteAsync(null);
+        Assert.Equal("0:00", spotify.PositionText);
+        await spotify.SeekForward10Command.ExecuteAsync(null);
+        Assert.Equal("0:10", spotify.PositionText);
+        await spotify.ToggleLoopCommand.ExecuteAsync(null);
+
+        Assert.Equal(new[] { "playpause", "next", "previous", "seek -10", "seek 10", "loop" }, h.Media.Calls);
+    }
+}
+
+public class BridgeServerTests
+{
+    private static readonly HttpClient Http = new();
+
+    [AvaloniaFact]
+    public async Task The_local_bridge_serves_tokens_applies_wallpapers_and_refuses_the_rest()
+    {
+        WallpaperStub.Configure();
+        var backend = new SupabaseWallpaperService();
+        var image = Path.Combine(TestEnvironment.Root, "bridge.png");
+        await File.WriteAllBytesAsync(image, Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
+        using var h = new AppHarness();
+        var vm = h.Build(backend);
+        var item = await backend.UploadWallpaperAsync(image, "Bridge", "Windows Team", "1x1", "tag");
+        using var server = new LocalWallpaperBridgeServer(backend, vm.Settings);
+        server.Start();
+
+        var tokens = JsonSerializer.Deserialize<Dictionary<string, string>>(await Http.GetStringAsync("http://127.0.0.1:47621/tokens"))!;
+        Assert.Equal(SupabaseWallpaperService.GetSavedDeleteTokens()[item.Id], tokens[item.Id]);
+
+        async Task<HttpStatusCode> Apply(string imageUrl)
+        {
+            var body = JsonSerializer.Serialize(new { id = item.Id, author = item.Author, imageUrl });
+            using var response = await Http.PostAsync("http://127.0.0.1:47621/apply", new StringContent(body, Encoding.UTF8, "application/json"));
+            return response.StatusCode;
+        }
+
+        Assert.Equal(HttpStatusCode.OK, await Apply(item.ImageUrl));
+        await AppHarness.Until(() => vm.Settings.HasCustomBackgroundImage);
+        Assert.Equal("Applicato lo sfondo di Windows Team", vm.Settings.CommunityStatus);
+
+        Assert.Equal(HttpStatusCode.BadRequest, await Apply("file:///etc/passwd"));
+        Assert.Equal(HttpStatusCode.BadRequest, await Apply("not a url"));
+        using var unknown = await Http.GetAsync("http://127.0.0.1:47621/other");
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+}
