@@ -38,16 +38,11 @@ public class InfrastructureTests
 
 public class SupabaseWallpaperServiceTests
 {
-    private static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-
     private static async Task<(SupabaseWallpaperService Service, CommunityWallpaperItem Item)> UploadAsync(string title)
     {
         WallpaperStub.Configure();
         var service = new SupabaseWallpaperService();
-        var file = Path.Combine(TestEnvironment.Root, title + ".png");
-        await File.WriteAllBytesAsync(file, Png);
-        return (service, await service.UploadWallpaperAsync(file, title, "tester", "1x1", "tag"));
+        return (service, await service.UploadWallpaperAsync(TestImages.Write(title + ".png"), title, "tester", "1x1", "tag"));
     }
 
     [Fact]
@@ -61,7 +56,7 @@ public class SupabaseWallpaperServiceTests
         Assert.Equal(("first", "tester", "1x1", "tag", 0), (first.Title, first.Author, first.Resolution, first.ThemeTag, first.Downloads));
 
         var path = await service.DownloadWallpaperToTempAsync(first, countDownload: false);
-        Assert.Equal(Png, await File.ReadAllBytesAsync(path));
+        Assert.Equal(TestImages.Png, await File.ReadAllBytesAsync(path));
         Assert.Equal(0, (await service.GetWallpapersAsync()).Single(i => i.Id == first.Id).Downloads);
 
         await service.DownloadWallpaperToTempAsync(first);

@@ -16,17 +16,7 @@ namespace Uptime.Tests.Presentation;
 
 public class SettingsTests
 {
-    private static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-
     private static string SettingsFile => Path.Combine(AppHarness.AppDataFolder, UptimePaths.SettingsFile);
-
-    private static string NewImage(string name)
-    {
-        var path = Path.Combine(TestEnvironment.Root, name);
-        File.WriteAllBytes(path, Png);
-        return path;
-    }
 
     [AvaloniaFact]
     public void Settings_are_restored_from_settings_json_and_saved_on_change()
@@ -86,7 +76,7 @@ public class SettingsTests
         using var h = new AppHarness();
         var s = h.Build().Settings;
 
-        s.SetCustomBackground(NewImage("background.png"));
+        s.SetCustomBackground(TestImages.Write("background.png"));
         var copy = Path.Combine(AppHarness.AppDataFolder, "custom-background.png");
         Assert.Equal(copy, s.CustomBackgroundPath);
         Assert.True(s.HasCustomBackgroundImage && s.HasPublishPreview);
@@ -161,7 +151,7 @@ public class SettingsTests
         await s.RefreshCommunityWallpapersCommand.ExecuteAsync(null);
         var before = s.CommunityWallpapers.Count;
 
-        s.SetPendingUploadImage(NewImage("publish.png"));
+        s.SetPendingUploadImage(TestImages.Write("publish.png"));
         s.CommunityTitle = "Dawn";
         s.CommunityAuthor = "Reddit";
         await s.PublishCurrentWallpaperCommand.ExecuteAsync(null);
@@ -196,7 +186,7 @@ public class SettingsTests
     {
         WallpaperStub.Configure();
         var backend = new SupabaseWallpaperService();
-        await backend.UploadWallpaperAsync(NewImage("scroll.png"), "Scroll", "tester", "1x1", "tag");
+        await backend.UploadWallpaperAsync(TestImages.Write("scroll.png"), "Scroll", "tester", "1x1", "tag");
         using var h = new AppHarness();
         var s = h.Build(backend).Settings;
         await s.RefreshCommunityWallpapersCommand.ExecuteAsync(null);

@@ -12,9 +12,6 @@ namespace Uptime.Tests.Presentation;
 
 public class SpotifyTests
 {
-    private static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-
     [AvaloniaFact]
     public void A_track_from_the_media_service_fills_the_player()
     {
@@ -22,7 +19,7 @@ public class SpotifyTests
         var spotify = h.Build().Spotify!;
         Assert.Equal((false, "Nessuna riproduzione"), (spotify.HasTrack, spotify.Title));
 
-        h.Media.Publish(new MediaTrackInfo(true, "Song", "Band", "Album", true, "Spotify.exe", Png,
+        h.Media.Publish(new MediaTrackInfo(true, "Song", "Band", "Album", true, "Spotify.exe", TestImages.Png,
             TimeSpan.FromSeconds(75), TimeSpan.FromSeconds(3725), IsLooping: true));
         Dispatcher.UIThread.RunJobs();
 
@@ -60,12 +57,9 @@ public class BridgeServerTests
     {
         WallpaperStub.Configure();
         var backend = new SupabaseWallpaperService();
-        var image = Path.Combine(TestEnvironment.Root, "bridge.png");
-        await File.WriteAllBytesAsync(image, Convert.FromBase64String(
-            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
         using var h = new AppHarness();
         var vm = h.Build(backend);
-        var item = await backend.UploadWallpaperAsync(image, "Bridge", "Windows Team", "1x1", "tag");
+        var item = await backend.UploadWallpaperAsync(TestImages.Write("bridge.png"), "Bridge", "Windows Team", "1x1", "tag");
         using var server = new LocalWallpaperBridgeServer(backend, vm.Settings);
         server.Start();
 

@@ -37,10 +37,7 @@ public class StringTableTests
         h.Media.Publish(new MediaTrackInfo(true, "Song", "Band", "Album", true, "Spotify.exe", null, default, TimeSpan.FromMinutes(3)));
         WallpaperStub.Configure();
         var wallpapers = new SupabaseWallpaperService();
-        var image = Path.Combine(TestEnvironment.Root, "strings.png");
-        await File.WriteAllBytesAsync(image, Convert.FromBase64String(
-            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
-        await wallpapers.UploadWallpaperAsync(image, "Title", "Reddit", "1x1", "tag");
+        await wallpapers.UploadWallpaperAsync(TestImages.Write("strings.png"), "Title", "Reddit", "1x1", "tag");
         var vm = h.Build(wallpapers);
         Localizer.Instance.Language = language;
         var stabilityTab = Localizer.Instance["nav.stability"];
