@@ -9,10 +9,13 @@ and keeps rows and files for real in a data folder:
   POST   /rest/v1/rpc/increment_downloads                     {"wallpaper_id": X} -> new count
   POST   /storage/v1/object/wallpapers/NAME                   store a file
   GET    /storage/v1/object/public/wallpapers/NAME            serve a stored file (no key needed)
-Every call but the public file read needs the key in the apikey header.
+  POST   /api/bug-report                                      keep a bug report (no key needed);
+                                                              400 unless JSON with title and description
+Every call but the public file read and the bug report needs the key in the apikey header.
 
   python3 stubs/supabase_stub.py --port 54321 --key local-key --data /tmp/wallpaper-stub
-then start the app with UPTIME_SUPABASE_URL=http://127.0.0.1:54321 UPTIME_SUPABASE_KEY=local-key.
+then start the app with UPTIME_SUPABASE_URL=http://127.0.0.1:54321 UPTIME_SUPABASE_KEY=local-key
+UPTIME_BUG_REPORT_URL=http://127.0.0.1:54321/api/bug-report.
 """
 import argparse
 import json
@@ -27,6 +30,7 @@ TABLE = "/rest/v1/wallpapers"
 RPC = "/rest/v1/rpc/increment_downloads"
 UPLOAD = "/storage/v1/object/wallpapers/"
 PUBLIC = "/storage/v1/object/public/wallpapers/"
+BUG_REPORT = "/api/bug-report"
 
 
 class Store:
@@ -34,20 +38,23 @@ class Store:
         self.folder = folder
         self.files = os.path.join(folder, "files")
         self.rows_path = os.path.join(folder, "rows.json")
+        self.reports_path = os.path.join(folder, "bug-reports.json")
         self.lock = threading.Lock()
         os.makedirs(self.files, exist_ok=True)
 
-    def rows(self):
-        if not os.path.exists(self.rows_path):
+    def rows(self, path=None):
+        path = path or self.rows_path
+        if not os.path.exists(path):
             return []
-        with open(self.rows_path, encoding="utf-8") as f:
+        with open(path, encoding="utf-8") as f:
             return json.load(f)
 
-    def save(self, rows):
-        tmp = self.rows_path + ".tmp"
+    def save(self, rows, path=None):
+        path = path or self.rows_path
+        tmp = path + ".tmp"
         with open(tmp, "w", encoding="utf-8") as f:
             json.dump(rows, f)
-        os.replace(tmp, self.rows_path)
+        os.replace(tmp, path)
 
     def file_path(self, name):
         name = os.path.basename(unquote(name))
@@ -117,6 +124,17 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_POST(self):
         url = urlsplit(self.path)
+        if url.path == BUG_REPORT:
+            try:
+                report = json.loads(self.body())
+            except ValueError:
+                report = None
+            if not isinstance(report, dict) or not report.get("title") or not report.get("description"):
+                return self.reply(400, {"message": "A report needs a title and a description"})
+            report["received_at"] = datetime.now(timezone.utc).isoformat()
+            with self.store.lock:
+                self.store.save(self.store.rows(self.store.reports_path) + [report], self.store.reports_path)
+            return self.reply(200, {"ok": True})
         if not self.authorized():
             return
         if url.path.startswith(UPLOAD):

@@ -569,7 +569,8 @@ public partial class SettingsViewModel : ObservableObject
                 Environment.OSVersion.VersionString,
                 L.Language);
             using var content = new StringContent(JsonSerializer.Serialize(payload), System.Text.Encoding.UTF8, "application/json");
-            using var response = await BugReportHttpClient.PostAsync(BugReportEndpoint, content);
+            var endpoint = Environment.GetEnvironmentVariable("UPTIME_BUG_REPORT_URL")?.Trim();
+            using var response = await BugReportHttpClient.PostAsync(string.IsNullOrWhiteSpace(endpoint) ? BugReportEndpoint : endpoint, content);
 
             if (response.IsSuccessStatusCode)
             {

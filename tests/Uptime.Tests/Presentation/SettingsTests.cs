@@ -127,8 +127,11 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public async Task A_bug_report_needs_a_title_and_a_description()
+    public async Task A_bug_report_is_checked_then_sent_to_the_backend()
     {
+        WallpaperStub.Configure();
+        var reports = Path.Combine(WallpaperStub.DataFolder, "bug-reports.json");
+        File.Delete(reports);
         using var h = new AppHarness();
         var s = h.Build().Settings;
         s.ToggleBugReportCommand.Execute(null);
@@ -136,10 +139,20 @@ public class SettingsTests
 
         s.BugReportTitle = "  ab  ";
         s.BugReportDescription = "long enough description";
+        s.BugReportContact = " me@example.org ";
+        await s.SubmitBugReportCommand.ExecuteAsync(null);
+        Assert.Equal("Serve un titolo di almeno 3 caratteri e una descrizione di almeno 10.", s.BugReportStatus);
+        Assert.False(File.Exists(reports));
+
+        s.BugReportTitle = "Timer chip";
         await s.SubmitBugReportCommand.ExecuteAsync(null);
 
-        Assert.Equal("Serve un titolo di almeno 3 caratteri e una descrizione di almeno 10.", s.BugReportStatus);
-        Assert.False(s.IsBugReportSending);
+        var report = Assert.Single(JsonDocument.Parse(File.ReadAllText(reports)).RootElement.EnumerateArray());
+        Assert.Equal(("Timer chip", "long enough description", "me@example.org", Localizer.IT),
+            (report.GetProperty("title").GetString(), report.GetProperty("description").GetString(),
+             report.GetProperty("contact").GetString(), report.GetProperty("language").GetString()));
+        Assert.Equal(("", "", " me@example.org ", "Segnalazione inviata, grazie!", false),
+            (s.BugReportTitle, s.BugReportDescription, s.BugReportContact, s.BugReportStatus, s.IsBugReportSending));
     }
 
     [AvaloniaFact]

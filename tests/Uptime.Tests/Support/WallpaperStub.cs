@@ -4,13 +4,16 @@ namespace Uptime.Tests.Support;
 
 /// <summary>
 /// Starts the community backend stand-in (stubs/supabase_stub.py) once for the test run, on a
-/// free loopback port, and points UPTIME_SUPABASE_URL/UPTIME_SUPABASE_KEY at it.
+/// free loopback port, and points UPTIME_SUPABASE_URL/UPTIME_SUPABASE_KEY and UPTIME_BUG_REPORT_URL at it.
 /// </summary>
 public static class WallpaperStub
 {
     public const string Key = "test-key";
 
     private static readonly Lazy<string> Started = new(Start);
+
+    /// <summary>Where the stand-in keeps what it receives.</summary>
+    public static string DataFolder { get; } = Path.Combine(TestEnvironment.Root, "wallpaper-stub");
 
     /// <summary>The stand-in's base URL; starts it on first use.</summary>
     public static string Url => Started.Value;
@@ -20,6 +23,7 @@ public static class WallpaperStub
     {
         Environment.SetEnvironmentVariable("UPTIME_SUPABASE_URL", Url);
         Environment.SetEnvironmentVariable("UPTIME_SUPABASE_KEY", Key);
+        Environment.SetEnvironmentVariable("UPTIME_BUG_REPORT_URL", Url + "/api/bug-report");
     }
 
     private static string Start()
@@ -31,10 +35,9 @@ public static class WallpaperStub
         }
 
         var script = Path.Combine(dir?.FullName ?? throw new InvalidOperationException("stubs/ not found"), "stubs", "supabase_stub.py");
-        var data = Path.Combine(TestEnvironment.Root, "wallpaper-stub");
         var process = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { script, "--port", "0", "--key", Key, "--data", data },
+            ArgumentList = { script, "--port", "0", "--key", Key, "--data", DataFolder },
             RedirectStandardOutput = true,
             UseShellExecute = false,
         })!;
