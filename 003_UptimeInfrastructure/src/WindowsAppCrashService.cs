@@ -21,7 +21,7 @@ public sealed class WindowsAppCrashService : IAppCrashService
         try
         {
             var ms = Math.Max(1d, (DateTime.UtcNow - sinceLocal.ToUniversalTime()).TotalMilliseconds);
-            var query = $"*[System[(EventID=1000 or EventID=1002) and TimeCreated[timediff(@SystemTime) <= {(long)ms}]]]";
+            var query = $"*[System[((Provider[@Name='Application Error'] and EventID=1000) or (Provider[@Name='Application Hang'] and EventID=1002)) and TimeCreated[timediff(@SystemTime) <= {(long)ms}]]]";
             using var reader = new EventLogReader(
                 new EventLogQuery("Application", PathType.LogName, query)
                 {
