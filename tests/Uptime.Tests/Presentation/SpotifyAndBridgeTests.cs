@@ -18,13 +18,19 @@ public class SpotifyTests
         using var h = new AppHarness();
         var spotify = h.Build().Spotify!;
         Assert.Equal((false, "Nessuna riproduzione"), (spotify.HasTrack, spotify.Title));
+        // The position as the track first sets it: the one-second timer may tick before the asserts.
+        (string Text, double Value)? position = null;
+        spotify.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(spotify.PositionText)) position ??= (spotify.PositionText, spotify.ProgressValue);
+        };
 
         h.Media.Publish(new MediaTrackInfo(true, "Song", "Band", "Album", true, "Spotify.exe", TestImages.Png,
             TimeSpan.FromSeconds(75), TimeSpan.FromSeconds(3725), IsLooping: true));
         Dispatcher.UIThread.RunJobs();
 
         Assert.Equal((true, "Song", "Band", "Album", true, true), (spotify.HasTrack, spotify.Title, spotify.Artist, spotify.Album, spotify.IsPlaying, spotify.IsLooping));
-        Assert.Equal(("1:15", "62:05", 75d, 3725d), (spotify.PositionText, spotify.DurationText, spotify.ProgressValue, spotify.ProgressMax));
+        Assert.Equal(("1:15", 75d, "62:05", 3725d), (position?.Text, position?.Value, spotify.DurationText, spotify.ProgressMax));
         Assert.NotNull(spotify.CoverImage);
     }
 
