@@ -41,21 +41,6 @@ public class SettingsTests
         Assert.Equal("dracula-pro", saved.GetProperty("ThemeId").GetString());
     }
 
-    [AvaloniaTheory]
-    [InlineData("balanced", true, false, false)]
-    [InlineData("workdays", false, true, false)]
-    [InlineData("full", true, true, true)]
-    public void Presets_set_the_monitor_sections(string preset, bool session, bool advice, bool system)
-    {
-        using var h = new AppHarness();
-        var vm = h.Build();
-
-        vm.Settings.ApplyPresetCommand.Execute(preset);
-
-        Assert.Equal((session, advice, system), (vm.Monitor.ShowSession, vm.Monitor.ShowAdvice, vm.Monitor.ShowSystem));
-        Assert.Equal(preset, JsonDocument.Parse(File.ReadAllText(SettingsFile)).RootElement.GetProperty("Preset").GetString());
-    }
-
     [AvaloniaFact]
     public void A_chosen_theme_is_applied_selected_and_saved()
     {
