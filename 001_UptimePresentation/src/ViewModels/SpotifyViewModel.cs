@@ -201,9 +201,9 @@ public partial class SpotifyViewModel : ObservableObject, IDisposable
     private void OnLocalizerPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Refresh the "not playing" fallback when the language changes.
-        if (e.PropertyName == "Item[]")
+        if (e.PropertyName == "Item[]" && string.IsNullOrWhiteSpace(_media.CurrentTrack.Title))
         {
-            OnPropertyChanged(nameof(Title));
+            Title = L["NotPlayingFallback"];
         }
     }
 }

@@ -75,14 +75,17 @@ public class JoinedPartsTests
     public void A_language_change_gives_the_player_its_not_playing_title_anew()
     {
         AppHarness.ResetAppData();
-        var spotify = new SpotifyViewModel(new FakeMedia());
-        var raised = new List<string?>();
-        spotify.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        var idle = new SpotifyViewModel(new FakeMedia());
+        var media = new FakeMedia();
+        media.Publish(new MediaTrackInfo(true, "Song", "Band", "", true, "Spotify.exe", null));
+        var playing = new SpotifyViewModel(media);
 
         Localizer.Instance.Language = Localizer.RU;
-        Localizer.Instance.Language = Localizer.IT;
+        Assert.Equal(("Ничего не играет", "Song"), (idle.Title, playing.Title));
 
-        Assert.Equal(2, raised.Count(n => n == nameof(SpotifyViewModel.Title)));
-        spotify.Dispose();
+        Localizer.Instance.Language = Localizer.IT;
+        Assert.Equal("Nessuna riproduzione", idle.Title);
+        idle.Dispose();
+        playing.Dispose();
     }
 }
