@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Uptime.Core;
 using Uptime.Infrastructure;
 
@@ -20,6 +21,17 @@ public class InfrastructureTests
         Assert.Equal((2, 0), (snapshot.CheckCount, snapshot.DropCount));
         Assert.Empty(snapshot.RecentDrops);
         Assert.Equal(2, watchdog.GetSnapshot().CheckCount);
+    }
+
+    [Fact]
+    public void Keep_awake_finds_a_running_program_by_its_name_with_or_without_exe()
+    {
+        var keepAwake = new WindowsKeepAwakeService();
+        var own = Process.GetCurrentProcess().ProcessName;
+
+        Assert.True(keepAwake.IsProcessRunning(own));
+        Assert.True(keepAwake.IsProcessRunning($" {own}.exe "));
+        Assert.False(keepAwake.IsProcessRunning(".exe"));
     }
 }
 

@@ -86,7 +86,8 @@ public class OperationsTests
         Assert.Equal("Attivo per altri 30 min", ops.KeepAwakeStatusText);
 
         ops.IsKeepAwakeManual = false;
-        h.KeepAwake.RunningProcesses.Add("obs64.exe");
+        // The name goes to the service as typed; the service's own rule trims it.
+        h.KeepAwake.RunningProcesses.Add(" obs64.exe ");
         ops.KeepAwakeProcessName = " obs64.exe ";
         Assert.Equal(("Attivo finché gira obs64.exe", true), (ops.KeepAwakeStatusText, h.KeepAwake.IsActive));
         Assert.Equal(" obs64.exe ", h.Build(keepAppData: true).Settings.KeepAwakeProcessName);

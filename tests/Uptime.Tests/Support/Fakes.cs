@@ -117,9 +117,9 @@ public sealed class FakeMedia : ISpotifyMediaService
 public sealed class FakeKeepAwake : IKeepAwakeService
 {
     public bool IsActive { get; private set; }
-    public HashSet<string> RunningProcesses { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public HashSet<string> RunningProcesses { get; } = new();
     public void SetAwake(bool enabled, bool keepDisplayOn = true) => IsActive = enabled;
-    public bool IsProcessRunning(string processName) => RunningProcesses.Contains(processName.Trim());
+    public bool IsProcessRunning(string processName) => RunningProcesses.Contains(processName);
 }
 
 public sealed class FakePowerPlan : IPowerPlanService
