@@ -651,7 +651,7 @@ public partial class OperationsView : UserControl
             CommandParameter = parameter
         };
         button.Classes.Add(UiStrings.ChipClass());
-        // Adds the selected class while the bound Is…Selected property is true and removes it when
+        // Adds the selected class while the bound IsPowerPlan… property is true and removes it when
         // false. All three buttons share SetPowerPlanCommand and differ only by parameter.
         button.BindClass(UiStrings.SelectedClass(), new Binding(selectedPath), null!);
         Localize.SetContentKey(button, key);
