@@ -78,6 +78,8 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(data)))
+        # The server closes each connection; saying so keeps HttpClient from reusing it.
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(data)
 

@@ -200,7 +200,8 @@ public class SettingsTests
         var scroller = view.FindControl<ScrollViewer>("RootScrollViewer")!;
         var count = s.CommunityWallpapers.Count;
         scroller.Offset = new Avalonia.Vector(0, scroller.Extent.Height);
-        Dispatcher.UIThread.RunJobs();
+        // ScrollChanged comes with the next layout pass, which waits for the render timer unless run here.
+        window.UpdateLayout();
 
         Assert.Equal(count + Math.Min(18, loaded), s.CommunityWallpapers.Count);
         window.Close();

@@ -66,6 +66,9 @@ public class BridgeServerTests
         using var h = new AppHarness();
         var vm = h.Build(backend);
         var item = await backend.UploadWallpaperAsync(TestImages.Write("bridge.png"), "Bridge", "Windows Team", "1x1", "tag");
+        // The gallery's start-up load would clear the status after the apply: let it be done first.
+        await vm.Settings.RefreshCommunityWallpapersCommand.ExecuteAsync(null);
+        await AppHarness.Until(() => !vm.Settings.IsCommunityBusy);
         using var server = new LocalWallpaperBridgeServer(backend, vm.Settings);
         server.Start();
 
