@@ -44,7 +44,13 @@ public sealed class AppHarness : IDisposable
         System.Globalization.CultureInfo.CurrentUICulture = Localizer.Instance.Culture;
         Dispatcher.UIThread.RunJobs();
         foreach (var window in TestApp.OpenWindows.ToArray()) window.Close();
-        if (Directory.Exists(AppDataFolder)) Directory.Delete(AppDataFolder, true);
+        // The finalizer thread can log an unobserved task exception into the folder mid-delete
+        // ("Directory not empty"): try again.
+        for (var attempt = 1; Directory.Exists(AppDataFolder); attempt++)
+        {
+            try { Directory.Delete(AppDataFolder, true); }
+            catch (IOException) when (attempt < 5) { }
+        }
     }
 
     public MainViewModel Build(ICommunityWallpaperService? wallpapers = null, bool keepAppData = false)
