@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Uptime.Core;
+using Uptime.Presentation.Localization;
 using Uptime.Presentation.ViewModels;
 using System;
 using System.Linq;
@@ -222,14 +223,14 @@ public partial class IdleWidgetWindow : Window
             WindowState = WindowState.FullScreen;
             Shell.CornerRadius = new Avalonia.CornerRadius(0);
             Shell.BorderThickness = new Avalonia.Thickness(0);
-            ModeButton.Content = Localizer.Instance["Action.Widget.Windowed"];
+            Localize.SetContentKey(ModeButton, "Action.Widget.Windowed");
             return;
         }
 
         WindowState = WindowState.Normal;
         Shell.CornerRadius = new Avalonia.CornerRadius(16);
         Shell.BorderThickness = new Avalonia.Thickness(1);
-        ModeButton.Content = Localizer.Instance["Action.Widget.Fullscreen"];
+        Localize.SetContentKey(ModeButton, "Action.Widget.Fullscreen");
     }
 
     private void OnWindowPointerPressed(object? sender, PointerPressedEventArgs e)

@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Uptime.Core;
 using Uptime.Presentation.Views;
 using Uptime.Tests.Support;
 
@@ -81,6 +83,8 @@ public class MonitorTests
 
         h.Idle.Idle = TimeSpan.FromMinutes(30);
         await AppHarness.Until(() => AppHarness.IsOpen<IdleWidgetWindow>(vm.Monitor));
+        // The mode button names the other mode: the idle window opens full screen.
+        Assert.Equal(Localizer.Instance["Action.Widget.Windowed"], ModeButtonText());
 
         h.Idle.Idle = TimeSpan.FromSeconds(1);
         await AppHarness.Until(() => !AppHarness.IsOpen<IdleWidgetWindow>(vm.Monitor));
@@ -88,5 +92,11 @@ public class MonitorTests
         vm.OpenStandByMode();
         await AppHarness.Run(1500);
         Assert.True(AppHarness.IsOpen<IdleWidgetWindow>(vm.Monitor));
+        Assert.Equal(Localizer.Instance["Action.Widget.Fullscreen"], ModeButtonText());
+        Localizer.Instance.Language = Localizer.EN;
+        Assert.Equal(Localizer.Instance["Action.Widget.Fullscreen"], ModeButtonText());
     }
+
+    private static object? ModeButtonText() => TestApp.OpenWindows.OfType<IdleWidgetWindow>()
+        .Single(w => w.IsVisible).FindControl<Button>("ModeButton")!.Content;
 }
