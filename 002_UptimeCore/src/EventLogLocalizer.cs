@@ -177,7 +177,7 @@ public static partial class EventLogLocalizer
                     {
                         "it" => $"Timeout ({ms} ms) durante l'attesa della connessione del servizio '{svc}'.",
                         "ru" => $"Таймаут ({ms} мс) ожидания подключения службы '{svc}'.",
-                        _    => $"A timeout ({ms} ms) was reached while waiting for the service '{svc}' to connect. The service will not be restarted.",
+                        _    => $"A timeout ({ms} ms) was reached while waiting for the service '{svc}' to connect.",
                     };
                 }
                 break;

@@ -11,6 +11,7 @@ public static class StabilityAnalyzer
     private const string KernelGeneralProvider = "Microsoft-Windows-Kernel-General";
     private const string KernelPowerProvider = "Microsoft-Windows-Kernel-Power";
     private const string EventLogProvider = "EventLog";
+    private const string User32Provider = "User32";
 
     private static bool Matches(LogEvent e, int id, string provider)
         => e.Id == id && string.Equals(e.Provider, provider, StringComparison.OrdinalIgnoreCase);
@@ -33,7 +34,7 @@ public static class StabilityAnalyzer
         var cleanSignals = evs
             .Where(e => Matches(e, 13, KernelGeneralProvider) ||
                         Matches(e, 6006, EventLogProvider) ||
-                        Matches(e, 1074, KernelPowerProvider))
+                        Matches(e, 1074, User32Provider))
             .Select(e => e.Time)
             .ToList();
 
