@@ -121,7 +121,7 @@ public sealed class WindowsEventLogService : IEventLogService, ISystemIncidentLo
                     });
 
                 var n = 0;
-                for (var ev = reader.ReadEvent(); ev is not null && n < maxPerChannel; ev = reader.ReadEvent())
+                for (EventRecord? ev; n < maxPerChannel && (ev = reader.ReadEvent()) is not null;)
                 {
                     using (ev)
                     {

@@ -224,8 +224,12 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
                 return;
             }
 
-            // Reuse the cached artwork on forced refreshes.
-            byte[]? thumbnailBytes = CurrentTrack.ThumbnailBytes;
+            // Reuse the cached artwork while the title and artist stay the same; a new track starts
+            // with none.
+            byte[]? thumbnailBytes = CurrentTrack.Title == (props.Title ?? string.Empty) &&
+                                     CurrentTrack.Artist == (props.Artist ?? string.Empty)
+                ? CurrentTrack.ThumbnailBytes
+                : null;
             // Timeline events pass forceThumbnail, so the artwork is not re-read on every position
             // tick. It is still read when nothing is cached yet.
             if (!forceThumbnail || thumbnailBytes is null)
@@ -336,9 +340,9 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
                     currentPosition += drift;
             }
 
-            // Without a timeline, one hour is the upper bound for the seek target. The lower bound
-            // is always 0, so seeking -45 s from 30 s lands at 0.
-            var duration = timeline?.EndTime ?? TimeSpan.FromHours(1);
+            // Without a timeline or its end time, one hour is the upper bound for the seek target.
+            // The lower bound is always 0, so seeking -45 s from 30 s lands at 0.
+            var duration = timeline?.EndTime > TimeSpan.Zero ? timeline.EndTime : TimeSpan.FromHours(1);
 
             var targetSeconds = Math.Clamp(
                 currentPosition.TotalSeconds + seconds,
