@@ -15,6 +15,9 @@ namespace Uptime.Presentation.Services;
 public sealed class LocalWallpaperBridgeServer : IDisposable
 {
     private const string Prefix = "http://127.0.0.1:47621/";
+    // The community website (Settings → Open the website) is the only page a browser lets read the
+    // answers, so no other site can read the saved delete tokens.
+    private const string WebsiteOrigin = "https://wallpapers.example";
 
     private readonly HttpListener _listener = new();
     private readonly CancellationTokenSource _cts = new();
@@ -123,8 +126,9 @@ public sealed class LocalWallpaperBridgeServer : IDisposable
 
                 Dispatcher.UIThread.Post(() =>
                 {
-                    _settings.SetCustomBackground(localPath);
-                    _settings.CommunityStatus = Localizer.Instance.Format("Community_AppliedBy", item.Author);
+                    _settings.CommunityStatus = _settings.SetCustomBackground(localPath)
+                        ? Localizer.Instance.Format("Community_AppliedBy", item.Author)
+                        : Localizer.Instance.Format(LangKeys.CommunityFailedFormat, item.Title);
                 });
 
                 var okBytes = Encoding.UTF8.GetBytes("{\"ok\":true}");
@@ -147,7 +151,7 @@ public sealed class LocalWallpaperBridgeServer : IDisposable
 
     private static void SetCorsHeaders(HttpListenerResponse resp)
     {
-        resp.Headers["Access-Control-Allow-Origin"]  = "*";
+        resp.Headers["Access-Control-Allow-Origin"]  = WebsiteOrigin;
         resp.Headers["Access-Control-Allow-Methods"] = "POST, OPTIONS";
         resp.Headers["Access-Control-Allow-Headers"] = "Content-Type";
         resp.Headers["Access-Control-Max-Age"]       = "86400";

@@ -72,8 +72,11 @@ public class BridgeServerTests
         using var server = new LocalWallpaperBridgeServer(backend, vm.Settings);
         server.Start();
 
-        var tokens = JsonSerializer.Deserialize<Dictionary<string, string>>(await Http.GetStringAsync("http://127.0.0.1:47621/tokens"))!;
+        using var tokensResponse = await Http.GetAsync("http://127.0.0.1:47621/tokens");
+        var tokens = JsonSerializer.Deserialize<Dictionary<string, string>>(await tokensResponse.Content.ReadAsStringAsync())!;
         Assert.Equal(SupabaseWallpaperService.GetSavedDeleteTokens()[item.Id], tokens[item.Id]);
+        // Browsers let only the community website read them.
+        Assert.Equal("https://wallpapers.example", Assert.Single(tokensResponse.Headers.GetValues("Access-Control-Allow-Origin")));
 
         async Task<HttpStatusCode> Apply(string imageUrl)
         {
