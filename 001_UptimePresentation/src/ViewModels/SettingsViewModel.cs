@@ -278,7 +278,10 @@ public partial class SettingsViewModel : ObservableObject
         SaveSettings();
     }
 
-    public void SetCustomBackground(string sourcePath)
+    /// <summary>
+    /// Logs its own failures and does not throw; false says the copy or decode failed.
+    /// </summary>
+    public bool SetCustomBackground(string sourcePath)
     {
         try
         {
@@ -292,10 +295,10 @@ public partial class SettingsViewModel : ObservableObject
                 ext = ".img";
             }
             var destination = Path.Combine(workDir, "custom-background" + ext);
+            // Decode before copying or touching any property, so a failure leaves the previous
+            // file, path and preview in place.
+            var newPreview = LoadPreviewBitmap(sourcePath);
             File.Copy(sourcePath, destination, overwrite: true);
-            // Decode before touching any property, so a failure leaves the previous path and
-            // preview in place.
-            var newPreview = LoadPreviewBitmap(destination);
             var oldPreview = CustomBackgroundImage;
             CustomBackgroundPath = destination;
             CustomBackgroundImage = newPreview;
@@ -304,10 +307,12 @@ public partial class SettingsViewModel : ObservableObject
             oldPreview?.Dispose();
             OnPropertyChanged(nameof(HasCustomBackgroundImage));
             SaveSettings();
+            return true;
         }
         catch (Exception exception)
         {
             Log.Write(nameof(SettingsViewModel), "Failed to copy custom background image.", exception);
+            return false;
         }
     }
 
@@ -397,9 +402,24 @@ public partial class SettingsViewModel : ObservableObject
 
     public void ClearCustomBackground()
     {
+        var oldPreview = CustomBackgroundImage;
         CustomBackgroundPath = null;
         CustomBackgroundImage = null;
+        oldPreview?.Dispose();
         OnPropertyChanged(nameof(HasCustomBackgroundImage));
+        try
+        {
+            // The copies go too, or the start-up fallback would bring the cleared background back.
+            var workDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UptimePaths.Folder);
+            foreach (var copy in Directory.GetFiles(workDir, "custom-background.*"))
+            {
+                File.Delete(copy);
+            }
+        }
+        catch (Exception exception)
+        {
+            Log.Write(nameof(SettingsViewModel), "Failed to delete custom background image.", exception);
+        }
         SaveSettings();
     }
 
@@ -611,10 +631,11 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             var tempPath = await _communityWallpaperService.DownloadWallpaperToTempAsync(card.Item, false);
-            // SetCustomBackground logs its own failures and does not throw, so the applied status
-            // follows whenever the download succeeded.
-            SetCustomBackground(tempPath);
-            CommunityStatus = L.Format(LangKeys.CommunityApplied, card.Author);
+            // SetCustomBackground logs its own failures and does not throw, so its result picks the
+            // status.
+            CommunityStatus = SetCustomBackground(tempPath)
+                ? L.Format(LangKeys.CommunityApplied, card.Author)
+                : L.Format(LangKeys.CommunityFailedFormat, card.Title);
         }
         catch (Exception exception)
         {

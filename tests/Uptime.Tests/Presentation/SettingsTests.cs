@@ -75,6 +75,7 @@ public class SettingsTests
         restarted.ClearCustomBackground();
         Assert.False(restarted.HasCustomBackgroundImage);
         Assert.Null(restarted.CustomBackgroundPath);
+        Assert.Null(h.Build(keepAppData: true).Settings.CustomBackgroundPath);
     }
 
     [AvaloniaFact]
