@@ -227,12 +227,12 @@ public partial class StabilityViewModel : ObservableObject
         var loc = Localizer.Instance;
         var culture = loc.Culture;
 
-        ScoreText = r.ScorePercent is { } pct ? $"{Math.Round(pct):F2}%" : L10n.StUnknown;
+        ScoreText = r.ScorePercent is { } pct ? $"{pct:F2}%" : L10n.StUnknown;
         (ConfidenceText, ConfidenceBrush) = r.Confidence switch
         {
-            DataConfidence.InsufficientData => (loc[L10n.StConfidenceInsufficient], GreenBrush),
+            DataConfidence.InsufficientData => (loc[L10n.StConfidenceInsufficient], NeutralBrush),
             DataConfidence.LimitedSample    => (loc[L10n.StConfidenceFair], AlertBrush),
-            _                               => (loc[L10n.StConfidenceFull], NeutralBrush),
+            _                               => (loc[L10n.StConfidenceFull], GreenBrush),
         };
         // Only Clean and Unexpected sessions count here, so Unknown and ongoing ones are left
         // out. With 18 clean and 2 unexpected, the format gets 18 and 20.

@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
 using Uptime.Core;
 using Uptime.Presentation.ViewModels;
 using Uptime.Tests.Support;
@@ -39,6 +40,7 @@ public class StabilityTests
         Assert.False(s.HasError);
         Assert.Equal("50,00%", s.ScoreText);
         Assert.Equal("Dati insufficienti", s.ConfidenceText);
+        Assert.Equal(Color.Parse(L10n.StNeutralHex), ((ISolidColorBrush)s.ConfidenceBrush).Color);
         Assert.Equal("1 di 2 sessioni sono terminate in modo pulito.", s.SummaryText);
         Assert.Equal("1 g 23 h", s.LongestText);
         Assert.Equal(new[] { "In corso", "Arresto imprevisto", "Spegnimento pulito" }, s.Sessions.Select(r => r.OutcomeText));
@@ -56,6 +58,25 @@ public class StabilityTests
         Assert.Equal(new[] { "", "Modulo: tool.dll" }, s.AppCrashes.Select(a => a.ModuleText));
         Assert.Equal(3, s.Segments.Count);
         Assert.Equal("Oggi", s.RightLabelText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_fractional_score_keeps_its_decimals_and_full_confidence_is_green()
+    {
+        using var h = new AppHarness();
+        // Twelve judged sessions, eleven clean: 91.67 %, enough for full confidence.
+        for (var day = 13; day > 0; day--)
+        {
+            h.EventLog.Events.Add(new LogEvent(Now.AddDays(-day), 12, General));
+            if (day > 2) h.EventLog.Events.Add(new LogEvent(Now.AddDays(-day + 1).AddHours(-1), 13, General));
+        }
+        h.EventLog.Events.Add(new LogEvent(Now.AddDays(-1), 6008, "EventLog"));
+        var s = h.Build().Stability;
+
+        await s.LoadAsync();
+
+        Assert.Equal("91,67%", s.ScoreText);
+        Assert.Equal(Color.Parse(L10n.StGreenHex), ((ISolidColorBrush)s.ConfidenceBrush).Color);
     }
 
     [AvaloniaFact]
