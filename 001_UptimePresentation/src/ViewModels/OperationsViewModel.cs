@@ -306,11 +306,12 @@ public partial class OperationsViewModel : ObservableObject
         if (!int.TryParse(minutes, out var mins) || mins <= 0) return;
         RunSafe(() =>
         {
-            // Cancel any running timer first, so a new preset replaces it rather than stacking.
-            if (_timerEnd != null) _power.CancelShutdownTimer();
+            // Cancel any running timer first, so a new preset replaces it rather than stacking; its
+            // end time goes with it.
+            if (_timerEnd != null) { _power.CancelShutdownTimer(); _timerEnd = null; }
             _power.StartShutdownTimer(mins, L["timer.label"]);
-            // Set only after the start call returns. If RunSafe catches a failed start, no new end
-            // time is recorded.
+            // Set only after the start call returns. If RunSafe catches a failed start, no end time
+            // is recorded.
             _timerEnd = DateTime.Now.AddMinutes(mins);
         });
         UpdateTimerDisplay();
