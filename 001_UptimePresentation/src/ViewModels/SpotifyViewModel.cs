@@ -111,7 +111,8 @@ public partial class SpotifyViewModel : ObservableObject, IDisposable
             _positionTimer.Stop();
         }
 
-        // Cover art
+        // Cover art; the old cover is disposed once the new one is set.
+        var oldCover = CoverImage;
         var bytes = info.ThumbnailBytes;
         if (bytes is { Length: > 0 })
         {
@@ -130,6 +131,7 @@ public partial class SpotifyViewModel : ObservableObject, IDisposable
         {
             CoverImage = null;
         }
+        oldCover?.Dispose();
     }
 
     private static string Format(TimeSpan t)
@@ -195,6 +197,7 @@ public partial class SpotifyViewModel : ObservableObject, IDisposable
         _positionTimer.Stop();
         _positionTimer.Tick -= OnPositionTimerTick_PositionTimerTick;
         _media.TrackChanged -= OnTrackChanged_TrackChanged;
+        Localizer.Instance.PropertyChanged -= OnLocalizerPropertyChanged;
         CoverImage?.Dispose();
     }
 
