@@ -3,6 +3,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Uptime.Core;
 
 namespace Uptime.Presentation.Localization;
@@ -102,6 +103,8 @@ public sealed class Localize
             control.SetValue(AppliedProperty, true);
             control.AttachedToVisualTree += OnAttachedToVisualTree;
             control.DetachedFromVisualTree += OnDetachedFromVisualTree;
+            // A control already in the tree gets no attach event, so it joins the live set now.
+            if (control.GetVisualRoot() is not null) LiveControls.Add(control);
         }
 
         // Apply at once so a key set or changed at runtime shows without waiting for a language
