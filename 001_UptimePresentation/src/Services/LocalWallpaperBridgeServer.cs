@@ -124,15 +124,17 @@ public sealed class LocalWallpaperBridgeServer : IDisposable
                 var localPath = await _wallpaperService.DownloadWallpaperToTempAsync(
                     item, countDownload: false, _cts.Token);
 
-                Dispatcher.UIThread.Post(() =>
+                var applied = await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    _settings.CommunityStatus = _settings.SetCustomBackground(localPath)
+                    var ok = _settings.SetCustomBackground(localPath);
+                    _settings.CommunityStatus = ok
                         ? Localizer.Instance.Format("Community_AppliedBy", item.Author)
                         : Localizer.Instance.Format(LangKeys.CommunityFailedFormat, item.Title);
+                    return ok;
                 });
 
-                var okBytes = Encoding.UTF8.GetBytes("{\"ok\":true}");
-                response.StatusCode = 200;
+                var okBytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { ok = applied }));
+                response.StatusCode = applied ? 200 : 500;
                 response.ContentType = "application/json";
                 await response.OutputStream.WriteAsync(okBytes);
                 response.Close();

@@ -89,6 +89,13 @@ public class BridgeServerTests
         await AppHarness.Until(() => vm.Settings.HasCustomBackgroundImage);
         Assert.Equal("Applicato lo sfondo di Windows Team", vm.Settings.CommunityStatus);
 
+        // An image that does not decode is answered as a failure, not as applied.
+        var broken = Path.Combine(TestEnvironment.Root, "broken.png");
+        File.WriteAllText(broken, "not an image");
+        var brokenItem = await backend.UploadWallpaperAsync(broken, "Broken", "Windows Team", "1x1", "tag");
+        Assert.Equal(HttpStatusCode.InternalServerError, await Apply(brokenItem.ImageUrl));
+        Assert.Equal("Errore della galleria: Community Wallpaper", vm.Settings.CommunityStatus);
+
         Assert.Equal(HttpStatusCode.BadRequest, await Apply("file:///etc/passwd"));
         Assert.Equal(HttpStatusCode.BadRequest, await Apply("not a url"));
         using var unknown = await Http.GetAsync("http://127.0.0.1:47621/other");
