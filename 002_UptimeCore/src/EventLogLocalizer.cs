@@ -143,7 +143,7 @@ public static partial class EventLogLocalizer
             {
                 // Patterns are tried in a fixed order and the first success wins. Singleline lets
                 // the reason group span a multi-line message.
-                var m = EvFrStart().Match(raw);
+                var m = EvEnStart().Match(raw);
                 if (!m.Success) m = EvItStart().Match(raw);
                 if (!m.Success) m = EvRuStart().Match(raw);
                 if (m.Success)
@@ -164,7 +164,7 @@ public static partial class EventLogLocalizer
             {
                 // Only English, Italian and Russian wordings are recognised; anything else returns
                 // null.
-                var m = Ev9North7009().Match(raw);
+                var m = EvEnStop7009().Match(raw);
                 if (!m.Success) m = EvItStop7009().Match(raw);
                 if (!m.Success) m = EvRuStop7009().Match(raw);
                 if (m.Success)
@@ -186,7 +186,7 @@ public static partial class EventLogLocalizer
             {
                 // There is no Russian pattern here, so Russian-language 7023 messages fall back to
                 // their raw text.
-                var m = EvFrEndErr().Match(raw);
+                var m = EvEnEndErr().Match(raw);
                 if (!m.Success) m = EvItEndErr().Match(raw);
                 if (m.Success)
                 {
@@ -205,7 +205,7 @@ public static partial class EventLogLocalizer
             // "unexpectedly" is ignored.
             case 7031 or 7034:
             {
-                var m = EvFrCrash().Match(raw);
+                var m = EvEnCrash().Match(raw);
                 if (!m.Success) m = EvItCrash().Match(raw);
                 if (m.Success)
                 {
@@ -223,7 +223,7 @@ public static partial class EventLogLocalizer
             {
                 // The lazy svc group stops at the first " service depends on the ", so dep takes
                 // the rest up to "which failed".
-                var m = EvFrDepFail().Match(raw);
+                var m = EvEnDepFail().Match(raw);
                 if (!m.Success) m = EvItDepFail().Match(raw);
                 if (m.Success)
                 {
@@ -281,7 +281,7 @@ public static partial class EventLogLocalizer
 
     // ---- Pre-compiled regexes for the Windows service messages ---------
     [GeneratedRegex(@"^The (?<svc>.+?) service failed to start due to the following error:\s*(?<reason>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex EvFrStart();
+    private static partial Regex EvEnStart();
 
     [GeneratedRegex(@"^Il servizio (?<svc>.+?) non è riuscito ad avviarsi a causa del seguente errore:\s*(?<reason>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex EvItStart();
@@ -295,7 +295,7 @@ public static partial class EventLogLocalizer
     /// and svc "Foo".
     /// </summary>
     [GeneratedRegex(@"^A timeout was reached \((?<ms>\d+) milliseconds\) while waiting for the (?<svc>.+?) service to connect\.?$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex Ev9North7009();
+    private static partial Regex EvEnStop7009();
 
     [GeneratedRegex(@"^Timeout \((?<ms>\d+) millisecondi\) durante l'attesa della connessione del servizio (?<svc>.+?)\.?$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex EvItStop7009();
@@ -304,7 +304,7 @@ public static partial class EventLogLocalizer
     private static partial Regex EvRuStop7009();
 
     [GeneratedRegex(@"^The (?<svc>.+?) service terminated with the following error:\s*(?<reason>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex EvFrEndErr();
+    private static partial Regex EvEnEndErr();
 
     [GeneratedRegex(@"^Il servizio (?<svc>.+?) è terminato con il seguente errore:\s*(?<reason>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex EvItEndErr();
@@ -313,13 +313,13 @@ public static partial class EventLogLocalizer
     /// There is no end anchor, so the message only has to start with this text.
     /// </summary>
     [GeneratedRegex(@"^The (?<svc>.+?) service terminated unexpectedly", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex EvFrCrash();
+    private static partial Regex EvEnCrash();
 
     [GeneratedRegex(@"^Il servizio (?<svc>.+?) è terminato in modo imprevisto", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex EvItCrash();
 
     [GeneratedRegex(@"^The (?<svc>.+?) service depends on the (?<dep>.+?) service which failed to start because of the following error:\s*(?<reason>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex EvFrDepFail();
+    private static partial Regex EvEnDepFail();
 
     [GeneratedRegex(@"^Il servizio (?<svc>.+?) dipende dal servizio (?<dep>.+?) che non è riuscito ad avviarsi a causa del seguente errore:\s*(?<reason>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex EvItDepFail();
