@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Globalization;
-using App.GeneratedRegexes;
 
 namespace Uptime.Core;
 
@@ -27,7 +26,7 @@ public sealed class Localizer : INotifyPropertyChanged
     public event EventHandler? LanguageChanged;
 
     /// <summary>Returns the list of supported language codes.</summary>
-    public IReadOnlyCollection<string> Languages => CodeTables.NestedMappings.Keys.ToArray();
+    public IReadOnlyCollection<string> Languages => StringTable.ByLanguage.Keys.ToArray();
 
     /// <summary>
     /// The starting language is applied to the current thread's culture as soon as Instance is
@@ -48,7 +47,7 @@ public sealed class Localizer : INotifyPropertyChanged
         set
         {
             // Unknown codes and the current language are ignored without raising any event.
-            if (!CodeTables.NestedMappings.ContainsKey(value) || value == _language) return;
+            if (!StringTable.ByLanguage.ContainsKey(value) || value == _language) return;
             _language = value;
             var c = Culture;
             CultureInfo.CurrentCulture = c;
@@ -71,8 +70,8 @@ public sealed class Localizer : INotifyPropertyChanged
         {
             // The current language is tried first, then English, then «key» is returned so missing
             // strings show up on screen.
-            if (!CodeTables.NestedMappings[_language].TryGetValue(key, out var v) &&
-                !CodeTables.NestedMappings["en"].TryGetValue(key, out v))
+            if (!StringTable.ByLanguage[_language].TryGetValue(key, out var v) &&
+                !StringTable.ByLanguage["en"].TryGetValue(key, out v))
                 return $"«{key}»";
             // Upper-casing uses the language's culture rules.
             return key.StartsWith("caps.", StringComparison.Ordinal) ? v.ToUpper(Culture) : v;
@@ -94,7 +93,7 @@ public sealed class Localizer : INotifyPropertyChanged
 
     public void ToggleNext()
     {
-        var keys = CodeTables.NestedMappings.Keys.ToList();
+        var keys = StringTable.ByLanguage.Keys.ToList();
         // The index wraps past the last language, and a current language absent from the table
         // gives index 0.
         Language = keys[(keys.IndexOf(_language) + 1) % keys.Count];

@@ -1,4 +1,3 @@
-using App.GeneratedRegexes;
 using Uptime.Core;
 
 namespace Uptime.Tests.Core;
@@ -11,8 +10,8 @@ public class LocalizerTests
     public void Lookup_falls_back_to_english_then_shows_the_key_and_upper_cases_caps_keys()
     {
         // Rows only for this test: one key that only English has, one caps. key.
-        CodeTables.NestedMappings["en"]["test.englishOnly"] = "English only";
-        CodeTables.NestedMappings["it"]["caps.test"] = "perché sì";
+        StringTable.ByLanguage["en"]["test.englishOnly"] = "English only";
+        StringTable.ByLanguage["it"]["caps.test"] = "perché sì";
         try
         {
             L.Language = Localizer.IT;
@@ -24,8 +23,8 @@ public class LocalizerTests
         }
         finally
         {
-            CodeTables.NestedMappings["en"].Remove("test.englishOnly");
-            CodeTables.NestedMappings["it"].Remove("caps.test");
+            StringTable.ByLanguage["en"].Remove("test.englishOnly");
+            StringTable.ByLanguage["it"].Remove("caps.test");
         }
     }
 

@@ -1,11 +1,11 @@
-namespace App.GeneratedRegexes;
+namespace Uptime.Core;
 
 /// <summary>
-/// The string table behind <see cref="Uptime.Core.Localizer"/>: language code, then key, then
+/// The string table behind <see cref="Localizer"/>: language code, then key, then
 /// text. Each row gives one key's Italian, English and Russian text; "it" comes first because it
 /// is the starting language, and the order here is the order ToggleNext walks.
 /// </summary>
-public static class CodeTables
+public static class StringTable
 {
     private static readonly (string Key, string It, string En, string Ru)[] Rows =
     [
@@ -241,7 +241,7 @@ public static class CodeTables
         ("Community_AppliedBy", "Applicato lo sfondo di {0}", "Applied the wallpaper by {0}", "Применены обои от {0}"),
     ];
 
-    public static IReadOnlyDictionary<string, Dictionary<string, string>> NestedMappings { get; } = Build();
+    public static IReadOnlyDictionary<string, Dictionary<string, string>> ByLanguage { get; } = Build();
 
     private static Dictionary<string, Dictionary<string, string>> Build()
     {
