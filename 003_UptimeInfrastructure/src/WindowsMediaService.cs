@@ -74,7 +74,7 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
     /// <summary>
     /// Matches by a case-insensitive substring of the app id. A null or blank id never matches.
     /// </summary>
-    private static bool IsWinampSession(GlobalSystemMediaTransportControlsSession? session)
+    private static bool IsSpotifySession(GlobalSystemMediaTransportControlsSession? session)
     {
         if (session is null)
             return false;
@@ -83,7 +83,7 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
         if (string.IsNullOrWhiteSpace(appId))
             return false;
 
-        return appId.Contains(WinampMediaDetector.WinampNeedle, StringComparison.OrdinalIgnoreCase);
+        return appId.Contains(SpotifyMediaDetector.SpotifyNeedle, StringComparison.OrdinalIgnoreCase);
     }
 
     private async Task RefreshAsync()
@@ -97,28 +97,28 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
         try
         {
             var sessions = _manager.GetSessions()
-                .Where(IsWinampSession)
+                .Where(IsSpotifySession)
                 .ToList();
 
             // Prefers a matching session that is playing, then any matching session.
-            var playingWinamp = sessions.FirstOrDefault(s =>
+            var playingSpotify = sessions.FirstOrDefault(s =>
             {
                 var info = s.GetPlaybackInfo();
                 return info?.PlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing;
             }) ?? sessions.FirstOrDefault();
 
             // Fall back to the current session when it matches.
-            if (playingWinamp is null)
+            if (playingSpotify is null)
             {
                 // Reached only when no session in the list matched.
                 var current = _manager.GetCurrentSession();
-                if (IsWinampSession(current))
-                    playingWinamp = current;
+                if (IsSpotifySession(current))
+                    playingSpotify = current;
             }
 
             // Handlers are swapped only when the session object changes. The old session is
             // unhooked first so events are never handled twice or from a stale session.
-            if (!ReferenceEquals(_session, playingWinamp))
+            if (!ReferenceEquals(_session, playingSpotify))
             {
                 if (_session is not null)
                 {
@@ -127,7 +127,7 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
                     _session.TimelinePropertiesChanged -= OnTimelinePropertiesChanged;
                 }
 
-                _session = playingWinamp;
+                _session = playingSpotify;
 
                 if (_session is not null)
                 {
@@ -171,7 +171,7 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
     {
         // The session is re-checked because it may no longer match. In that case an empty track is
         // published.
-        if (_session is null || !IsWinampSession(_session))
+        if (_session is null || !IsSpotifySession(_session))
         {
             var emptyTrack = new MediaTrackInfo(
                 false, string.Empty, string.Empty, string.Empty, false, string.Empty, null, default, default, false);
