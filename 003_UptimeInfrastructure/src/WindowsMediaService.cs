@@ -165,9 +165,9 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
     private void OnTimelinePropertiesChanged(
         GlobalSystemMediaTransportControlsSession sender,
         TimelinePropertiesChangedEventArgs args) =>
-        _ = UpdateTrackAsync(forceThumbnail: true);
+        _ = UpdateTrackAsync(reuseThumbnail: true);
 
-    private async Task UpdateTrackAsync(bool forceThumbnail = false)
+    private async Task UpdateTrackAsync(bool reuseThumbnail = false)
     {
         // The session is re-checked because it may no longer match. In that case an empty track is
         // published.
@@ -230,9 +230,9 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
                                      CurrentTrack.Artist == (props.Artist ?? string.Empty)
                 ? CurrentTrack.ThumbnailBytes
                 : null;
-            // Timeline events pass forceThumbnail, so the artwork is not re-read on every position
+            // Timeline events pass reuseThumbnail, so the artwork is not re-read on every position
             // tick. It is still read when nothing is cached yet.
-            if (!forceThumbnail || thumbnailBytes is null)
+            if (!reuseThumbnail || thumbnailBytes is null)
             {
                 if (props.Thumbnail is not null)
                 {
@@ -350,12 +350,12 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
                 Math.Max(0, duration.TotalSeconds));
             // The position API takes 100 ns ticks, 10,000,000 per second, so 12.5 s becomes
             // 125,000,000.
-            var ticks = (long)(targetSeconds * 10_000_000);
+            var ticks = (long)(targetSeconds * TimeSpan.TicksPerSecond);
 
             await _session.TryChangePlaybackPositionAsync(ticks);
 
             // Refresh UI immediately so seek feels responsive.
-            await UpdateTrackAsync(forceThumbnail: true);
+            await UpdateTrackAsync(reuseThumbnail: true);
         }
         catch
         {
@@ -380,7 +380,7 @@ public sealed class WindowsMediaService : ISpotifyMediaService, IDisposable
             _ = await _session.TryChangeAutoRepeatModeAsync(nextMode);
 
             // Force an immediate track update so the loop indicator is responsive.
-            await UpdateTrackAsync(forceThumbnail: true);
+            await UpdateTrackAsync(reuseThumbnail: true);
         }
         catch
         {
