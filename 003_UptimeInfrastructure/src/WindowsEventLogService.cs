@@ -57,7 +57,7 @@ public sealed class WindowsEventLogService : IEventLogService, ISystemIncidentLo
                     message = "";
                 }
 
-                list.Add(new SystemEventLogItem(time.Value.ToLocalTime(), ev.Id, level!, provider, message));
+                list.Add(new SystemEventLogItem(time.Value.ToLocalTime(), ev.Id, level, provider, message));
             }
         }
         catch
@@ -84,16 +84,16 @@ public sealed class WindowsEventLogService : IEventLogService, ISystemIncidentLo
                     continue;
                 }
 
-                long? secs = null;
+                long? bugcheckCode = null;
                 if (ev.Id == 41 && ev.Properties.Count > 0)
                 {
                     if (ev.Properties[0]?.Value is { } v && long.TryParse(v.ToString(), out var value))
                     {
-                        secs = value;
+                        bugcheckCode = value;
                     }
                 }
 
-                list.Add(new LogEvent(t, ev.Id, ev.ProviderName ?? "", secs));
+                list.Add(new LogEvent(t, ev.Id, ev.ProviderName ?? "", bugcheckCode));
             }
         }
 
