@@ -13,7 +13,7 @@ public sealed class WindowsWorkspaceRestoreService : IWorkspaceRestoreService
         "Ixleren Cloud",
         "workspace-restore.json");
 
-    private static readonly HashSet<string> excludedFragments = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> excludedProcessNames = new(StringComparer.OrdinalIgnoreCase)
     {
         "Ixleren Cloud",
         "ShellExperienceHost",
@@ -48,7 +48,7 @@ public sealed class WindowsWorkspaceRestoreService : IWorkspaceRestoreService
                 }
 
                 // Matches the whole process name, case-insensitively, not part of it.
-                if (excludedFragments.Contains(process.ProcessName))
+                if (excludedProcessNames.Contains(process.ProcessName))
                 {
                     continue;
                 }
@@ -93,8 +93,7 @@ public sealed class WindowsWorkspaceRestoreService : IWorkspaceRestoreService
         {
             Directory.CreateDirectory(Path.GetDirectoryName(workspaceSnapshotPath)!);
             var snapshot = new WorkspaceSnapshot(appPaths.ToList(), folderPaths);
-            var json = JsonSerializer.Serialize(snapshot);
-            File.WriteAllText(workspaceSnapshotPath, json);
+            File.WriteAllText(workspaceSnapshotPath, JsonSerializer.Serialize(snapshot));
 
             var processPath = Environment.ProcessPath;
             if (!string.IsNullOrWhiteSpace(processPath))
