@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using Uptime.Core;
 using Uptime.Presentation.ViewModels;
 
@@ -37,7 +36,7 @@ public partial class OperationsView : UserControl
 
     private static class TemplateFactory
     {
-        public static Control BuildPrimaryActionRow()
+        public static Control BuildBatteryRow()
         {
             var title = new TextBlock
             {
@@ -71,7 +70,7 @@ public partial class OperationsView : UserControl
 
             var button = new Border
             {
-                Background = new ImmutableSolidColorBrush(0xFF1D222A),
+                Background = BadgeBackground,
                 CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(8, 3, 8, 3),
                 VerticalAlignment = VerticalAlignment.Center,

@@ -65,9 +65,9 @@ public partial class OperationsView : UserControl
         Grid.SetColumn(column, 0);
 
         column.Children.Add(Keyed(UiStrings.SectionTitleClass(), UiStrings.ActionsHeaderKey()));
-        column.Children.Add(ActionCard(UiStrings.ActionOneTitleKey(), UiStrings.ActionOneDescriptionKey(), UiStrings.ActionOneButtonKey(), "RequestRestartCommand"));
-        column.Children.Add(ActionCard(UiStrings.ActionTwoTitleKey(), UiStrings.ActionTwoDescriptionKey(), UiStrings.ActionTwoButtonKey(), "RequestShutdownCommand"));
-        column.Children.Add(ActionCard(UiStrings.ActionThreeTitleKey(), UiStrings.ActionThreeDescriptionKey(), UiStrings.ActionThreeButtonKey(), "RequestUefiCommand"));
+        column.Children.Add(ActionCard(UiStrings.RestartTitleKey(), UiStrings.RestartDescriptionKey(), UiStrings.RestartButtonKey(), "RequestRestartCommand"));
+        column.Children.Add(ActionCard(UiStrings.ShutdownTitleKey(), UiStrings.ShutdownDescriptionKey(), UiStrings.ShutdownButtonKey(), "RequestShutdownCommand"));
+        column.Children.Add(ActionCard(UiStrings.UefiTitleKey(), UiStrings.UefiDescriptionKey(), UiStrings.UefiButtonKey(), "RequestUefiCommand"));
 
         var presets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         // All three buttons share StartTimerCommand, and only the CommandParameter tells them
@@ -109,28 +109,28 @@ public partial class OperationsView : UserControl
         rulerFooter.Margin = new Thickness(0, 6, 0, 0);
         column.Children.Add(rulerFooter);
 
-        column.Children.Add(SectionTitle(UiStrings.SessionHeaderKey()));
-        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildSessionContent()));
+        column.Children.Add(SectionTitle(UiStrings.KeepAwakeStateHeaderKey()));
+        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildKeepAwakeStateContent()));
 
-        column.Children.Add(SectionTitle(UiStrings.TimerHeaderKey()));
-        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildTimerContent()));
+        column.Children.Add(SectionTitle(UiStrings.KeepAwakeHeaderKey()));
+        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildKeepAwakeContent()));
 
         return column;
     }
 
-    private static Control BuildSessionContent()
+    private static Control BuildKeepAwakeStateContent()
     {
         var content = new StackPanel { Spacing = 8 };
 
-        var sessionTitle = Bound("KeepAwakeStatusText");
-        sessionTitle.FontSize = 14;
-        sessionTitle.FontWeight = FontWeight.SemiBold;
-        BindResource(sessionTitle, TextBlock.ForegroundProperty, UiStrings.PrimaryTextBrushKey());
+        var stateTitle = Bound("KeepAwakeStatusText");
+        stateTitle.FontSize = 14;
+        stateTitle.FontWeight = FontWeight.SemiBold;
+        BindResource(stateTitle, TextBlock.ForegroundProperty, UiStrings.PrimaryTextBrushKey());
 
-        var sessionDetail = Bound("KeepAwakeProcessName");
-        sessionDetail.FontSize = 12;
-        BindResource(sessionDetail, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
-        sessionDetail.TextWrapping = TextWrapping.Wrap;
+        var stateDetail = Bound("KeepAwakeProcessName");
+        stateDetail.FontSize = 12;
+        BindResource(stateDetail, TextBlock.ForegroundProperty, UiStrings.SecondaryTextBrushKey());
+        stateDetail.TextWrapping = TextWrapping.Wrap;
 
         var activeLabel = Muted(UiStrings.ActiveBadgeKey(), 11);
         activeLabel.VerticalAlignment = VerticalAlignment.Center;
@@ -151,61 +151,61 @@ public partial class OperationsView : UserControl
         // With keep-awake off only the title and detail remain.
         BindPath(badge, Visual.IsVisibleProperty, "IsKeepAwakeActuallyActive");
 
-        content.Children.Add(Row(new StackPanel { Spacing = 2, Children = { sessionTitle, sessionDetail } }, badge));
+        content.Children.Add(Row(new StackPanel { Spacing = 2, Children = { stateTitle, stateDetail } }, badge));
 
         return content;
     }
 
-    private static Control BuildTimerContent()
+    private static Control BuildKeepAwakeContent()
     {
         var content = new StackPanel { Spacing = 10 };
 
-        var timerSummary = Bound("KeepAwakeStatusText");
-        timerSummary.Classes.Add(UiStrings.CardSubtitleClass());
-        var timerToggle = Toggle();
+        var keepAwakeSummary = Bound("KeepAwakeStatusText");
+        keepAwakeSummary.Classes.Add(UiStrings.CardSubtitleClass());
+        var keepAwakeToggle = Toggle();
         // IsChecked binds two-way by default, so this toggle writes IsKeepAwakeManual directly.
-        // The launch and second-option toggles do not.
-        BindPath(timerToggle, ToggleButton.IsCheckedProperty, "IsKeepAwakeManual");
+        // The fast-startup and auto-start toggles do not.
+        BindPath(keepAwakeToggle, ToggleButton.IsCheckedProperty, "IsKeepAwakeManual");
         content.Children.Add(Row(
-            new StackPanel { Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.TimerTitleKey()), timerSummary } },
-            timerToggle));
+            new StackPanel { Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.KeepAwakeTitleKey()), keepAwakeSummary } },
+            keepAwakeToggle));
 
-        var timerPresets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        var keepAwakePresets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         // No content is passed here, so ParameterButton leaves Content unset and the localized key
         // on the next line supplies the label.
-        var timerOff = Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.TimerOffValue()));
-        Localize.SetContentKey(timerOff, UiStrings.TimerOffButtonKey());
-        timerPresets.Children.Add(timerOff);
-        timerPresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetShortValue(), UiStrings.PresetShortLabel())));
-        timerPresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetMediumValue(), UiStrings.TimerMediumLabel())));
-        timerPresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetLongValue(), UiStrings.TimerLongLabel())));
-        content.Children.Add(timerPresets);
+        var noLimit = Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.KeepAwakeNoLimitValue()));
+        Localize.SetContentKey(noLimit, UiStrings.KeepAwakeNoLimitButtonKey());
+        keepAwakePresets.Children.Add(noLimit);
+        keepAwakePresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetShortValue(), UiStrings.PresetShortLabel())));
+        keepAwakePresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetMediumValue(), UiStrings.KeepAwakeMediumLabel())));
+        keepAwakePresets.Children.Add(Compact(ParameterButton("StartKeepAwakeTimerCommand", UiStrings.PresetLongValue(), UiStrings.KeepAwakeLongLabel())));
+        content.Children.Add(keepAwakePresets);
 
-        var customDuration = new TextBox
+        var processName = new TextBox
         {
             FontSize = 12,
             CornerRadius = new CornerRadius(6),
             Background = InputBackground,
-            Watermark = UiStrings.CustomDurationWatermark()
+            Watermark = UiStrings.ProcessNameWatermark()
         };
         // TextBox.Text binds two-way by default, so the typed text is written back to
         // KeepAwakeProcessName.
-        BindPath(customDuration, TextBox.TextProperty, "KeepAwakeProcessName");
-        BindResource(customDuration, TemplatedControl.BorderBrushProperty, UiStrings.BorderBrushKey());
+        BindPath(processName, TextBox.TextProperty, "KeepAwakeProcessName");
+        BindResource(processName, TemplatedControl.BorderBrushProperty, UiStrings.BorderBrushKey());
         content.Children.Add(new StackPanel
         {
             Spacing = 4,
-            Children = { Muted(UiStrings.CustomDurationLabelKey(), 11), customDuration }
+            Children = { Muted(UiStrings.ProcessNameLabelKey(), 11), processName }
         });
 
-        var optionLabel = Muted(UiStrings.TimerOptionKey(), 12);
-        optionLabel.VerticalAlignment = VerticalAlignment.Center;
-        var optionToggle = Toggle();
-        BindPath(optionToggle, ToggleButton.IsCheckedProperty, "KeepAwakeBatteryGuard");
-        var optionRow = Row(optionLabel, optionToggle);
+        var batteryGuardLabel = Muted(UiStrings.BatteryGuardKey(), 12);
+        batteryGuardLabel.VerticalAlignment = VerticalAlignment.Center;
+        var batteryGuardToggle = Toggle();
+        BindPath(batteryGuardToggle, ToggleButton.IsCheckedProperty, "KeepAwakeBatteryGuard");
+        var batteryGuardRow = Row(batteryGuardLabel, batteryGuardToggle);
         // The whole option row, label and toggle together, disappears while keep-awake is off.
-        BindPath(optionRow, Visual.IsVisibleProperty, "IsKeepAwakeActuallyActive");
-        content.Children.Add(optionRow);
+        BindPath(batteryGuardRow, Visual.IsVisibleProperty, "IsKeepAwakeActuallyActive");
+        content.Children.Add(batteryGuardRow);
 
         return content;
     }
@@ -217,21 +217,21 @@ public partial class OperationsView : UserControl
 
         column.Children.Add(Keyed(UiStrings.SectionTitleClass(), UiStrings.SystemHeaderKey()));
 
-        var launchSupported = Keyed(UiStrings.CardSubtitleClass(), UiStrings.LaunchSupportedKey());
-        BindPath(launchSupported, Visual.IsVisibleProperty, "FastStartupAvailable");
-        var launchUnsupported = Keyed(UiStrings.CardSubtitleClass(), UiStrings.LaunchUnsupportedKey());
+        var fastStartupSupported = Keyed(UiStrings.CardSubtitleClass(), UiStrings.FastStartupSupportedKey());
+        BindPath(fastStartupSupported, Visual.IsVisibleProperty, "FastStartupAvailable");
+        var fastStartupUnsupported = Keyed(UiStrings.CardSubtitleClass(), UiStrings.FastStartupUnsupportedKey());
         // The leading "!" negates the bound value, so exactly one of the two subtitles shows for a
         // given FastStartupAvailable.
-        BindPath(launchUnsupported, Visual.IsVisibleProperty, "!FastStartupAvailable");
-        var launchToggle = Toggle();
-        launchToggle.Click += OnFastStartupChanged;
+        BindPath(fastStartupUnsupported, Visual.IsVisibleProperty, "!FastStartupAvailable");
+        var fastStartupToggle = Toggle();
+        fastStartupToggle.Click += OnFastStartupChanged;
         // OneWay: the switch only mirrors FastStartupEnabled and never writes it back. A click
         // flips the visual state, and the view model's value is changed only through
         // OnFastStartupChanged.
-        BindPath(launchToggle, ToggleButton.IsCheckedProperty, "FastStartupEnabled", BindingMode.OneWay);
+        BindPath(fastStartupToggle, ToggleButton.IsCheckedProperty, "FastStartupEnabled", BindingMode.OneWay);
         // The switch is enabled only while fast startup can be read and no change is in
         // progress. BoolConverters.And needs both inputs to be true.
-        launchToggle.Bind(InputElement.IsEnabledProperty, new MultiBinding
+        fastStartupToggle.Bind(InputElement.IsEnabledProperty, new MultiBinding
         {
             Converter = BoolConverters.And,
             Bindings = { new Binding("FastStartupAvailable"), new Binding("!IsBusy") }
@@ -239,37 +239,37 @@ public partial class OperationsView : UserControl
         column.Children.Add(Card(Row(
             new StackPanel
             {
-                Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.LaunchTitleKey()), launchSupported, launchUnsupported }
+                Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.FastStartupTitleKey()), fastStartupSupported, fastStartupUnsupported }
             },
-            launchToggle)));
+            fastStartupToggle)));
 
-        var secondToggle = Toggle();
-        secondToggle.Click += ToggleAutoStart_OnChanged;
-        // Same pattern as the launch switch: state flows one way from RunAtStartup, and clicks go
-        // through ToggleAutoStart_OnChanged.
-        BindPath(secondToggle, ToggleButton.IsCheckedProperty, "RunAtStartup", BindingMode.OneWay);
+        var autoStartToggle = Toggle();
+        autoStartToggle.Click += ToggleAutoStart_OnChanged;
+        // Same pattern as the fast-startup switch: state flows one way from RunAtStartup, and clicks
+        // go through ToggleAutoStart_OnChanged.
+        BindPath(autoStartToggle, ToggleButton.IsCheckedProperty, "RunAtStartup", BindingMode.OneWay);
         column.Children.Add(Card(Row(
             new StackPanel
             {
                 Children =
                 {
-                    Keyed(UiStrings.CardTitleClass(), UiStrings.SecondOptionTitleKey()),
-                    Keyed(UiStrings.CardSubtitleClass(), UiStrings.SecondOptionDescriptionKey())
+                    Keyed(UiStrings.CardTitleClass(), UiStrings.AutoStartTitleKey()),
+                    Keyed(UiStrings.CardSubtitleClass(), UiStrings.AutoStartDescriptionKey())
                 }
             },
-            secondToggle)));
+            autoStartToggle)));
 
-        var thirdDescription = Keyed(UiStrings.CardSubtitleClass(), UiStrings.ThirdOptionDescriptionKey());
-        thirdDescription.TextWrapping = TextWrapping.Wrap;
-        var thirdToggle = Toggle();
-        BindPath(thirdToggle, ToggleButton.IsCheckedProperty, "RestoreWorkspaceOnReboot");
+        var restoreWorkspaceDescription = Keyed(UiStrings.CardSubtitleClass(), UiStrings.RestoreWorkspaceDescriptionKey());
+        restoreWorkspaceDescription.TextWrapping = TextWrapping.Wrap;
+        var restoreWorkspaceToggle = Toggle();
+        BindPath(restoreWorkspaceToggle, ToggleButton.IsCheckedProperty, "RestoreWorkspaceOnReboot");
         column.Children.Add(Card(Row(
-            new StackPanel { Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.ThirdOptionTitleKey()), thirdDescription } },
-            thirdToggle,
+            new StackPanel { Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.RestoreWorkspaceTitleKey()), restoreWorkspaceDescription } },
+            restoreWorkspaceToggle,
             12)));
 
         // The battery row shows only on machines with a battery.
-        var battery = Card(TemplateFactory.BuildPrimaryActionRow());
+        var battery = Card(TemplateFactory.BuildBatteryRow());
         BindPath(battery, Visual.IsVisibleProperty, "HasBattery");
         column.Children.Add(battery);
 
@@ -295,8 +295,8 @@ public partial class OperationsView : UserControl
             Children = { noStartupApps, startupApps }
         }));
 
-        column.Children.Add(SectionTitle(UiStrings.StartupScanHeaderKey()));
-        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildStartupScanContent()));
+        column.Children.Add(SectionTitle(UiStrings.MemoryHeaderKey()));
+        column.Children.Add(OutlinedPanel(new Thickness(14, 12, 14, 12), BuildMemoryContent()));
 
         return column;
     }
@@ -306,19 +306,19 @@ public partial class OperationsView : UserControl
         var content = new StackPanel { Spacing = 10 };
 
         var modes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        modes.Children.Add(ModeButton(UiStrings.ModeOneKey(), "IsPowerPlanBalanced", UiStrings.ModeOneValue()));
-        modes.Children.Add(ModeButton(UiStrings.ModeTwoKey(), "IsPowerPlanHighPerf", UiStrings.ModeTwoValue()));
-        modes.Children.Add(ModeButton(UiStrings.ModeThreeKey(), "IsPowerPlanSaver", UiStrings.ModeThreeValue()));
+        modes.Children.Add(ModeButton(UiStrings.BalancedModeKey(), "IsPowerPlanBalanced", UiStrings.BalancedModeValue()));
+        modes.Children.Add(ModeButton(UiStrings.HighPerformanceModeKey(), "IsPowerPlanHighPerf", UiStrings.HighPerformanceModeValue()));
+        modes.Children.Add(ModeButton(UiStrings.PowerSaverModeKey(), "IsPowerPlanSaver", UiStrings.PowerSaverModeValue()));
         content.Children.Add(modes);
 
-        var optionTitle = Keyed(UiStrings.CardTitleClass(), UiStrings.ModeOptionTitleKey());
-        optionTitle.FontSize = 13;
-        var optionDescription = Keyed(UiStrings.CardSubtitleClass(), UiStrings.ModeOptionDescriptionKey());
-        optionDescription.FontSize = 11;
-        optionDescription.TextWrapping = TextWrapping.Wrap;
-        var optionToggle = Toggle();
-        BindPath(optionToggle, ToggleButton.IsCheckedProperty, "PowerPlanAutopilot");
-        content.Children.Add(Row(new StackPanel { Children = { optionTitle, optionDescription } }, optionToggle, 12));
+        var autopilotTitle = Keyed(UiStrings.CardTitleClass(), UiStrings.AutopilotTitleKey());
+        autopilotTitle.FontSize = 13;
+        var autopilotDescription = Keyed(UiStrings.CardSubtitleClass(), UiStrings.AutopilotDescriptionKey());
+        autopilotDescription.FontSize = 11;
+        autopilotDescription.TextWrapping = TextWrapping.Wrap;
+        var autopilotToggle = Toggle();
+        BindPath(autopilotToggle, ToggleButton.IsCheckedProperty, "PowerPlanAutopilot");
+        content.Children.Add(Row(new StackPanel { Children = { autopilotTitle, autopilotDescription } }, autopilotToggle, 12));
 
         return content;
     }
@@ -364,7 +364,7 @@ public partial class OperationsView : UserControl
         return content;
     }
 
-    private static Control BuildStartupScanContent()
+    private static Control BuildMemoryContent()
     {
         var content = new StackPanel { Spacing = 8 };
 
@@ -381,7 +381,7 @@ public partial class OperationsView : UserControl
             Child = badgeText
         };
 
-        var description = Keyed(UiStrings.CardSubtitleClass(), UiStrings.StartupScanDescriptionKey());
+        var description = Keyed(UiStrings.CardSubtitleClass(), UiStrings.MemoryDescriptionKey());
         description.TextWrapping = TextWrapping.Wrap;
 
         var summary = Bound("MemorySummaryText");
@@ -397,7 +397,7 @@ public partial class OperationsView : UserControl
                 {
                     Orientation = Orientation.Horizontal,
                     Spacing = 8,
-                    Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.StartupScanTitleKey()), badge }
+                    Children = { Keyed(UiStrings.CardTitleClass(), UiStrings.MemoryTitleKey()), badge }
                 },
                 description,
                 summary
@@ -405,7 +405,7 @@ public partial class OperationsView : UserControl
         };
         // The button is disabled while IsTrimmingMemory is true, which prevents a second trim
         // from starting while one is running.
-        content.Children.Add(Row(details, LargeButton(UiStrings.StartupScanButtonKey(), "TrimMemoryCommand", "IsTrimmingMemory"), 12));
+        content.Children.Add(Row(details, LargeButton(UiStrings.MemoryTrimButtonKey(), "TrimMemoryCommand", "IsTrimmingMemory"), 12));
 
         var message = Bound("MemoryTrimResultText");
         message.FontSize = 12;
