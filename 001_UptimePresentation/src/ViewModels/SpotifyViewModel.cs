@@ -35,18 +35,18 @@ public partial class SpotifyViewModel : ObservableObject, IDisposable
     public SpotifyViewModel(ISpotifyMediaService media)
     {
         _media = media;
-        _media.TrackChanged += OnTrackChanged_TrackChanged;
+        _media.TrackChanged += OnTrackChanged;
 
         Localizer.Instance.PropertyChanged += OnLocalizerPropertyChanged;
         
         _positionTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        _positionTimer.Tick += OnPositionTimerTick_PositionTimerTick;
+        _positionTimer.Tick += OnPositionTimerTick;
 
         // Shows the current state right away rather than waiting for the first event.
-        ApplyTrack_ApplyTrack(_media.CurrentTrack);
+        ApplyTrack(_media.CurrentTrack);
     }
 
-    private void OnPositionTimerTick_PositionTimerTick(object? sender, EventArgs e)
+    private void OnPositionTimerTick(object? sender, EventArgs e)
     {
         if (!HasTrack || !IsPlaying)
         {
@@ -63,13 +63,13 @@ public partial class SpotifyViewModel : ObservableObject, IDisposable
         PositionText = Format(_positionBase);
     }
 
-    private void OnTrackChanged_TrackChanged(MediaTrackInfo info)
+    private void OnTrackChanged(MediaTrackInfo info)
     {
         // Post moves the update onto the UI thread, whatever thread raised the event.
-        Dispatcher.UIThread.Post(() => ApplyTrack_ApplyTrack(info));
+        Dispatcher.UIThread.Post(() => ApplyTrack(info));
     }
 
-    private void ApplyTrack_ApplyTrack(MediaTrackInfo info)
+    private void ApplyTrack(MediaTrackInfo info)
     {
         // Captured before Title and Artist are overwritten, so it compares against the previous
         // track. When the incoming title is blank, Title holds the fallback text, so every update
@@ -195,8 +195,8 @@ public partial class SpotifyViewModel : ObservableObject, IDisposable
     public void Dispose()
     {
         _positionTimer.Stop();
-        _positionTimer.Tick -= OnPositionTimerTick_PositionTimerTick;
-        _media.TrackChanged -= OnTrackChanged_TrackChanged;
+        _positionTimer.Tick -= OnPositionTimerTick;
+        _media.TrackChanged -= OnTrackChanged;
         Localizer.Instance.PropertyChanged -= OnLocalizerPropertyChanged;
         CoverImage?.Dispose();
     }
