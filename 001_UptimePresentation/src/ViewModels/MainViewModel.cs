@@ -347,7 +347,7 @@ public partial class MainViewModel : ObservableObject
             AutoCloseOnActivity = false,
             BatterySummaryProvider = BuildBatterySummary,
         };
-        _idleWidgetWindow.Closed += OpenThenClear;
+        _idleWidgetWindow.Closed += OnIdleWindowClosed;
         _idleWidgetWindow.Show();
     }
 
@@ -371,8 +371,6 @@ public partial class MainViewModel : ObservableObject
     }
 
     private void OnIdleWindowClosed(object? sender, EventArgs e) => _idleWidgetWindow = null;
-
-    private void OpenThenClear(object? sender, EventArgs e) => _idleWidgetWindow = null;
 
     [RelayCommand]
     private async Task NavigateAsync(string page)
