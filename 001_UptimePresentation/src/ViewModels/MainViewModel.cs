@@ -93,16 +93,16 @@ public partial class MainViewModel : ObservableObject
         if (!Settings.LiveStateBridge) return;
         try
         {
-            var tick = _uptime.GetUptime();
+            var uptime = _uptime.GetUptime();
             var idle = _idle.GetIdleTime();
             // Null when no battery service was supplied. The fields below then fall back to false
             // and 0.
             var battery = _battery?.GetBatteryStatus();
             var state = new
             {
-                UptimeSeconds = (long)tick.TotalSeconds,
+                UptimeSeconds = (long)uptime.TotalSeconds,
                 IdleSeconds = (long)idle.TotalSeconds,
-                Health = Health.For(tick).ToString(),
+                Health = Health.For(uptime).ToString(),
                 KeepAwake = Operations.IsKeepAwakeActuallyActive,
                 PowerPlan = Operations.ActivePowerPlan.ToString(),
                 HasBattery = battery?.HasBattery ?? false,
@@ -114,21 +114,21 @@ public partial class MainViewModel : ObservableObject
                 UpdatedUtc = DateTime.UtcNow.ToString("O"),
             };
 
-            var directory = Path.GetDirectoryName(LivePowerStatePath)!;
+            var directory = Path.GetDirectoryName(Settings.LiveStateFilePath)!;
             Directory.CreateDirectory(directory);
             // The JSON goes to a temporary file that then replaces the target, so a reader polling
             // the file sees either the previous or the next complete snapshot and never a
             // half-written one.
-            var temp = LivePowerStatePath + ".tmp";
+            var temp = Settings.LiveStateFilePath + ".tmp";
             File.WriteAllText(temp, JsonSerializer.Serialize(state,
                 new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temp, LivePowerStatePath, true);
+            File.Move(temp, Settings.LiveStateFilePath, true);
 
             // Example: 26 h 5 m 9 s gives "1g 2h 05m". 1 h 5 m 9 s gives "1h 05m 09s". 7 m 9 s
             // gives "7m 09s".
-            var uptimeText = tick.TotalDays >= 1
-                ? $"{(int)tick.TotalDays}g {tick.Hours}h {tick.Minutes:00}m"
-                : tick.TotalHours >= 1 ? $"{tick.Hours}h {tick.Minutes:00}m {tick.Seconds:00}s" : $"{tick.Minutes}m {tick.Seconds:00}s";
+            var uptimeText = uptime.TotalDays >= 1
+                ? $"{(int)uptime.TotalDays}g {uptime.Hours}h {uptime.Minutes:00}m"
+                : uptime.TotalHours >= 1 ? $"{uptime.Hours}h {uptime.Minutes:00}m {uptime.Seconds:00}s" : $"{uptime.Minutes}m {uptime.Seconds:00}s";
             // Em and en dashes become plain hyphens, so the " - " separator in the Song line stays
             // unambiguous.
             var music = (state.SpotifyTitle ?? Localizer.Instance["connectingEllipsis"]).Replace("—", "-").Replace("–", "-");
@@ -391,10 +391,6 @@ public partial class MainViewModel : ObservableObject
 
     [RelayCommand]
     private void OpenSettings() => Page = Localizer.Settings;
-
-    private static readonly string LivePowerStatePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        UptimePaths.Folder, UptimePaths.LiveStateFile);
 
     /// <summary>Propaga a mudança de idioma para as propriedades dependentes do idioma.</summary>
     private void OnLocalizationChanged(object? sender, PropertyChangedEventArgs e)
