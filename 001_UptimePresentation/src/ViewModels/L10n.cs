@@ -23,27 +23,27 @@ public static class L10n
     public const string CsvDateFormat = "yyyy-MM-dd HH:mm:ss";
     public const string StEventIdJoin = " + ";
     public const string StNetworkEventLabel = "ID ";
-    public const string StCsvBlank = ",";
+    public const string StCsvSeparator = ",";
     public const string StCsvHeaderSuffix = "\n";
-    public const string ControlPanelCsvSep = "\",\"";
-    public const string ControlPanelCsvNewline = "\"\n";
+    public const string CsvQuotedSeparator = "\",\"";
+    public const string CsvQuotedNewline = "\"\n";
 
     public const string StNeverChecked = "stability.network.neverChecked";
     public const string StOnline = "stability.network.online";
     public const string StOffline = "stability.network.offline";
     /// <summary>{0} the pinged host.</summary>
-    public const string StGateway = "stability.network.target";
+    public const string StNetworkTarget = "stability.network.target";
     /// <summary>{0} the number of drops.</summary>
     public const string StNetworkDrops = "stability.network.drops";
     public const string StConfidenceInsufficient = "stability.confidence.insufficient";
-    public const string StConfidenceFair = "stability.confidence.limited";
+    public const string StConfidenceLimited = "stability.confidence.limited";
     public const string StConfidenceFull = "stability.confidence.verified";
     /// <summary>{0} clean sessions, {1} judged sessions.</summary>
     public const string StSummaryFormat = "stability.summary";
     public const string StNoTrackedSessions = "stability.summary.none";
     public const string StOutcomeClean = "stability.outcome.clean";
     public const string StOutcomeUnexpected = "stability.outcome.unexpected";
-    public const string StOutcomeUnverified = "stability.outcome.unknown";
+    public const string StOutcomeUnknown = "stability.outcome.unknown";
     public const string StOutcomeOngoing = "stability.outcome.ongoing";
     public const string StSeverityConfirmed = "stability.incident.confirmed";
     public const string StSeverityReconstructed = "stability.incident.reconstructed";
@@ -54,8 +54,8 @@ public static class L10n
     /// <summary>{0} the faulting module.</summary>
     public const string StModule = "stability.app.module";
     public const string StToday = "stability.timeline.today";
-    public const string StCsvHeaderTitle = "stability.csv.start";
-    public const string StCsvHeaderColumns = "stability.csv.outcome";
+    public const string StCsvHeaderStart = "stability.csv.start";
+    public const string StCsvHeaderOutcome = "stability.csv.outcome";
     public const string StCsvHeaderDuration = "stability.csv.duration";
     /// <summary>{0} days, {1} hours.</summary>
     public const string StDurationDaysHours = "stability.duration.daysHours";

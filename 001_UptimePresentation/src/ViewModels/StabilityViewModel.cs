@@ -150,7 +150,7 @@ public partial class StabilityViewModel : ObservableObject
             NetworkStatusBrush = OrangeBrush;
         }
 
-        NetworkGatewayText = loc.Format(L10n.StGateway, snapshot.Target);
+        NetworkGatewayText = loc.Format(L10n.StNetworkTarget, snapshot.Target);
         NetworkDropsCountText = loc.Format(L10n.StNetworkDrops, snapshot.DropCount);
         // The list is rebuilt from the snapshot each time, so it mirrors RecentDrops rather than
         // accumulating.
@@ -231,7 +231,7 @@ public partial class StabilityViewModel : ObservableObject
         (ConfidenceText, ConfidenceBrush) = r.Confidence switch
         {
             DataConfidence.InsufficientData => (loc[L10n.StConfidenceInsufficient], NeutralBrush),
-            DataConfidence.LimitedSample    => (loc[L10n.StConfidenceFair], AlertBrush),
+            DataConfidence.LimitedSample    => (loc[L10n.StConfidenceLimited], AlertBrush),
             _                               => (loc[L10n.StConfidenceFull], GreenBrush),
         };
         // Only Clean and Unexpected sessions count here, so Unknown and ongoing ones are left
@@ -251,7 +251,7 @@ public partial class StabilityViewModel : ObservableObject
             {
                 SessionOutcome.Clean        => (loc[L10n.StOutcomeClean], GreenBrush),
                 SessionOutcome.Unexpected   => (loc[L10n.StOutcomeUnexpected], AlertBrush),
-                SessionOutcome.Unknown      => (loc[L10n.StOutcomeUnverified], GreenBrush),
+                SessionOutcome.Unknown      => (loc[L10n.StOutcomeUnknown], GreenBrush),
                 _                           => (loc[L10n.StOutcomeOngoing], NeutralBrush),
             };
             Sessions.Add(new SessionRow(
@@ -368,16 +368,16 @@ public partial class StabilityViewModel : ObservableObject
     public string ExportCsv()
     {
         var loc = Localizer.Instance;
-        var sb = new StringBuilder($"{loc[L10n.StCsvHeaderTitle]}{L10n.StCsvBlank}{loc[L10n.StCsvHeaderColumns]}{L10n.StCsvBlank}{loc[L10n.StCsvHeaderDuration]}{L10n.StCsvHeaderSuffix}");
+        var sb = new StringBuilder($"{loc[L10n.StCsvHeaderStart]}{L10n.StCsvSeparator}{loc[L10n.StCsvHeaderOutcome]}{L10n.StCsvSeparator}{loc[L10n.StCsvHeaderDuration]}{L10n.StCsvHeaderSuffix}");
         if (_report != null)
         {
             // Durations use the export time, so ongoing sessions are measured up to now rather
             // than to the analysis time. The outcome is written as its enum name, not localized.
             foreach (var s in _report.Sessions.OrderByDescending(x => x.Start))
             {
-                sb.Append('"').Append(s.Start.ToString(L10n.CsvDateFormat)).Append(L10n.ControlPanelCsvSep)
-                    .Append(s.Outcome).Append(L10n.ControlPanelCsvSep)
-                    .Append(s.DurationAt(DateTime.Now)).Append(L10n.ControlPanelCsvNewline);
+                sb.Append('"').Append(s.Start.ToString(L10n.CsvDateFormat)).Append(L10n.CsvQuotedSeparator)
+                    .Append(s.Outcome).Append(L10n.CsvQuotedSeparator)
+                    .Append(s.DurationAt(DateTime.Now)).Append(L10n.CsvQuotedNewline);
             }
         }
         return sb.ToString();
