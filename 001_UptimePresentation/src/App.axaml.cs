@@ -77,7 +77,7 @@ public class App : Application
         _trayIcon.SetClickHandler(OnTrayIconActivated);
         _trayIcon.SetMenuHandler(OnTrayMenuPositionReceived);
         Localizer.Instance.PropertyChanged += OnLocalizerPropertyChanged;
-        UpdateTrayIconResource();
+        UpdateTrayTooltip();
     }
 
     public override void OnFrameworkInitializationCompleted()
@@ -171,8 +171,7 @@ public class App : Application
 
         // The window is kept in a local so the Closed handler can tell whether it is still the
         // current menu.
-        Views.TrayMenuWindow? trayMenuWindow = null;
-        trayMenuWindow = new Views.TrayMenuWindow(
+        var trayMenuWindow = new Views.TrayMenuWindow(
             viewModel.Monitor,
             () => OnTrayIconClicked(this, EventArgs.Empty),
             OpenSettings,
@@ -246,11 +245,11 @@ public class App : Application
         // switches.
         if (e.PropertyName == "Item[]")
         {
-            UpdateTrayIconResource();
+            UpdateTrayTooltip();
         }
     }
 
-    private void UpdateTrayIconResource()
+    private void UpdateTrayTooltip()
     {
         if (_trayIcon != null)
         {
