@@ -37,8 +37,8 @@ public sealed class Localize
         AvaloniaProperty.RegisterAttached<Localize, Control, string>("WatermarkKey");
 
     // Marks controls whose visual-tree attach/detach events are already hooked.
-    private static readonly AttachedProperty<bool> AppliedProperty =
-        AvaloniaProperty.RegisterAttached<Localize, Control, bool>("Applied");
+    private static readonly AttachedProperty<bool> HookedProperty =
+        AvaloniaProperty.RegisterAttached<Localize, Control, bool>("Hooked");
 
     // Controls currently attached to the visual tree, so they can be re-localized
     // when the language changes. Removal happens when the control detaches, keeping
@@ -98,9 +98,9 @@ public sealed class Localize
         // The flag stops a second subscription when a control carries several keys or a key
         // changes. Duplicate handlers would apply every string more than once. The flag is never
         // cleared, so the handlers stay for the control's lifetime.
-        if (!control.GetValue(AppliedProperty))
+        if (!control.GetValue(HookedProperty))
         {
-            control.SetValue(AppliedProperty, true);
+            control.SetValue(HookedProperty, true);
             control.AttachedToVisualTree += OnAttachedToVisualTree;
             control.DetachedFromVisualTree += OnDetachedFromVisualTree;
             // A control already in the tree gets no attach event, so it joins the live set now.
