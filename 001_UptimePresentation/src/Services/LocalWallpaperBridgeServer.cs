@@ -128,7 +128,7 @@ public sealed class LocalWallpaperBridgeServer : IDisposable
                 {
                     var ok = _settings.SetCustomBackground(localPath);
                     _settings.CommunityStatus = ok
-                        ? Localizer.Instance.Format("Community_AppliedBy", item.Author)
+                        ? Localizer.Instance.Format(LangKeys.CommunityApplied, item.Author)
                         : Localizer.Instance.Format(LangKeys.CommunityFailedFormat, item.Title);
                     return ok;
                 });
